@@ -1,0 +1,476 @@
+namespace Quantum.FrameWorkCore.BaseClass.Controller
+{
+    using Microsoft.AspNetCore.Mvc;
+    using Microsoft.AspNetCore.Routing;
+    using Quantum.Framework.Core.E3Utility;
+    using Quantum.Framework.Core.NetCore.BaseClass;
+    using Quantum.FrameWorkCore;
+    using Quantum.FrameWorkCore.ApplicationDomain;
+    using Quantum.FrameWorkCore.BaseClass.Domain;
+    using Quantum.FrameWorkCore.BaseClass.Service;
+    using Quantum.FrameWorkCore.Cache;
+    using Quantum.FrameWorkCore.CommonModels;
+    using Quantum.FrameWorkCore.Entities;
+    using Quantum.FrameWorkCore.ExceptionEx;
+    using Quantum.FrameWorkCore.Log;
+    using Quantum.FrameWorkCore.Proxy;
+    using Quantum.FrameWorkCore.Reflection;
+    using Quantum.FrameWorkCore.UserSession;
+    using Quantum.FrameWorkCore.WebUI;
+    using Quantum.FrameWorkCore.WebUI.AttributeTool;
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Reflection;
+
+    public partial class BaseController : Controller
+    {
+        public ActionResult SaveImportDataByTemplate(IEnumerable<Microsoft.AspNetCore.Http.IFormFile> files, string guid, string businessAction, string typeName, TemplateSet templateSet)
+        {
+            ActionResult result;
+            try
+            {
+                Type type = Type.GetType(typeName);
+                if (files == null || !files.Any())
+                {
+                    throw new BusinessException(C.R("导入的数据为空"));
+                }
+                Aspose.Cells.Workbook workbook = new Aspose.Cells.Workbook(files.ToList()[0].OpenReadStream());
+                if (workbook.Worksheets.Cast<Aspose.Cells.Worksheet>().Any(worksheet => worksheet.Cells.MaxDataRow > 1000))
+                {
+                    throw new BusinessException(string.Format(C.R("导入的数据不能超过{0}条记录,请修改配置"), 1000));
+                }
+                Dictionary<string, string> dicpk = new Dictionary<string, string>();
+                Dictionary<string, string> dicKeyfield = new Dictionary<string, string>();
+                List<object> entityList = new List<object>();
+                Dictionary<string, string> dicError = new Dictionary<string, string>();
+                Dictionary<string, string> dicPropertyName = new Dictionary<string, string>();
+                List<TemplateSetDetail> templateSetDetailList = templateSet.TemplateSetDetailList.Where(s => s.SYS_MODULE_VALUE != templateSet.SYS_MODULE_VALUE).ToList<TemplateSetDetail>();
+                for (int i = 0; i < templateSet.TemplateSetDetailList.Count; i++)
+                {
+                    if (((templateSet.TemplateSetDetailList[i].IS_KEY_FIELD == "Y") && (templateSet.SYS_MODULE_VALUE == templateSet.TemplateSetDetailList[i].SYS_MODULE_VALUE)) && !dicKeyfield.ContainsKey(templateSet.TemplateSetDetailList[i].FIELD_NAME))
+                    {
+                        dicKeyfield.Add(templateSet.TemplateSetDetailList[i].FIELD_NAME, templateSet.TemplateSetDetailList[i].FIELD_NAME);
+                    }
+                }
+                var TList = (from s in templateSet.TemplateSetDetailList
+                             where s.SYS_MODULE_VALUE == templateSet.SYS_MODULE_VALUE
+                             select new { s.GUID, s.FIELD_NAME }).ToList();
+                for (int i = 0; i < TList.Count; i++)
+                {
+                    dicPropertyName.Add(TList[i].FIELD_NAME, CacheResources.GetResourceName(TList[i].FIELD_NAME, true));
+                }
+                if ((dicpk.Count <= 0) && (dicKeyfield.Count <= 0))
+                {
+                    throw new BusinessException(C.R("导入模板有误,请设置主键或关键字段"));
+                }
+                PropertyInfo[] listPropertyInfo = ReflectionTool.GetPropertyInfosFromCache(type);
+                string sheetName = string.IsNullOrEmpty(templateSet.TemplateSetDetailList[0].IMPORT_SHEET_NAME) ? CacheResources.GetResourceName(type.FullName, true) : templateSet.TemplateSetDetailList[0].IMPORT_SHEET_NAME;
+                Aspose.Cells.Worksheet worksheet = workbook.Worksheets[sheetName];
+                if (worksheet == null)
+                {
+                    throw new BusinessException(string.Format(C.R("选中Excel文件中，不存在{0}工作簿,请检查导入文件模板是否正确"), sheetName));
+                }
+                List<object> tempList = new List<object>();
+                SetDataByWorkSheetTemplate(tempList, dicError, type, worksheet, dicPropertyName, "", type, dicPropertyName, dicKeyfield, dicpk, templateSet);
+                List<string> keyList = new List<string>();
+                if (tempList.Count > 0)
+                {
+                    for (int i = 0; i < tempList.Count; i++)
+                    {
+                        if (dicpk.Count > 0)
+                        {
+                            List<string> pkList = this.GetPrimaryKeyListBySetting(tempList[i], type, "STRING", dicpk);
+                            string key2 = pkList.Count > 0 ? pkList[0] : "";
+                            if (!keyList.Contains(key2))
+                            {
+                                entityList.Add(tempList[i]);
+                                keyList.Add(key2);
+                                continue;
+                            }
+                        }
+                        else
+                        {
+                            List<string> keyFieldList = this.GetKeyListBySetting(tempList[i], type, "STRING", dicKeyfield);
+                            string key = keyFieldList.Count > 0 ? keyFieldList[0] : "";
+                            if (!keyList.Contains(key))
+                            {
+                                entityList.Add(tempList[i]);
+                                keyList.Add(key);
+                            }
+                        }
+                    }
+                    this.CheckImportDataByTemplate(entityList, templateSet.TemplateSetDetailList.Where(s => s.SYS_MODULE_VALUE.Split(',')[0] == type.FullName).ToList<TemplateSetDetail>(), type);
+                }
+                if (templateSetDetailList.Count > 1)
+                {
+                    foreach (PropertyInfo pi in (from s in type.GetProperties()
+                                                 where s.PropertyType.IsGenericType
+                                                 select s).ToList<PropertyInfo>())
+                    {
+                        string childFullName = pi.PropertyType.FullName.Split(',')[0].Split(new string[] { "[[" }, StringSplitOptions.None)[1];
+                        templateSetDetailList = (from s in templateSet.TemplateSetDetailList
+                                                 where s.SYS_MODULE_VALUE != templateSet.SYS_MODULE_VALUE
+                                                 where s.SYS_MODULE_VALUE.Split(',')[0] == childFullName
+                                                 select s).ToList<TemplateSetDetail>();
+                        Type child_type = Type.GetType(templateSetDetailList[0].SYS_MODULE_VALUE);
+                        Aspose.Cells.Worksheet child_worksheet = workbook.Worksheets[templateSetDetailList[0].IMPORT_SHEET_NAME];
+                        PropertyInfo[] list_child_PropertyInfo = ReflectionTool.GetPropertyInfosFromCache(child_type);
+                        Dictionary<string, string> dicPropertyName1 = new Dictionary<string, string>();
+                        templateSetDetailList = (from s in templateSetDetailList
+                                                 where s.SYS_MODULE_VALUE.Split(',')[0] == child_type.FullName
+                                                 select s).ToList<TemplateSetDetail>();
+                        for (int j = 0; j < templateSetDetailList.Count; j++)
+                        {
+                            if (!dicPropertyName1.ContainsKey(templateSetDetailList[j].FIELD_NAME))
+                            {
+                                dicPropertyName1.Add(templateSetDetailList[j].FIELD_NAME, CacheResources.GetResourceName(templateSetDetailList[j].FIELD_NAME, true));
+                            }
+                        }
+                        bool blKey = true;
+                        foreach (KeyValuePair<string, string> dicPrimaryKeyItem in dicpk)
+                        {
+                            if (!dicPropertyName1.ContainsKey(dicPrimaryKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault<PropertyInfo>(f => f.Name == dicPrimaryKeyItem.Key) == null))
+                            {
+                                dicPropertyName1.Add(dicPrimaryKeyItem.Key, dicPrimaryKeyItem.Value);
+                                blKey = false;
+                            }
+                        }
+                        foreach (KeyValuePair<string, string> dicKeyItem in dicKeyfield)
+                        {
+                            if (!dicPropertyName1.ContainsKey(dicKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault<PropertyInfo>(f => f.Name == dicKeyItem.Key) == null))
+                            {
+                                dicPropertyName1.Add(dicKeyItem.Key, dicKeyItem.Value);
+                                blKey = false;
+                            }
+                        }
+                        if (!blKey)
+                        {
+                            throw new BusinessException(C.R("导入模板有误,明细无法匹配到主键或关键字段"));
+                        }
+                        if (pi.PropertyType.IsGenericType)
+                        {
+                            Type listType = typeof(List<>);
+                            Type[] typeArgs = new Type[] { child_type };
+                            Type child_listType = listType.MakeGenericType(typeArgs);
+                            IList child_List = Activator.CreateInstance(child_listType) as IList;
+                            if ((child_worksheet != null) && ((child_List != null) && (child_worksheet.Cells.MaxDataRow > 0)))
+                            {
+                                this.SetDataByWorkSheetTemplate(child_List, dicError, child_type, child_worksheet, dicPropertyName1, "", type, dicPropertyName1, dicKeyfield, dicpk, templateSet);
+                                this.CheckImportDataByTemplate(child_List, templateSetDetailList, child_type);
+                                PropertyInfo child_Name = child_type.GetProperties().First(a => ReflectionTool.GetCustomAttributeEx<PrimaryKeyAttribute>(a, "PrimaryKeyAttribute") != null);
+                                Dictionary<string, IList> dicChildPKList = new Dictionary<string, IList>();
+                                foreach (object obj2 in child_List)
+                                {
+                                    if (dicpk.Count > 0)
+                                    {
+                                        string key2 = this.GetPrimaryKeyListBySetting(obj2, child_type, "STRING", dicpk)[0];
+                                        if (!dicChildPKList.ContainsKey(key2))
+                                        {
+                                            IList obj = Activator.CreateInstance(child_listType) as IList;
+                                            obj.Add(obj2);
+                                            dicChildPKList.Add(key2, obj);
+                                        }
+                                        else
+                                        {
+                                            dicChildPKList[key2].Add(obj2);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        string key = this.GetKeyListBySetting(obj2, child_type, "STRING", dicKeyfield)[0];
+                                        if (!dicChildPKList.ContainsKey(key))
+                                        {
+                                            IList obj = Activator.CreateInstance(child_listType) as IList;
+                                            obj.Add(obj2);
+                                            dicChildPKList.Add(key, obj);
+                                        }
+                                        else
+                                        {
+                                            dicChildPKList[key].Add(obj2);
+                                        }
+                                    }
+                                }
+                                foreach (object obj3 in entityList)
+                                {
+                                    if (dicpk.Count > 0)
+                                    {
+                                        string key = this.GetPrimaryKeyListBySetting(obj3, type, "STRING", dicpk)[0];
+                                        if (dicChildPKList.ContainsKey(key))
+                                        {
+                                            pi.SetValue(obj3, dicChildPKList[key]);
+                                            dicChildPKList.Remove(key);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        string key = this.GetKeyListBySetting(obj3, type, "STRING", dicKeyfield)[0];
+                                        if (dicChildPKList.ContainsKey(key))
+                                        {
+                                            pi.SetValue(obj3, dicChildPKList[key]);
+                                            dicChildPKList.Remove(key);
+                                        }
+                                    }
+                                }
+                                if (dicChildPKList.Count > 0)
+                                {
+                                    string lstChildPK = string.Join(",", dicChildPKList.Keys.ToList<string>());
+                                    if (lstChildPK.Length > 50)
+                                    {
+                                        lstChildPK = lstChildPK.Substring(0, 50) + "...";
+                                    }
+                                    throw new BusinessException(string.Format("{0}[{1}][{2}]{3}", new object[] { C.R("Sheet"), templateSetDetailList[0].IMPORT_SHEET_NAME, lstChildPK, C.R("无对应主数据,请删除此数据") }));
+                                }
+                            }
+                        }
+                    }
+                }
+                foreach (object obj in entityList)
+                {
+                    BaseService.CheckAndSetPropertyValue(obj, "IS_ACTIVE", "Y", true);
+                    BaseService.CheckAndSetPropertyValue(obj, "IsActive", "Y", true);
+                }
+                this.SaveImportDataToSession(entityList, dicError, typeName);
+            }
+            catch (BusinessException bizEx)
+            {
+                throw bizEx;
+            }
+            catch (Exception exp)
+            {
+                LogEx.LogError(exp);
+                throw new BusinessException(C.R("导入错误,读取文件信息失败:") + exp.Message);
+            }
+            string controller = "";
+            RouteValueDictionary routeValues = new RouteValueDictionary { { "ProgressGuid", guid } };
+            if (businessAction.Contains("?"))
+            {
+                controller = businessAction.Split('?')[0];
+                string query = businessAction.Split('?')[1];
+                if (!string.IsNullOrEmpty(query))
+                {
+                    string[] array = query.Split(new char[] { '&', '=' });
+                    if (array.Length % 2 == 0)
+                    {
+                        for (int i = 0; i < array.Length / 2; i++)
+                        {
+                            if (!routeValues.ContainsKey(array[i * 2]))
+                            {
+                                routeValues.Add(array[i * 2], array[i * 2 + 1]);
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                controller = businessAction;
+            }
+            result = this.InternalRedirectToAction(controller, routeValues);
+            return result;
+        }
+        private ActionResult InternalRedirectToAction(string action, RouteValueDictionary route)
+        {
+            string[] param = action.Split("/").AsEnumerable().ToArray();
+            if (param.Length == 2)
+            {
+                string itemID = param[1];
+                string controller = param[0];
+                return base.RedirectToAction(controller, itemID, route);
+            }
+            return base.RedirectToAction(action, route);
+        }
+        private void SaveImportDataToSession(object models, Dictionary<string, string> errors, string typeName)
+        {
+            ImportContext moInstance = ImportContext.Instance;
+            moInstance.ImportData = models;
+            moInstance.ErrorData = errors;
+            moInstance.ImportDataTypeName = typeName;
+
+        }
+        public List<QtImportSetting> GetImportSetting(string importType)
+        {
+            List<QtImportSetting> retList = null;
+            if (UserContext.IsLogin())
+            {
+                DTO_LOGIN_USER_INFO lUser = UserContext.GetLoginUser();
+                DTO_WMS_WAREHOUSE_INFO wh = SessionEx.NewInstanceEachCall.GetSession<DTO_WMS_WAREHOUSE_INFO>("WmsWareHouses");
+                var whid = wh != null ? wh.WH_GID : lUser.WHID;
+                string settingKey = lUser.TTID + whid + "QtImportSetting";
+                List<QtImportSetting> CacheImportData = CacheManager.GetCache().Get<List<QtImportSetting>>(settingKey);
+                if (CacheImportData != null)
+                {
+                    retList = CacheImportData.Where(s => s.ImportType == importType).OrderBy(s => s.ImportTypeSeqNo).ThenBy(s => s.ImportSeqNo).ToList();
+                }
+            }
+            return retList;
+        }
+        #region private Method
+
+        private void CheckImportDataBySetting(IList models, List<QtImportSetting> qtImportSettingList, Type type)
+        {
+            List<QtImportSetting> qtImportSetting = qtImportSettingList.Where(s => s.ImportSubType == type.Name).OrderBy(s => s.ImportTypeSeqNo).ThenBy(s => s.ImportSeqNo).ToList(); ;
+            {
+                if (qtImportSetting != null && qtImportSetting.Count > 0)
+                {
+                    foreach (object item in models)
+                    {
+                        for (int i = 0; i < qtImportSetting.Count; i++)
+                        {
+                            IEnumerable<PropertyInfo> currentModelsPropertyInfoList = type.GetProperties().Where(pi => pi.Name == qtImportSetting[i].ImportFieldID);
+                            object v = currentModelsPropertyInfoList.First().GetValue(item, null);
+                            if (v == null || String.IsNullOrEmpty(v.ToString()))
+                            {
+                                if (String.IsNullOrEmpty(qtImportSetting[i].ImportDefaultValue))
+                                {
+                                    if (qtImportSetting[i].IsImportMust == "Y")
+                                    {
+                                        throw new BusinessException(string.Format(C.R("导入模板列:{0}值不能为空(模板定义必输)"), qtImportSetting[i].ImportFieldName));
+                                    }
+                                }
+                                else
+                                {
+                                    currentModelsPropertyInfoList.First().SetValue(item, qtImportSetting[i].ImportDefaultValue);
+                                }
+                            }
+
+                        }
+                    }
+                }
+            }
+        }
+        private void CheckImportDataByTemplate(IList models, List<TemplateSetDetail> templateSetDetailList, Type type)
+        {
+            if (templateSetDetailList != null && templateSetDetailList.Count > 0)
+            {
+                foreach (object item in models)
+                {
+                    for (int i = 0; i < templateSetDetailList.Count; i++)
+                    {
+                        IEnumerable<PropertyInfo> currentModelsPropertyInfoList = type.GetProperties().Where(pi => pi.Name == templateSetDetailList[i].FIELD_NAME);
+                        object v = currentModelsPropertyInfoList.First().GetValue(item, null);
+                        if (v == null || String.IsNullOrEmpty(v.ToString()))
+                        {
+                            if (String.IsNullOrEmpty(templateSetDetailList[i].IMPORT_DEFAULT_VALUE))
+                            {
+                                if (templateSetDetailList[i].IS_MUST_INPUT == "Y")
+                                {
+                                    throw new BusinessException(string.Format(C.R("导入模板列:{0}值不能为空(模板定义必输)"), templateSetDetailList[i].FIELD_NAME));
+                                }
+                            }
+                            else
+                            {
+                                currentModelsPropertyInfoList.First().SetValue(item, templateSetDetailList[i].IMPORT_DEFAULT_VALUE);
+                            }
+                        }
+
+                    }
+                }
+            }
+        }
+        public void CheckImportDataNotNull()
+        {
+            if (ImportContext.Instance.ImportData != null)
+            {
+                return;
+            }
+            throw new BusinessException(C.R("没有获取到有效数据"));
+        }
+        public List<T> GetImportData<T>()
+        {
+            object skippedValue = ImportContext.Instance.ImportData.ToString();
+            if (!String.IsNullOrWhiteSpace(skippedValue.ToString()))
+            {
+                Type observedType = Type.GetType(GetTypeName());
+                Type listType = typeof(List<>);
+                Type constructedListType = listType.MakeGenericType(observedType);
+                object items = JsonEx.JsonConvert.IgnoreDataContractDeserialize(skippedValue.ToString(), constructedListType);
+                if (observedType == typeof(T))
+                {
+                    return items as List<T>;
+                }
+                else
+                {
+                    List<T> list = new List<T>();
+                    foreach (object item in items as IList)
+                    {
+                        list.Add((T)item);
+                    }
+                    return list;
+                }
+            }
+            return null;
+        }
+        private string GetTypeName()
+        {
+            return ImportContext.Instance.ImportDataTypeName;
+        }
+
+        public string GetImportTemplateID()
+        {
+            string importTemplateID = SessionEx.NewInstanceEachCall.GetSession<string>("ImportTemplateID");
+            if (importTemplateID == null)
+                return "";
+            else
+                return importTemplateID;
+        }
+        public void SetImportTemplateID(string templateID)
+        {
+            SessionEx.NewInstanceEachCall.SetSession<string>("ImportTemplateID", templateID);
+        }
+        public Dictionary<string, string> WMSdicKeyfield
+        {
+            get
+            {
+                return SessionEx.NewInstanceEachCall.GetSession<Dictionary<string, string>>("WMSdicKeyfield");
+            }
+            set
+            {
+                if (value != null && value.Count > 0)
+                {
+                    SessionEx.NewInstanceEachCall.SetSession<Dictionary<string, string>>("WMSdicKeyfield", value);
+                }
+            }
+        }
+        public Dictionary<string, string> WMSdicPrimaryfield
+        {
+            get
+            {
+                return SessionEx.NewInstanceEachCall.GetSession<Dictionary<string, string>>("WMSdicPrimaryfield");
+            }
+            set
+            {
+                if (value != null)
+                {
+                    SessionEx.NewInstanceEachCall.SetSession<Dictionary<string, string>>("WMSdicPrimaryfield", value);
+                }
+            }
+        }
+        public Dictionary<string, string> GetErrorData()
+        {
+            return ImportContext.Instance.ErrorData;
+        }
+        public string GetPrimaryKeyByModels(object obj, Type type)
+        {
+            List<String> retList = new List<string>();
+            if (obj != null)
+            {
+                if (type.GetProperties().Any(a => ReflectionTool.GetCustomAttributeEx<PrimaryKeyAttribute>(a, "PrimaryKeyAttribute") != null))
+                {
+                    foreach (PropertyInfo pkProperty in type.GetProperties().Where(a => ReflectionTool.GetCustomAttributeEx<PrimaryKeyAttribute>(a, "PrimaryKeyAttribute") != null))
+                    {
+                        if (pkProperty.GetValue(obj) == null || pkProperty.GetValue(obj).ToString() == "")
+                        {
+                            throw new BusinessException(C.R("工作簿中存在主键为空的行，请检查"));
+                        }
+                        retList.Add(pkProperty.GetValue(obj).ToString());
+                    }
+                }
+            }
+            return string.Join(",", retList);
+        }
+        #endregion
+    }
+
+}

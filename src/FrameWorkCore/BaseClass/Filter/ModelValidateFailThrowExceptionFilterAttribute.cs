@@ -1,0 +1,27 @@
+using Microsoft.AspNetCore.Mvc.Filters;
+using System;
+using System.Threading.Tasks;
+
+namespace Quantum.FrameWorkCore.BaseClass.Filter
+{
+    /// <summary>
+    /// 验证失败
+    /// </summary>
+    public class ModelValidateFailThrowExceptionFilterAttribute : IAsyncActionFilter
+    {
+        /// <summary>
+        /// Binding errors are turned into an exception here so the error filter reports them with
+        /// the argument error code instead of the action running.
+        /// </summary>
+        public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
+        {
+            var m= context.ModelState;
+            if (!m.IsValid)
+            {                               
+                throw new ModelValidateException(m);
+            }
+            // Reached only when the model state is valid.
+            await next();
+        }
+    }
+}

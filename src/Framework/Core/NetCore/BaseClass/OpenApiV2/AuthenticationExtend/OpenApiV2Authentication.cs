@@ -1,0 +1,4 @@
+namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.AuthenticationExtend
+{
+
+}

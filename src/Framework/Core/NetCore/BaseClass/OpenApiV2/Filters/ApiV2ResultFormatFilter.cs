@@ -1,0 +1,36 @@
+using Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Attributes;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using System;
+
+namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Filters
+{
+    public class ApiV2ResultFormatFilter : IActionFilter
+    {
+        public void OnActionExecuted(ActionExecutedContext filterContext)
+        {
+            var attrs = (filterContext.ActionDescriptor as Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor)?.MethodInfo?.GetCustomAttributes(typeof(DisableWrapResponseAttribute), true);
+            if (filterContext.Exception != null || attrs != null && attrs.Length > 0) return;
+            ApiResponseModel<object> model;
+            if (filterContext.Result is EmptyResult)
+            {
+                model = new ApiResponseModel<object>("");
+                filterContext.Result = new OkObjectResult(model);
+            }
+            else if (filterContext.Result is ObjectResult)
+            {
+                filterContext.Result = new ObjectResult(new ApiResponseModel<object>(((ObjectResult)filterContext.Result).Value));
+            }
+            else
+            {
+                var result = new ApiResponseModel<object>(filterContext.Result);
+                filterContext.Result = new OkObjectResult(result);
+            }
+        }
+
+        public void OnActionExecuting(ActionExecutingContext filterContext)
+        { }
+
+
+    }
+}
