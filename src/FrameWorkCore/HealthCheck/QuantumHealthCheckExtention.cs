@@ -1,4 +1,3 @@
-using Quantum.FrameWorkCore.WebUI.Formater;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,6 +14,7 @@ using System.Collections.Generic;
 using System.Xml;
 using Quantum.FrameWorkCore.Encrypt;
 using Quantum.Framework;
+using Quantum.Framework.Core.NetCore.Modules.IDbRepositories;
 using Quantum.Framework.Core.ConfigAndServiceCenterByNacos;
 
 namespace Quantum.FrameWorkCore.HealthCheck
@@ -37,6 +37,8 @@ namespace Quantum.FrameWorkCore.HealthCheck
             services.AddHostedService<Quantum.Framework.Core.NetCore.HealthCheck.DatabaseHealthCheckBackgroundService>();
             services.AddScoped<Quantum.Framework.Core.NetCore.HealthCheck.HealthCheckTaskService>();
             services.AddScoped<Quantum.Framework.Core.NetCore.HealthCheck.DbTestService>();
+            // The service check probes the configured services through this named client.
+            services.AddHttpClient("ScmInternal");
             try {
 
                 var mBaseHealthChecks = Quantum.Framework.Core.StandardLib.Utility.ReflectionHelper.GetAssignableFrom<BaseHealthCheck>();

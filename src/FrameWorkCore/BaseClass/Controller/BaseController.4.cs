@@ -2,18 +2,14 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
 {
     using Microsoft.AspNetCore.Mvc;
     using Microsoft.AspNetCore.Routing;
-    using Quantum.Framework.Core.E3Utility;
     using Quantum.Framework.Core.NetCore.BaseClass;
     using Quantum.FrameWorkCore;
     using Quantum.FrameWorkCore.ApplicationDomain;
-    using Quantum.FrameWorkCore.BaseClass.Domain;
     using Quantum.FrameWorkCore.BaseClass.Service;
     using Quantum.FrameWorkCore.Cache;
     using Quantum.FrameWorkCore.CommonModels;
-    using Quantum.FrameWorkCore.Entities;
     using Quantum.FrameWorkCore.ExceptionEx;
     using Quantum.FrameWorkCore.Log;
-    using Quantum.FrameWorkCore.Proxy;
     using Quantum.FrameWorkCore.Reflection;
     using Quantum.FrameWorkCore.UserSession;
     using Quantum.FrameWorkCore.WebUI;
@@ -277,7 +273,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
             {
                 string itemID = param[1];
                 string controller = param[0];
-                return base.RedirectToAction(controller, itemID, route);
+                return base.RedirectToAction(itemID, controller, route);
             }
             return base.RedirectToAction(action, route);
         }

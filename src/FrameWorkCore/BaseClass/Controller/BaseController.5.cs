@@ -172,6 +172,35 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
         }
 
         /// <summary>
+        /// 字段名 -> 列名(资源名)
+        /// </summary>
+        /// <param name="listPropertys"></param>
+        /// <returns></returns>
+        [NonAction]
+        public Dictionary<string, string> GetBloodAttributResource(List<PropertyInfo> listPropertys)
+        {
+            Dictionary<string, string> dic = new Dictionary<string, string>();
+            foreach (PropertyInfo property in listPropertys)
+            {
+                if (!dic.ContainsKey(property.Name))
+                {
+                    dic.Add(property.Name, Quantum.FrameWorkCore.FileEx.OperExcel.GetPropertyResourceName(property));
+                }
+            }
+            return dic;
+        }
+
+        /// <summary>
+        /// 表头的列在模型中不存在
+        /// </summary>
+        /// <param name="cellName"></param>
+        [NonAction]
+        private void ThrowCellNameNotExistException(string cellName)
+        {
+            throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(C.R("列名[{0}]不存在,请检查导入文件模板是否正确"), cellName));
+        }
+
+        /// <summary>
         /// 根据TYPE ，excel sheet 获取数据
         /// </summary>
         /// <param name="list"></param>

@@ -18,6 +18,15 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
 	public partial class BaseController : Controller
 	{
         /// <summary>
+        /// 按定制模板读一个工作表: 列名到字段的对应已由模板给出(dicValue), 读法与按导入设置相同;
+        /// 模板的默认值与必输在读完后由 CheckImportDataByTemplate 处理
+        /// </summary>
+        private void SetDataByWorkSheetTemplate(IList list, Dictionary<string, string> errors, Type type, Worksheet worksheet, Dictionary<string, string> dicValue, string pk, Type mastertype, Dictionary<string, string> dicMasterValue, Dictionary<string, string> dicKeyField, Dictionary<string, string> dicPrimaryfield, Quantum.FrameWorkCore.CommonModels.TemplateSet templateSet)
+        {
+            SetDataByWorkSheetSetting(list, errors, type, worksheet, dicValue, pk, mastertype, dicMasterValue, dicKeyField, dicPrimaryfield);
+        }
+
+        /// <summary>
         /// Reads one worksheet into records of type. Row 0 is the header and each later row becomes
         /// one item. Problems are collected in errors by record key instead of being thrown; only
         /// setup problems throw.

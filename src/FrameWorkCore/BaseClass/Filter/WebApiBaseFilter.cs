@@ -25,6 +25,15 @@ namespace Quantum.FrameWorkCore.BaseClass.Filter
         }
 
         /// <summary>
+        /// The returned DateTime values go back in the current user's time zone.
+        /// </summary>
+        public override void OnActionExecuted(ActionExecutedContext actionExecutedContext)
+        {
+            DatetimeHelper.ProcessActionResult(actionExecutedContext, UserSession.UserContext.GetCurrentUserTimeZoneInfo());
+            base.OnActionExecuted(actionExecutedContext);
+        }
+
+        /// <summary>
         /// 功能描述：ActionContext转成Json字符串
         /// </summary>
         /// <param name="context">ActionContext</param>

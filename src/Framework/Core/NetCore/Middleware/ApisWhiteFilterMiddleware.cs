@@ -254,16 +254,19 @@ namespace Quantum.Framework.Core.NetCore.Middleware
                 }
                 _Value = value;
 
-                // A mask length of 32 is handled apart because 1u << 32 shifts by zero in C#,
-                // which would give a zero mask instead of all ones.
+                // A mask length of 0 is handled apart because 1u << 32 shifts by zero in C#,
+                // which would give an all-ones mask instead of zero.
                 if (maskLength == 32)
                 {   // Masks for 0 and 32 require special handling
                     _Mask = 0xFFFFFFFF;
                 }
+                else if (maskLength == 0)
+                {
+                    _Mask = 0;
+                }
                 else
                 {
-                    // Example: a length of 24 gives ~(0x100 - 1) = 0xFFFFFF00; a length of 0 gives
-                    // ~0 = all ones through the same shift wrap.
+                    // Example: a length of 24 gives ~(0x100 - 1) = 0xFFFFFF00.
                     _Mask = ~((1u << (32 - (int)maskLength)) - 1);
                 }
 

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
-using QuantumContexts;
+using Quantum.Framework.QuantumContexts;
 using Quantum.Framework.Core.StandardLib.ActionPermissonCheck;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.CommonModels;

@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Filters;
-using QuantumContexts;
+using Quantum.Framework.QuantumContexts;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace Quantum.Framework.Core.NetCore.BaseClass.Filter

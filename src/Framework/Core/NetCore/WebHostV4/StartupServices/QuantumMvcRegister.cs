@@ -20,21 +20,15 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.OpenApi.Models;
 using Panda.DynamicWebApi;
-using Quantum.Framework.Core.NetCore.BaseClass.MassTransits;
 using Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend;
-using Quantum.Framework.Core.NetCore.BaseClass.Options;
+using Quantum.Framework.ComponentModels;
 using Quantum.Framework.Core.NetCore.HealthCheck;
-using Quantum.Framework.Core.NetCore.Infrastructure;
 using Quantum.Framework.Core.NetCore.Modules.IDbRepositories;
 using Quantum.Framework.Core.StandardLib.Utility;
-using Quantum.Framework.Core.StandardLib.Utility.EncryptUtil;
-using Quantum.Framework.Core.StandardLib.Utility.NullableUtil;
-using Quantum.Framework.Core.StandardLib.ValueModels;
 using Quantum.Framework.Infrastructure;
 using Quantum.Framework.WebApp.Callbacks;
 using Quantum.Framework.WebApp.Hosting;
 using Quantum.FrameWorkCore.Redis;
-using Quantum.FrameWorkCore.SchedulerModels;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System;
 using System.Collections.Concurrent;
@@ -84,6 +78,15 @@ namespace Quantum.Framework.Core.NetCore.WebHostV4.StartupServices
                     options.Configuration = configmanager.GetRedisConnectionString();
                     options.InstanceName = "default:discache:";
                 });
+
+            // BaseApiController's route {controller}/v{version:apiVersion}/{action}; unversioned calls take 1.0.
+            // Every host kind registers it: the type finder adds each assembly that holds a controller, whatever its kind.
+            services.AddApiVersioning(options =>
+            {
+                options.ReportApiVersions = true;
+                options.AssumeDefaultVersionWhenUnspecified = true;
+                options.DefaultApiVersion = new ApiVersion(1, 0);
+            });
 
             if (appConfig.HostKind == AppHostKind.OpenApi)
             {

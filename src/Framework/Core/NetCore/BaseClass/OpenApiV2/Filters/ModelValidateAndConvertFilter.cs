@@ -1,6 +1,6 @@
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass;
-using Quantum.Framework.Core.BaseClass.OpenApiV2.Attributes;
+using Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Attributes;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Utility;
 using Microsoft.AspNetCore.Mvc;

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Extensions.Caching.Memory;
 using Quantum.Framework.DependencyManagements;
-using Quantum.Framework.EntityFramework;
 using Quantum.FrameWorkCore.WebUI;
 
 namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend

@@ -1,0 +1,67 @@
+using System;
+
+namespace Quantum.FrameWorkCore.ExceptionEx
+{
+    /// <summary>
+    /// 业务异常: 消息直接给用户看
+    /// </summary>
+    public class BusinessException : Exception
+    {
+        public BusinessException(string message) : base(message)
+        {
+        }
+
+        public BusinessException(string message, string messsageCode) : base(message)
+        {
+            MesssageCode = messsageCode;
+        }
+
+        /// <summary>
+        /// 消息编码
+        /// </summary>
+        public string MesssageCode { get; set; }
+    }
+
+    /// <summary>
+    /// 未登录
+    /// </summary>
+    public class NotLoginException : Exception
+    {
+        public NotLoginException(string message) : base(message)
+        {
+        }
+    }
+
+    /// <summary>
+    /// 令牌无效, 带登录地址
+    /// </summary>
+    public class TokenException : Exception
+    {
+        public TokenException(string message, string loginUrl) : base(message)
+        {
+            LoginUrl = loginUrl;
+        }
+
+        public string LoginUrl { get; }
+    }
+
+    /// <summary>
+    /// ApiResult.resultCode 的取值
+    /// </summary>
+    public enum ResultCodeEnum
+    {
+        Success = 0,
+        AuthFail = 1,
+        ArgError = 2,
+        BusinessError = 3,
+        SysError = 4
+    }
+
+    /// <summary>
+    /// 标记不做输入校验的Action
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = false, Inherited = true)]
+    public class DisableValidateInputAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using Quantum.Framework.Core.NetCore.InternalIOCImpl;
+
+namespace Quantum.Framework.Core.StandardLib.InternalIOC
+{
+    /// <summary>
+    /// 标准工具(读配置等)
+    /// </summary>
+    public interface IStandardTool
+    {
+        string GetAppSetting(string name);
+    }
+
+    public static class StandardToolFactory
+    {
+        public static IStandardTool ToolInstanst { get; } = new StandardTool();
+    }
+}

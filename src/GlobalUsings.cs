@@ -1,0 +1,2 @@
+global using Quantum.Framework.Infrastructure;
+global using Quantum.Framework.Core.NetCore.Modules.IDbRepositories;

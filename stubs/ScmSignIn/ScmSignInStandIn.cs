@@ -1,0 +1,68 @@
+// Stand-in for the SCM sign-in service (the SCM system's single sign-on), which is not part of
+// this program and is not rebuilt. The real service signs a user in, issues the SSID (cookie
+// "SSID") or token, and keeps the user in the shared cache where this program reads it
+// (LoginUserStore: key "LoginUser_" + SSID, the DTO_LOGIN_USER_INFO as JSON). This stand-in only
+// stores (or removes) a given user that way, so that a run or a test can sign one in. It checks
+// no password: its HTTP actions answer only when AppSetting:SignInStandInEnabled is "true".
+using System;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Quantum.Framework.Core.StandardLib.InternalIOC;
+using Quantum.FrameWorkCore.BaseClass.Filter;
+using Quantum.FrameWorkCore.Cache;
+using Quantum.FrameWorkCore.UserSession;
+
+namespace ScmSignIn
+{
+    public static class ScmSignInStandIn
+    {
+        /// <summary>
+        /// Stores the user under the SSID (a new one when none is given) for the timeout (the
+        /// login timeout by default) and returns the SSID.
+        /// </summary>
+        public static string SignIn(DTO_LOGIN_USER_INFO user, string ssid = null, TimeSpan? timeout = null)
+        {
+            ssid = string.IsNullOrWhiteSpace(ssid) ? Guid.NewGuid().ToString("N") : ssid;
+            CacheManager.GetCache().Set(LoginUserStore.Key(ssid), user, timeout ?? SetLoginUserTimeoutFilert.Timeout);
+            return ssid;
+        }
+
+        public static bool SignOut(string ssid)
+        {
+            return CacheManager.GetCache().Remove(LoginUserStore.Key(ssid));
+        }
+
+        public static bool Enabled => string.Equals(StandardToolFactory.ToolInstanst?.GetAppSetting("SignInStandInEnabled"), "true", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// POST ScmSignInStandIn/SignIn (body: the user as JSON, optional ?ssid=) stores the user and
+    /// sets the SSID cookie; POST ScmSignInStandIn/SignOut?ssid= removes it.
+    /// </summary>
+    [AllowAnonymous]
+    [Route("ScmSignInStandIn/[action]")]
+    public class ScmSignInStandInController : Controller
+    {
+        [HttpPost]
+        public IActionResult SignIn([FromBody] DTO_LOGIN_USER_INFO user, [FromQuery] string ssid = null)
+        {
+            if (!ScmSignInStandIn.Enabled || user == null)
+            {
+                return NotFound();
+            }
+            ssid = ScmSignInStandIn.SignIn(user, ssid);
+            QuantumHttpContextFactory.Context.SetCookie("SSID", ssid);
+            return Json(new { ssid });
+        }
+
+        [HttpPost]
+        public IActionResult SignOut([FromQuery] string ssid)
+        {
+            if (!ScmSignInStandIn.Enabled)
+            {
+                return NotFound();
+            }
+            return Json(new { removed = ScmSignInStandIn.SignOut(ssid) });
+        }
+    }
+}
