@@ -11,11 +11,6 @@ namespace Quantum.FrameWorkCore.ExceptionEx
         {
         }
 
-        public BusinessException(string message, string messsageCode) : base(message)
-        {
-            MesssageCode = messsageCode;
-        }
-
         /// <summary>
         /// 消息编码
         /// </summary>
@@ -50,7 +45,6 @@ namespace Quantum.FrameWorkCore.ExceptionEx
     /// </summary>
     public enum ResultCodeEnum
     {
-        Success = 0,
         AuthFail = 1,
         ArgError = 2,
         BusinessError = 3,

@@ -82,8 +82,6 @@ namespace Quantum.FrameWorkCore.Log
 
         public static void LogInfo(string message) => Logger.LogInformation(Format(message));
 
-        public static void LogError(string message) => Logger.LogError(Format(message));
-
         public static void LogError(Exception ex) => Logger.LogError(ex, Format(ex?.Message));
 
         /// <summary>

@@ -20,27 +20,7 @@ namespace Quantum.FrameWorkCore.WebUI
         /// </summary>
         public static string R(this string text)
         {
-            if (string.IsNullOrEmpty(text))
-            {
-                return text;
-            }
-            string language;
-            try
-            {
-                language = UserContext.GetUserLanguages();
-            }
-            catch (Exception)
-            {
-                language = null;
-            }
-            return R(text, language);
-        }
-
-        /// <summary>
-        /// 按指定语言翻译
-        /// </summary>
-        public static string R(string text, string language)
-        {
+            var language = UserContext.GetUserLanguages();
             if (string.IsNullOrEmpty(text) || string.IsNullOrWhiteSpace(language) || language.Equals(SourceLanguage, StringComparison.OrdinalIgnoreCase))
             {
                 return text;

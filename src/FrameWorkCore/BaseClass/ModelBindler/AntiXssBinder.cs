@@ -7,13 +7,14 @@ namespace Quantum.FrameWorkCore.BaseClass.ModelBindler
 {
     /// <summary>
     /// Binds every string read from the route, query or form (not body, header or services) trimmed
-    /// by StringTrimModelBinder, with script blocks, javascript: urls and inline event handlers taken out.
+    /// by StringTrimModelBinder, with script elements and the inline event handlers and javascript: urls
+    /// of tags taken out.
     /// </summary>
     public class AntiXssBinder : IModelBinderProvider
     {
-        private static readonly Regex XssPattern = new Regex(
-            @"<script[^>]*>[\s\S]*?</script\s*>|<script[^>]*>|javascript\s*:|\bon[a-z]+\s*=",
-            RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex ScriptPattern = new Regex(@"<script[^>]*>[\s\S]*?</script\s*>|<script[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex TagPattern = new Regex(@"<[^>]+>", RegexOptions.Compiled);
+        private static readonly Regex TagXssPattern = new Regex(@"\s+on[a-z]+\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)|javascript\s*:", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         public IModelBinder GetBinder(ModelBinderProviderContext context)
         {
@@ -30,6 +31,19 @@ namespace Quantum.FrameWorkCore.BaseClass.ModelBindler
             return new AntiXssModelBinder();
         }
 
+        /// <summary>
+        /// Only markup is touched: script elements go, and inside tags on* handlers and javascript: urls.
+        /// </summary>
+        private static string Clean(string value)
+        {
+            if (value.IndexOf('<') < 0)
+            {
+                return value;
+            }
+            value = ScriptPattern.Replace(value, string.Empty);
+            return TagPattern.Replace(value, tag => TagXssPattern.Replace(tag.Value, string.Empty));
+        }
+
         private class AntiXssModelBinder : IModelBinder
         {
             private readonly StringTrimModelBinder _trimModelBinder = new StringTrimModelBinder();
@@ -39,7 +53,7 @@ namespace Quantum.FrameWorkCore.BaseClass.ModelBindler
                 await _trimModelBinder.BindModelAsync(bindingContext);
                 if (bindingContext.Result.IsModelSet && bindingContext.Result.Model is string value)
                 {
-                    bindingContext.Result = ModelBindingResult.Success(XssPattern.Replace(value, string.Empty));
+                    bindingContext.Result = ModelBindingResult.Success(Clean(value));
                 }
             }
         }

@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Quantum.Framework.ComponentModels;
+using Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.AuthenticationExtend;
 using Quantum.Framework.Core.IConfigAndServicesCenter;
 using Quantum.Framework.Core.NetCore.HealthCheck;
 using Quantum.Framework.Core.NetCore.Middleware;
@@ -41,6 +42,12 @@ public static class QuantumBootstraper
 
         var hostBuilder = Host.CreateDefaultBuilder(args);
         options.OnConfigureHostBuilder(hostBuilder, context);
+        // the web host first, so that MVC finds the web host environment and the compiled views
+        hostBuilder.ConfigureWebHostDefaults(webHostBuilder =>
+        {
+            options.OnConfigureWebHostBuilder(webHostBuilder, context);
+            webHostBuilder.Configure(app => ConfigurePipeline(app, options));
+        });
         hostBuilder.ConfigureServices((hostBuilderContext, services) =>
         {
             options.OnConfigureHostService(services, context, hostBuilderContext);
@@ -65,11 +72,6 @@ public static class QuantumBootstraper
                 ? services.AddMvc(mvcOptions => options.OnConfigureMvcOptions(mvcOptions, context))
                 : services.AddControllers(mvcOptions => options.OnConfigureMvcOptions(mvcOptions, context));
             options.OnConfigureMvcBuilder(mvcBuilder, context);
-        });
-        hostBuilder.ConfigureWebHostDefaults(webHostBuilder =>
-        {
-            options.OnConfigureWebHostBuilder(webHostBuilder, context);
-            webHostBuilder.Configure(app => ConfigurePipeline(app, options));
         });
         return hostBuilder;
     }
@@ -104,6 +106,15 @@ public static class QuantumBootstraper
         app.UseMiddleware<RouteInfoMiddleware>();
         app.UseMiddleware<ApisWhiteFilterMiddleware>();
         app.UseAuthentication();
+        app.UseAuthorization();
+        if (appConfig.HostKind == AppHostKind.OpenApi)
+        {
+            app.UseMiddleware<OpenApiV2AuthenticationMiddleware>();
+        }
+        if (appConfig.HostKind == AppHostKind.WebApi)
+        {
+            app.UseMiddleware<AuthenticateOnlyForWebApiMiddleware>();
+        }
         app.UseMiddleware<RequestLanguageMiddleware>();
         app.UseMiddleware<ScriptMiddleware>();
         app.UseEndpoints(options.OnEndpointRouteBuilder);

@@ -1,0 +1,150 @@
+using System.Net;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Quantum.Framework.Tests.Pipeline;
+
+/// <summary>
+/// The request pipeline of the started program: headers, /req_stat, /ListAllRouteInfo, the IP allow-list,
+/// transaction ids, request languages and the health endpoints.
+/// </summary>
+public class PipelineTests
+{
+    [Fact]
+    public async Task Responses_carry_transaction_id_node_and_security_headers()
+    {
+        await using var host = await TestHost.StartAsync();
+        var response = await host.Client.GetAsync("ListAllRouteInfo");
+
+        Assert.False(string.IsNullOrEmpty(response.Headers.GetValues("log_tid").Single()));
+        Assert.Equal(Environment.MachineName, response.Headers.GetValues("handler-node").Single());
+        Assert.Equal("?0", response.Headers.GetValues("Origin-Agent-Cluster").Single());
+        Assert.Equal("max-age=3153600; includeSubDomains", response.Headers.GetValues("Strict-Transport-Security").Single());
+        Assert.Equal("1; mode=block", response.Headers.GetValues("X-Xss-Protection").Single());
+        Assert.Equal("nosniff", response.Headers.GetValues("X-Content-Type-Options").Single());
+        Assert.True(response.Headers.CacheControl.NoCache && response.Headers.CacheControl.NoStore);
+        Assert.Equal("Strict-Transport-Security,X-Xss-Protection,X-Content-Type-Options,Cache-Control", response.Headers.GetValues("Q-GwSecHeaders").Single());
+        Assert.False(response.Headers.Contains("X-Frame-Options"));
+    }
+
+    [Fact]
+    public async Task Gateway_answers_with_X_Frame_Options_SAMEORIGIN()
+    {
+        await using var host = await TestHost.StartAsync(sysId: "Gateway");
+        var response = await host.Client.GetAsync("ListAllRouteInfo");
+        Assert.Equal("SAMEORIGIN", response.Headers.GetValues("X-Frame-Options").Single());
+    }
+
+    [Fact]
+    public async Task Req_stat_counts_grow_and_wait_path_lists_running_requests()
+    {
+        await using var host = await TestHost.StartAsync();
+        var first = JObject.Parse(await host.Client.GetStringAsync("req_stat"));
+        await host.Client.GetAsync("ListAllRouteInfo");
+        var second = JObject.Parse(await host.Client.GetStringAsync("req_stat"));
+        Assert.True(second.Value<long>("TotalRequestQty") >= first.Value<long>("TotalRequestQty") + 2);
+
+        var waiting = JObject.Parse(await host.Client.GetStringAsync("req_stat/WAIT_PATH"));
+        Assert.Contains(waiting["CurrentPendings"], x => x.Value<string>("Path") == "/req_stat/WAIT_PATH");
+    }
+
+    [Fact]
+    public async Task ListAllRouteInfo_lists_controllers_and_says_unchanged_for_the_same_version()
+    {
+        await using var host = await TestHost.StartAsync();
+        var routes = JObject.Parse(await host.Client.GetStringAsync("ListAllRouteInfo"));
+        Assert.True(routes.Value<bool>("isChanged"));
+        Assert.Contains(routes["controllers"], c => c.Value<string>("controllerName") == "OpenApi"
+            && c["actions"].Any(a => a.Value<string>("httpTemplate") == "/OpenApi/GetConvertValue"));
+
+        var version = routes.Value<string>("resourceVersion");
+        var unchanged = JObject.Parse(await host.Client.GetStringAsync("ListAllRouteInfo?resourceVersion=" + Uri.EscapeDataString(version)));
+        Assert.False(unchanged.Value<bool>("isChanged"));
+        Assert.Null(unchanged["controllers"]);
+
+        var changed = JObject.Parse(await host.Client.GetStringAsync("ListAllRouteInfo?resourceVersion=other"));
+        Assert.True(changed.Value<bool>("isChanged"));
+        Assert.NotEmpty(changed["controllers"]);
+    }
+
+    [Fact]
+    public async Task ApisWhiteList_refuses_an_outside_ip_as_ApiResult_and_lets_framework_paths_pass()
+    {
+        await using (var refusing = await TestHost.StartAsync(environment: ("AppSetting__ApisWhiteList", "10.1.0.0/16,192.168.3.4")))
+        {
+            var response = await refusing.Client.GetAsync("Some/Page");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            var result = JObject.Parse(await response.Content.ReadAsStringAsync());
+            Assert.Contains("127.0.0.1", result.Value<string>("msg"));
+            Assert.Contains("/Some/Page", result.Value<string>("msg"));
+            Assert.False(result.Value<bool>("flag"));
+
+            Assert.Equal(HttpStatusCode.NotFound, (await refusing.Client.GetAsync("svc/echo")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await refusing.Client.GetAsync("version.txt")).StatusCode);
+            var healthz = JObject.Parse(await (await refusing.Client.GetAsync("healthz")).Content.ReadAsStringAsync());
+            Assert.Contains("127.0.0.1", healthz.Value<string>("msg"));
+        }
+
+        await using var allowing = await TestHost.StartAsync(environment: ("AppSetting__ApisWhiteList", "10.1.0.0/16,127.0.0.0/8"));
+        Assert.Equal(HttpStatusCode.NotFound, (await allowing.Client.GetAsync("Some/Page")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_rid_in_the_body_becomes_the_transaction_id()
+    {
+        await using var host = await TestHost.StartAsync();
+        var request = new HttpRequestMessage(HttpMethod.Get, "OpenApi/GetConvertValue")
+        {
+            Content = new StringContent("{\"rid\":\"rid-4711\"}", Encoding.UTF8, "application/json")
+        };
+        var response = await host.Client.SendAsync(request);
+        Assert.Equal("rid-4711", response.Headers.GetValues("log_tid").Single());
+
+        var other = await host.Client.GetAsync("OpenApi/GetConvertValue");
+        Assert.NotEqual("rid-4711", other.Headers.GetValues("log_tid").Single());
+    }
+
+    [Fact]
+    public async Task OpenApi_kind_takes_the_transaction_id_from_qt_rq_id()
+    {
+        await using var host = await TestHost.StartAsync(hostKind: "OpenApi");
+        var request = new HttpRequestMessage(HttpMethod.Get, "OpenApi/GetConvertValue");
+        request.Headers.Add("qt-rq-id", "openapi-0815");
+        var response = await host.Client.SendAsync(request);
+        Assert.Equal("openapi-0815", response.Headers.GetValues("log_tid").Single());
+    }
+
+    [Fact]
+    public async Task The_Lang_cookie_picks_the_language_that_texts_are_translated_into()
+    {
+        var resources = Path.Combine(AppContext.BaseDirectory, "Resources");
+        Directory.CreateDirectory(resources);
+        await File.WriteAllTextAsync(Path.Combine(resources, "en-us.json"), "{\"新建\":\"New\",\"订单\":\"Order\"}");
+        try
+        {
+            await using var host = await TestHost.StartAsync();
+            var english = new HttpRequestMessage(HttpMethod.Get, "Base/TipList?title=" + Uri.EscapeDataString("订单-新建"));
+            english.Headers.Add("Cookie", "Lang=en-us");
+            var translated = JObject.Parse(await (await host.Client.SendAsync(english)).Content.ReadAsStringAsync());
+            Assert.Equal("Order-New", translated.Value<string>("title"));
+
+            var chinese = JObject.Parse(await host.Client.GetStringAsync("Base/TipList?title=" + Uri.EscapeDataString("订单-新建")));
+            Assert.Equal("订单-新建", chinese.Value<string>("title"));
+        }
+        finally
+        {
+            File.Delete(Path.Combine(resources, "en-us.json"));
+        }
+    }
+
+    [Fact]
+    public async Task Health_endpoints_answer()
+    {
+        await using var host = await TestHost.StartAsync();
+        var api = await host.Client.GetAsync("health-api");
+        Assert.Contains("\"status\"", await api.Content.ReadAsStringAsync());
+        var txt = await host.Client.GetAsync("health-txt");
+        Assert.False(string.IsNullOrWhiteSpace(await txt.Content.ReadAsStringAsync()));
+    }
+}
