@@ -69,6 +69,8 @@ public sealed class TestHost : IAsyncDisposable
         {
             await Host.StopAsync();
             Host.Dispose();
+            // the program's statics outlive this host: a later test must not reach its disposed container
+            Quantum.Framework.QuantumContexts.Context.RootServiceProvider = null;
         }
         foreach (var name in _variables)
         {

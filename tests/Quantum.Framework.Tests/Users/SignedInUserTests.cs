@@ -17,6 +17,7 @@ namespace Quantum.Framework.Tests.Users;
 /// <summary>
 /// A WebMvc controller as a subsystem writes it.
 /// </summary>
+[ApiExplorerSettings(IgnoreApi = true)]
 public class UsersProbeController : Controller
 {
     public IActionResult Who()
@@ -38,6 +39,7 @@ public class UsersProbeController : Controller
 /// <summary>
 /// A WebApi/OpenApi controller as a subsystem writes it.
 /// </summary>
+[ApiExplorerSettings(IgnoreApi = true)]
 public class UsersApiProbeController : BaseApiController
 {
     public string Who()

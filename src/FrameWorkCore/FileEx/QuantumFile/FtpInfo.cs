@@ -28,7 +28,7 @@ namespace Quantum.FrameWorkCore.FileEx.QuantumFile
                 Host = tool.GetAppSetting("FtpHost"),
                 Port = int.TryParse(tool.GetAppSetting("FtpPort"), out var port) ? port : 21,
                 UserName = tool.GetAppSetting("FtpUserName"),
-                Password = tool.GetAppSetting("FtpPassword"),
+                Password = tool.GetAppSetting("FtpPassword") ?? string.Empty,
                 RootPath = tool.GetAppSetting("FtpRootPath")
             };
         }

@@ -23,7 +23,7 @@ public class AppDomainTypeFinder : ITypeFinder
             var name = AssemblyName.GetAssemblyName(file);
             if (!AppDomain.CurrentDomain.GetAssemblies().Any(a => AssemblyName.ReferenceMatchesDefinition(a.GetName(), name)))
             {
-                Assembly.Load(name);
+                Assembly.LoadFrom(file);
             }
         }
 

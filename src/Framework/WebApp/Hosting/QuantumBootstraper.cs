@@ -7,6 +7,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Quantum.Framework.ComponentModels;
 using Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.AuthenticationExtend;
+using Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend;
 using Quantum.Framework.Core.IConfigAndServicesCenter;
 using Quantum.Framework.Core.NetCore.HealthCheck;
 using Quantum.Framework.Core.NetCore.Middleware;
@@ -117,6 +118,10 @@ public static class QuantumBootstraper
         }
         app.UseMiddleware<RequestLanguageMiddleware>();
         app.UseMiddleware<ScriptMiddleware>();
+        if (appConfig.HostKind == AppHostKind.OpenApi)
+        {
+            app.UseSwagger(swaggerOptions => swaggerOptions.PreSerializeFilters.Add(HackSwaggerReturnValueFilter.ApiRuslt));
+        }
         app.UseEndpoints(options.OnEndpointRouteBuilder);
     }
 }

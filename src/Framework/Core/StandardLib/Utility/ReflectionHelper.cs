@@ -16,7 +16,7 @@ public static class ReflectionHelper
         var baseDirectory = AppContext.BaseDirectory;
         foreach (var file in Directory.GetFiles(baseDirectory, "SCM.*.dll"))
         {
-            yield return Assembly.Load(AssemblyName.GetAssemblyName(file));
+            yield return Assembly.LoadFrom(file);
         }
     }
 
