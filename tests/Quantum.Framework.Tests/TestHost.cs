@@ -30,8 +30,6 @@ public sealed class TestHost : IAsyncDisposable
         testHost.Set("QUANTUM_SYSID", sysId);
         testHost.Set("QUANTUM_PATHBASE", "/scm");
         testHost.Set("QUANTUM_PORT", testHost.Port.ToString());
-        // the hourly database health job does not watch the stopping token: stop without waiting for it
-        testHost.Set("DOTNET_shutdownTimeoutSeconds", "1");
         foreach (var (name, value) in environment)
         {
             testHost.Set(name, value);

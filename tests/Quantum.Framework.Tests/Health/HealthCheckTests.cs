@@ -54,9 +54,7 @@ public class HealthCheckTests
         return ConnectionMultiplexer.Connect(new RedisConfigManager(configuration).GetRedisConnectionString()).GetDatabase();
     }
 
-    // The job's delay ignores the stopping token, so the host is given one second to stop.
-    private static Task<TestHost> Start(params (string, string)[] environment) =>
-        TestHost.StartAsync(environment: environment.Append(("DOTNET_shutdownTimeoutSeconds", "1")).ToArray());
+    private static Task<TestHost> Start(params (string, string)[] environment) => TestHost.StartAsync(environment: environment);
 
     /// <summary>Starts the program with the subsystem's database and waits for the job's first results.</summary>
     private static async Task<(TestHost Host, JsonElement Entries)> StartWithDatabase(string connectionString)

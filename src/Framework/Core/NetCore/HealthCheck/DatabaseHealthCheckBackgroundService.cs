@@ -35,8 +35,7 @@ internal class DatabaseHealthCheckBackgroundService : BackgroundService
                 QuantumContexts.Context.BootstrapLogger.LogError(ex, "DatabaseHealthCheckBackgroundService启动失败");
             }
 
-            // This delay ignores stoppingToken, so shutdown can wait until the current delay ends.
-            await Task.Delay(TimeSpan.FromMinutes(60));
+            await Task.Delay(TimeSpan.FromMinutes(60), stoppingToken);
         }
     }
 }

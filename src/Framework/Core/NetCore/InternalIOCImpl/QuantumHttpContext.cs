@@ -182,7 +182,7 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
                     {
                         Domain = options.Domain,
                         HttpOnly = options.HttpOnly,
-                        Path = options.Path,
+                        Path = options.Path ?? "/",
                         Secure = options.Secure
                     };
                     if (this.IsHttps())
