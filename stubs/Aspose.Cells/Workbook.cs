@@ -278,7 +278,7 @@ namespace Aspose.Cells
             Cells = new Cells();
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
 
         public Cells Cells { get; }
     }
@@ -313,7 +313,7 @@ namespace Aspose.Cells
             _column = column;
         }
 
-        public object Value => _cells.Values.TryGetValue((_row, _column), out var value) ? value : null;
+        private object Value => _cells.Values.TryGetValue((_row, _column), out var value) ? value : null;
 
         public string StringValue => Value switch
         {
@@ -360,11 +360,6 @@ namespace Aspose.Cells
         public void SetLicense(string licenseName)
         {
             throw new InvalidOperationException("Aspose.Cells license refused: this build uses the NPOI-based stand-in, which has no license.");
-        }
-
-        public void SetLicense(Stream stream)
-        {
-            SetLicense((string)null);
         }
     }
 }

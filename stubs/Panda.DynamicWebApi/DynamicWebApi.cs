@@ -48,10 +48,6 @@ namespace Panda.DynamicWebApi
 
         public void AddAssemblyOptions(Assembly assembly, string apiPreFix = null, string httpVerb = null)
         {
-            if (assembly == null)
-            {
-                throw new ArgumentNullException(nameof(assembly));
-            }
             AssemblyDynamicWebApiOptions[assembly] = new AssemblyDynamicWebApiOptions(apiPreFix, httpVerb);
         }
     }

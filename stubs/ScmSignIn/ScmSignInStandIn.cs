@@ -2,8 +2,8 @@
 // this program and is not rebuilt. The real service signs a user in, issues the SSID (cookie
 // "SSID") or token, and keeps the user in the shared cache where this program reads it
 // (LoginUserStore: key "LoginUser_" + SSID, the DTO_LOGIN_USER_INFO as JSON). This stand-in only
-// stores (or removes) a given user that way, so that a run or a test can sign one in. It checks
-// no password: its HTTP actions answer only when AppSetting:SignInStandInEnabled is "true".
+// stores a given user that way, so that a run or a test can sign one in. It checks
+// no password: its HTTP action answers only when AppSetting:SignInStandInEnabled is "true".
 using System;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -27,17 +27,12 @@ namespace ScmSignIn
             return ssid;
         }
 
-        public static bool SignOut(string ssid)
-        {
-            return CacheManager.GetCache().Remove(LoginUserStore.Key(ssid));
-        }
-
         public static bool Enabled => string.Equals(StandardToolFactory.ToolInstanst?.GetAppSetting("SignInStandInEnabled"), "true", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
     /// POST ScmSignInStandIn/SignIn (body: the user as JSON, optional ?ssid=) stores the user and
-    /// sets the SSID cookie; POST ScmSignInStandIn/SignOut?ssid= removes it.
+    /// sets the SSID cookie.
     /// </summary>
     [AllowAnonymous]
     [Route("ScmSignInStandIn/[action]")]
@@ -53,16 +48,6 @@ namespace ScmSignIn
             ssid = ScmSignInStandIn.SignIn(user, ssid);
             QuantumHttpContextFactory.Context.SetCookie("SSID", ssid);
             return Json(new { ssid });
-        }
-
-        [HttpPost]
-        public IActionResult SignOut([FromQuery] string ssid)
-        {
-            if (!ScmSignInStandIn.Enabled)
-            {
-                return NotFound();
-            }
-            return Json(new { removed = ScmSignInStandIn.SignOut(ssid) });
         }
     }
 }

@@ -20,11 +20,6 @@ namespace Quantum.FrameWorkCore.Cache
         void Set<T>(string key, T value, TimeSpan? expire = null);
 
         /// <summary>
-        /// 删除缓存
-        /// </summary>
-        bool Remove(string key);
-
-        /// <summary>
         /// 设置缓存的过期时间
         /// </summary>
         bool Expire(string key, TimeSpan expire);

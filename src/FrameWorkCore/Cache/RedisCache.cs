@@ -47,11 +47,6 @@ namespace Quantum.FrameWorkCore.Cache
             else Db.StringSet(key, ToValue(value), expire);
         }
 
-        public bool Remove(string key)
-        {
-            return Db.KeyDelete(key);
-        }
-
         public bool Expire(string key, TimeSpan expire)
         {
             return Db.KeyExpire(key, expire);

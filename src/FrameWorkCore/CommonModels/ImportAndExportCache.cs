@@ -10,8 +10,6 @@ namespace Quantum.FrameWorkCore.CommonModels
         public const string IMPORT = "IMPORT";
 
         public const string 导入 = IMPORT;
-
-        public const string EXPORT = "EXPORT";
     }
 
     /// <summary>
@@ -27,7 +25,7 @@ namespace Quantum.FrameWorkCore.CommonModels
             return CacheManager.GetCache().Get<TemplateSet>(GetKey(sysId, typeName, domainName, operationType));
         }
 
-        public static string GetKey(string sysId, string typeName, string domainName, string operationType)
+        private static string GetKey(string sysId, string typeName, string domainName, string operationType)
         {
             return $"ImportAndExport_{sysId}_{domainName}_{typeName}_{operationType}";
         }

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Xml;
 using Quantum.FrameWorkCore.Encrypt;
 using Quantum.Framework;
-using Quantum.Framework.Core.NetCore.Modules.IDbRepositories;
 using Quantum.Framework.Core.ConfigAndServiceCenterByNacos;
 
 namespace Quantum.FrameWorkCore.HealthCheck

@@ -4,12 +4,10 @@ namespace Quantum.FrameWorkCore.Redis
 {
     /// <summary>
     /// Reads the Redis address from the setting AppSetting:RedisConnectionString, a
-    /// StackExchange.Redis connection string such as "127.0.0.1:6379"; without it the local
-    /// default port is used.
+    /// StackExchange.Redis connection string.
     /// </summary>
     public class RedisConfigManager : IRedisConfigManager
     {
-        internal const string DefaultConnectionString = "127.0.0.1:6379";
         private readonly IConfiguration _configuration;
 
         public RedisConfigManager(IConfiguration configuration)
@@ -19,8 +17,7 @@ namespace Quantum.FrameWorkCore.Redis
 
         public string GetRedisConnectionString()
         {
-            var cs = _configuration["AppSetting:RedisConnectionString"];
-            return string.IsNullOrWhiteSpace(cs) ? DefaultConnectionString : cs;
+            return _configuration["AppSetting:RedisConnectionString"];
         }
     }
 }

@@ -12,7 +12,6 @@ namespace Quantum.FrameWorkCore.UserSession
     {
         public string TTID { get; set; }
         public string UserID { get; set; }
-        public string UserName { get; set; }
         public string DomainName { get; set; }
         public string WHID { get; set; }
         public string SHOW_TIME_ZONE { get; set; }

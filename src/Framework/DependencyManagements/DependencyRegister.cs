@@ -15,7 +15,7 @@ using System;
 namespace Quantum.Framework.DependencyManagements
 {
     /// <summary>
-    /// 注册ISingleton/IScoped的实现类(按自身类型)、运行时信息、内存缓存(ScriptMiddleware用), 并让LogEx写入宿主的日志
+    /// 注册ISingleton/IScoped的实现类(按自身类型)、运行时信息, 并让LogEx写入宿主的日志
     /// </summary>
     public class DependencyRegister : IQuantumCoreServiceRegister
     {
@@ -33,7 +33,6 @@ namespace Quantum.Framework.DependencyManagements
                 services.TryAddScoped(type);
             }
             services.TryAddSingleton<IScmRuntime, ScmRuntime>();
-            services.AddMemoryCache();
             services.AddTransient<IStartupFilter, LogExStartupFilter>();
         }
 

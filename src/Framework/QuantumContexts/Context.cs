@@ -18,7 +18,7 @@ namespace Quantum.Framework.QuantumContexts
         private static readonly AsyncLocal<IWorkContext> _scopeWorkContext = new AsyncLocal<IWorkContext>();
 
         /// <summary>
-        /// Set once the host is built (WorkContextRegister's startup filter).
+        /// Set once the host is built (QuantumBootstraper.Build).
         /// </summary>
         public static IServiceProvider RootServiceProvider { get; set; }
 

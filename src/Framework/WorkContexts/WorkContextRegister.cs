@@ -1,6 +1,3 @@
-using System;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -11,8 +8,8 @@ using Quantum.Framework.Core.StandardLib.ActionPermissonCheck;
 namespace Quantum.Framework.WorkContexts
 {
     /// <summary>
-    /// 工作上下文注册: one work context per scope under all its interfaces, the root container
-    /// for QuantumContexts.Context, and the configured action permission map.
+    /// 工作上下文注册: one work context per scope under all its interfaces, and the configured
+    /// action permission map.
     /// </summary>
     public class WorkContextRegister : IQuantumCoreServiceRegister
     {
@@ -20,25 +17,11 @@ namespace Quantum.Framework.WorkContexts
 
         public void ConfigureServices(IServiceCollection services, IConfiguration configuration, IHostEnvironment hostEnvironment)
         {
-            services.AddHttpContextAccessor();
             services.TryAddScoped<DefaultWorkContext>();
             services.TryAddScoped<IWorkContextSetter>(sp => sp.GetRequiredService<DefaultWorkContext>());
             services.TryAddScoped<IWorkContext>(sp => sp.GetRequiredService<DefaultWorkContext>());
             services.TryAddScoped<IWorkContextCore>(sp => sp.GetRequiredService<DefaultWorkContext>());
             services.TryAddSingleton<IActionPermissonCheck, ConfigActionPermissonCheck>();
-            services.AddTransient<IStartupFilter, RootServiceProviderStartupFilter>();
-        }
-
-        private class RootServiceProviderStartupFilter : IStartupFilter
-        {
-            public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next)
-            {
-                return app =>
-                {
-                    QuantumContexts.Context.RootServiceProvider = app.ApplicationServices;
-                    next(app);
-                };
-            }
         }
     }
 }

@@ -118,7 +118,7 @@ public class WebApiKindTests
         await using var host = await TestHost.StartAsync("WebApi");
         var userZone = TimeZoneInfo.FindSystemTimeZoneById(TimeZoneInfo.Local.BaseUtcOffset == TimeSpan.FromHours(9) ? "America/New_York" : "Asia/Tokyo");
         var token = "apikinds-" + Guid.NewGuid().ToString("N");
-        CacheManager.GetCache().Set(LoginUserStore.Key(token), new DTO_LOGIN_USER_INFO { UserID = "U1", UserName = "U1", SHOW_TIME_ZONE = userZone.Id }, TimeSpan.FromMinutes(5));
+        CacheManager.GetCache().Set(LoginUserStore.Key(token), new DTO_LOGIN_USER_INFO { UserID = "U1", SHOW_TIME_ZONE = userZone.Id }, TimeSpan.FromMinutes(5));
 
         var result = await Post(host, "ApiKindsOrder/v1/Schedule", Json("{\"OrderNo\":\"SO-1\",\"Qty\":1,\"At\":\"2024-01-02 08:00:00\"}"), token);
 

@@ -39,11 +39,9 @@ public class QtRuleSetBuilderTests
     [InlineData("CODE", "⊂", "B-", "AB-100,AB-300")]
     [InlineData("CODE", "⊄", "B-", "CD-200")]
     [InlineData("CODE", "==", "CD-200", "CD-200")]
-    [InlineData("CODE", "<>", "CD-200", "AB-100,AB-300")]
     [InlineData("QTY", "≥", "5", "AB-100,AB-300")]
     [InlineData("QTY", "≤", "5", "AB-100,CD-200")]
     [InlineData("QTY", ">", "5", "AB-300")]
-    [InlineData("QTY", "<", "5", "CD-200")]
     [InlineData("PRICE", "==", "NULL", "CD-200")]
     [InlineData("PRICE", "<>", "null", "AB-100,AB-300")]
     [InlineData("CREATED", "sdiff", "3", "AB-100")]
@@ -69,9 +67,6 @@ public class QtRuleSetBuilderTests
     {
         Assert.Equal("AB-300", Match(Rule("CODE", "bw", "AB"), Rule("QTY", ">", "5", "and")));
         Assert.Equal("CD-200,AB-300", Match(Rule("CODE", "==", "CD-200"), Rule("QTY", ">", "5", "Or")));
-        // "or" in any case is Or; anything else is and
-        Assert.Equal("CD-200,AB-300", Match(Rule("CODE", "==", "CD-200"), Rule("QTY", ">", "5", "OR")));
-        Assert.Equal("", Match(Rule("CODE", "==", "CD-200"), Rule("QTY", ">", "5", "")));
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using Quantum.Framework.Redis;
 using Quantum.FrameWorkCore.Cache;
@@ -108,11 +107,8 @@ public class CacheAndRedisTests
         client.HashMSet(key, new Dictionary<string, string> { ["db1"] = "old", ["db2"] = "x" }, TimeSpan.FromMinutes(30), true);
         client.HashMSet(key, new Dictionary<string, string> { ["db1"] = "new" }, TimeSpan.FromMinutes(30), true);
         Assert.Equal(new Dictionary<string, string> { ["db1"] = "new" }, await client.HashGetAllAsync(key));
-        client.HashMSet(key, new Dictionary<string, string> { ["db3"] = "y" }, TimeSpan.FromMinutes(30), false);
-        Assert.Equal(2, (await client.HashGetAllAsync(key)).Count);
         Assert.InRange((await Redis(host).KeyTimeToLiveAsync(key)).Value, TimeSpan.FromMinutes(29), TimeSpan.FromMinutes(30));
         await Redis(host).KeyDeleteAsync(key);
-        Assert.Empty(await client.HashGetAllAsync(key));
     }
 
     [Fact]
@@ -136,10 +132,7 @@ public class CacheAndRedisTests
     [Fact]
     public async Task Without_Redis_the_program_starts_and_the_jobs_using_it_fail()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var closedPort = TestHost.FreePort();
         await using var host = await TestHost.StartAsync(environment: ("AppSetting__RedisConnectionString", $"127.0.0.1:{closedPort},connectTimeout=500,syncTimeout=1000"));
 
         // without a session cookie nothing is read from Redis

@@ -90,7 +90,7 @@ public class ExcelImportExportTests
 
     private static readonly DTO_LOGIN_USER_INFO User = new()
     {
-        TTID = "T1", UserID = "excel-user", UserName = "excel", DomainName = "d1", WHID = "W1", SHOW_TIME_ZONE = "Asia/Tokyo"
+        TTID = "T1", UserID = "excel-user", DomainName = "d1", WHID = "W1", SHOW_TIME_ZONE = "Asia/Tokyo"
     };
 
     private static async Task<(TestHost Host, HttpClient Client)> StartSignedIn()
@@ -256,7 +256,7 @@ public class ExcelImportExportTests
         }
         finally
         {
-            CacheManager.GetCache().Remove(key);
+            CacheManager.GetCache().Set<string>(key, null);
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Xml;
 using Microsoft.Extensions.Configuration;
@@ -119,7 +118,7 @@ public class HealthCheckTests
     [Fact]
     public async Task Database_check_reports_an_unreachable_database_with_its_connection_string_encrypted()
     {
-        var deadConnectionString = $"Server=127.0.0.1;Port={FreePort()};Database=quantum_health;Uid=quantum;Pwd=quantum";
+        var deadConnectionString = $"Server=127.0.0.1;Port={TestHost.FreePort()};Database=quantum_health;Uid=quantum;Pwd=quantum";
         var (host, entries) = await StartWithDatabase(deadConnectionString);
         await using var _ = host;
 
@@ -162,19 +161,10 @@ public class HealthCheckTests
         }
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     /// <summary>A service that answers every request with 200.</summary>
     private static HttpListener StartAnsweringService(out string url)
     {
-        var port = FreePort();
+        var port = TestHost.FreePort();
         url = $"http://127.0.0.1:{port}/health";
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -224,7 +214,7 @@ public class HealthCheckTests
     public async Task Service_check_is_unhealthy_with_the_encrypted_url_of_a_service_that_does_not_answer()
     {
         using var service = StartAnsweringService(out var answeringUrl);
-        var deadUrl = $"http://127.0.0.1:{FreePort()}/health";
+        var deadUrl = $"http://127.0.0.1:{TestHost.FreePort()}/health";
 
         // Without UseApi the Address is probed, not the ApiUrl.
         var entry = await ServiceCheckWith(deadUrl, answeringUrl, "0");
@@ -239,7 +229,7 @@ public class HealthCheckTests
     public async Task Service_check_probes_the_ApiUrl_when_UseApi_is_set_and_is_healthy_when_it_answers()
     {
         using var service = StartAnsweringService(out var answeringUrl);
-        var deadUrl = $"http://127.0.0.1:{FreePort()}/health";
+        var deadUrl = $"http://127.0.0.1:{TestHost.FreePort()}/health";
 
         var entry = await ServiceCheckWith(deadUrl, answeringUrl, "是");
 

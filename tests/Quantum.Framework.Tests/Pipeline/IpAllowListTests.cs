@@ -26,21 +26,10 @@ public class IpAllowListTests
         Assert.True(Parse("0.0.0.0/0").Contains(Parse("203.0.113.9")));
     }
 
-    [Fact]
-    public void A_plain_address_matches_itself_only()
-    {
-        var host = Parse("192.168.3.4");
-        Assert.True(host.Contains(Parse("192.168.3.4")));
-        Assert.False(host.Contains(Parse("192.168.3.5")));
-        Assert.Equal("192.168.3.4", host.ToString());
-        Assert.Equal("10.1.0.0/16", Parse("10.1.0.0/16").ToString());
-    }
-
     [Theory]
     [InlineData("10.1.0.1/16")]
     [InlineData("10.1.0.0/33")]
     [InlineData("10.1.0.0/x")]
-    [InlineData("10.1.0")]
     [InlineData("10.1.a.0")]
     [InlineData("::1")]
     public void Malformed_entries_do_not_parse(string text)

@@ -7,33 +7,31 @@ namespace Quantum.Framework.Tests.Pipeline;
 
 /// <summary>
 /// The request pipeline of the started program: headers, /req_stat, /ListAllRouteInfo, the IP allow-list,
-/// transaction ids, request languages and the health endpoints.
+/// transaction ids and request languages (the health endpoints: Health/HealthCheckTests).
 /// </summary>
 public class PipelineTests
 {
     [Fact]
-    public async Task Responses_carry_transaction_id_node_and_security_headers()
+    public async Task Responses_carry_transaction_id_node_and_security_headers_and_Gateway_adds_X_Frame_Options_SAMEORIGIN()
     {
-        await using var host = await TestHost.StartAsync();
-        var response = await host.Client.GetAsync("ListAllRouteInfo");
+        await using (var host = await TestHost.StartAsync())
+        {
+            var response = await host.Client.GetAsync("ListAllRouteInfo");
 
-        Assert.False(string.IsNullOrEmpty(response.Headers.GetValues("log_tid").Single()));
-        Assert.Equal(Environment.MachineName, response.Headers.GetValues("handler-node").Single());
-        Assert.Equal("?0", response.Headers.GetValues("Origin-Agent-Cluster").Single());
-        Assert.Equal("max-age=3153600; includeSubDomains", response.Headers.GetValues("Strict-Transport-Security").Single());
-        Assert.Equal("1; mode=block", response.Headers.GetValues("X-Xss-Protection").Single());
-        Assert.Equal("nosniff", response.Headers.GetValues("X-Content-Type-Options").Single());
-        Assert.True(response.Headers.CacheControl.NoCache && response.Headers.CacheControl.NoStore);
-        Assert.Equal("Strict-Transport-Security,X-Xss-Protection,X-Content-Type-Options,Cache-Control", response.Headers.GetValues("Q-GwSecHeaders").Single());
-        Assert.False(response.Headers.Contains("X-Frame-Options"));
-    }
+            Assert.False(string.IsNullOrEmpty(response.Headers.GetValues("log_tid").Single()));
+            Assert.Equal(Environment.MachineName, response.Headers.GetValues("handler-node").Single());
+            Assert.Equal("?0", response.Headers.GetValues("Origin-Agent-Cluster").Single());
+            Assert.Equal("max-age=3153600; includeSubDomains", response.Headers.GetValues("Strict-Transport-Security").Single());
+            Assert.Equal("1; mode=block", response.Headers.GetValues("X-Xss-Protection").Single());
+            Assert.Equal("nosniff", response.Headers.GetValues("X-Content-Type-Options").Single());
+            Assert.True(response.Headers.CacheControl.NoCache && response.Headers.CacheControl.NoStore);
+            Assert.Equal("Strict-Transport-Security,X-Xss-Protection,X-Content-Type-Options,Cache-Control", response.Headers.GetValues("Q-GwSecHeaders").Single());
+            Assert.False(response.Headers.Contains("X-Frame-Options"));
+        }
 
-    [Fact]
-    public async Task Gateway_answers_with_X_Frame_Options_SAMEORIGIN()
-    {
-        await using var host = await TestHost.StartAsync(sysId: "Gateway");
-        var response = await host.Client.GetAsync("ListAllRouteInfo");
-        Assert.Equal("SAMEORIGIN", response.Headers.GetValues("X-Frame-Options").Single());
+        await using var gateway = await TestHost.StartAsync(sysId: "Gateway");
+        var gatewayResponse = await gateway.Client.GetAsync("ListAllRouteInfo");
+        Assert.Equal("SAMEORIGIN", gatewayResponse.Headers.GetValues("X-Frame-Options").Single());
     }
 
     [Fact]
@@ -136,15 +134,5 @@ public class PipelineTests
         {
             File.Delete(Path.Combine(resources, "en-us.json"));
         }
-    }
-
-    [Fact]
-    public async Task Health_endpoints_answer()
-    {
-        await using var host = await TestHost.StartAsync();
-        var api = await host.Client.GetAsync("health-api");
-        Assert.Contains("\"status\"", await api.Content.ReadAsStringAsync());
-        var txt = await host.Client.GetAsync("health-txt");
-        Assert.False(string.IsNullOrWhiteSpace(await txt.Content.ReadAsStringAsync()));
     }
 }

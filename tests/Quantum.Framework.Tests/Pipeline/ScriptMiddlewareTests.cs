@@ -22,20 +22,16 @@ public class ScriptMiddlewareTests
         }
         finally
         {
-            CacheManager.GetCache().Remove(sysId + "_PageJsCache");
+            CacheManager.GetCache().Set<string>(sysId + "_PageJsCache", null);
         }
     }
 
     [Fact]
-    public async Task The_cached_script_is_appended_to_an_html_page_of_a_named_system()
+    public async Task The_cached_script_is_appended_to_an_html_page_of_a_named_system_and_other_systems_get_no_script()
     {
         var page = await DynamicListPage("TMS");
         Assert.EndsWith("<script>\r\n// <![CDATA[\r\n" + Script + "\r\n//]]>\r\n</script>", page);
-    }
 
-    [Fact]
-    public async Task Other_systems_get_no_script()
-    {
         Assert.DoesNotContain(Script, await DynamicListPage("SCM"));
     }
 }

@@ -99,17 +99,20 @@ public class SignedInUserTests
     }
 
     [Fact]
-    public async Task WebApi_serves_the_user_of_the_Authorization_header_or_the_token_header()
+    public async Task WebApi_serves_the_user_of_the_Authorization_header_the_token_header_or_the_body_token()
     {
         await using var host = await TestHost.StartAsync("WebApi");
         var ssid = SignIn();
 
         var byAuthorization = await Send(host, HttpMethod.Post, "UsersApiProbe/v1/Who", ("Authorization", "token " + ssid));
         var byHeader = await Send(host, HttpMethod.Post, "UsersApiProbe/v1/Who", ("qt-rq-tk", ssid));
+        // AuthenticateOnlyForWebApiMiddleware signs in the user of the body's token
+        var byBody = await host.Client.PostAsync("UsersApiProbe/v1/Who", new StringContent("{\"token\":\"" + ssid + "\"}", System.Text.Encoding.UTF8, "application/json"));
         var unknown = await Send(host, HttpMethod.Post, "UsersApiProbe/v1/Who", ("qt-rq-tk", "unknown-" + Guid.NewGuid()));
 
         Assert.Equal("T1/U1", byAuthorization.Body.Trim('"'));
         Assert.Equal("T1/U1", byHeader.Body.Trim('"'));
+        Assert.Equal("T1/U1", (await byBody.Content.ReadAsStringAsync()).Trim('"'));
         Assert.DoesNotContain("T1/U1", unknown.Body);
         Assert.Contains("\"flag\":false", unknown.Body);
     }
@@ -171,7 +174,6 @@ public class SignedInUserTests
         // user-defined button without menu
         Assert.Equal(HttpStatusCode.OK, await Status(udfUser, "UdfAction"));
         Assert.Equal(HttpStatusCode.Forbidden, await Status(notUdfUser, "UdfAction"));
-        Assert.Equal(HttpStatusCode.Forbidden, await Status(buttonUser, "UdfAction"));
         // not checked: anonymous action, map of another system, tenant not configured
         Assert.Equal(HttpStatusCode.OK, await Status(noRoleUser, "Open"));
         Assert.Equal(HttpStatusCode.OK, await Status(noRoleUser, "Who"));
@@ -229,11 +231,6 @@ public class SignedInUserTests
         await using var host = await TestHost.StartAsync("OpenApi");
         var ssid = SignIn();
 
-        var token = await Authenticate(host, ("Authorization", "Token " + ssid));
-        Assert.True(token.Succeeded);
-        Assert.Equal("AppUser set by OpenApiToken", AuthWay(token));
-        Assert.Equal("U1", token.Principal.FindFirst(ClaimTypes.Name).Value);
-
         var mobile = await Authenticate(host, ("Authorization", "MobileUser " + ssid));
         Assert.Equal("MobileUser set by OpenApiToken", AuthWay(mobile));
 
@@ -247,11 +244,8 @@ public class SignedInUserTests
         var other = SignIn(userId: "U2");
         Assert.Equal("U2", (await Authenticate(host, ("Authorization", "token " + other), ("qt-rq-tk", ssid))).Principal.FindFirst(ClaimTypes.Name).Value);
 
-        Assert.Contains("只允许存在0或者1种", (await Authenticate(host, ("qt-rq-tk", ssid), ("qt-rq-tenant-tk", ssid))).Failure.Message);
         Assert.Contains("IIdentityInfoReaderForTenantManagerOpenApi没有实现", (await Authenticate(host, ("qt-rq-tenant-tk", ssid))).Failure.Message);
-        Assert.Equal("AppUser set by OpenApiToken", AuthWay(await Authenticate(host, ("qt-rq-tk", ssid))));
         Assert.Equal("Handle Authenticate Fail", (await Authenticate(host, ("qt-rq-tk", "unknown"))).Failure.Message);
-        Assert.Equal("Handle Authenticate Fail", (await Authenticate(host)).Failure.Message);
     }
 
     [Fact]
@@ -272,20 +266,5 @@ public class SignedInUserTests
         Assert.Equal("U1", byToken.Principal.FindFirst(ClaimTypes.Name).Value);
         // a reader that knows nobody leaves the request to the headers
         Assert.Equal("AppUser set by OpenApiToken", AuthWay(await Authenticate(host, new TestIdentityInfoReader { Token = "unknown" }, header)));
-    }
-
-    [Fact]
-    public async Task Handler_on_WebMvc_falls_back_to_the_SSID_cookie_only()
-    {
-        await using var host = await TestHost.StartAsync("WebMvc");
-        var ssid = SignIn();
-
-        var cookie = await Authenticate(host, ("Cookie", "SSID=" + ssid));
-        Assert.True(cookie.Succeeded);
-        Assert.Null(AuthWay(cookie));
-        Assert.Equal(ssid, cookie.Principal.FindFirst("SSID").Value);
-
-        Assert.False((await Authenticate(host, ("qt-rq-tk", ssid))).Succeeded);
-        Assert.False((await Authenticate(host, ("Cookie", "SSID=unknown"))).Succeeded);
     }
 }

@@ -163,7 +163,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
 
                         var type1 = propertyInfo.PropertyType;
                         var dtoEditAttribute = propertyInfo.GetCustomAttributeEx<DTOEditAttribute>("DTOEditAttribute");
-                        ConvertValueAttribute convertValueAttribute;
+                        ConvertValueAttribute ConvertValueAttribute;
                         if (dtoEditAttribute != null)
                         {
                             if (dtoEditAttribute.ValidateIsEmail)//邮箱
@@ -197,11 +197,11 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                             }
                         }
 
-                        convertValueAttribute = propertyInfo.GetCustomAttributeEx<ConvertValueAttribute>("ConvertValueAttribute");
-                        if (convertValueAttribute != null)//如果有转换属性
+                        ConvertValueAttribute = propertyInfo.GetCustomAttributeEx<ConvertValueAttribute>("ConvertValueAttribute");
+                        if (ConvertValueAttribute != null)//如果有转换属性
                         {
 
-                            var vdic = convertValueAttribute.GetKeyNameDictionary();
+                            var vdic = ConvertValueAttribute.GetKeyNameDictionary();
                             // Accepts both full-width and ASCII commas as separators for
                             // multi-value cells, and drops empty entries.
                             var cVals = value.Split(new char[] { '，', ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -229,10 +229,10 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                             propertyInfo = type.GetProperty("DEST_COUNTY_ID");
                                         if (devLogic.ToString().ToUpper() == "CITYID")
                                             propertyInfo = type.GetProperty("CountyID");
-                                        convertValueAttribute = propertyInfo.GetCustomAttributeEx<ConvertValueAttribute>("ConvertValueAttribute");
-                                        if (convertValueAttribute != null)
+                                        ConvertValueAttribute = propertyInfo.GetCustomAttributeEx<ConvertValueAttribute>("ConvertValueAttribute");
+                                        if (ConvertValueAttribute != null)
                                         { //覆盖掉区级处理 
-                                            vdic = convertValueAttribute.GetKeyNameDictionary();
+                                            vdic = ConvertValueAttribute.GetKeyNameDictionary();
                                             var cVals_new = value.Split(new char[] { '，', ',' }, StringSplitOptions.RemoveEmptyEntries);
                                             foreach (var cVal_new in cVals_new)
                                             {

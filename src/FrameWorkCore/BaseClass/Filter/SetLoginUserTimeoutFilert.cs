@@ -14,7 +14,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Filter
     /// </summary>
     public class SetLoginUserTimeoutFilert : IActionFilter
     {
-        public const int DefaultTimeoutMinutes = 30;
+        private const int DefaultTimeoutMinutes = 30;
 
         public static TimeSpan Timeout =>
             TimeSpan.FromMinutes(int.TryParse(StandardToolFactory.ToolInstanst?.GetAppSetting("LoginUserTimeout"), out var minutes) && minutes > 0 ? minutes : DefaultTimeoutMinutes);

@@ -13,8 +13,6 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
     /// </summary>
     public class PageInfo
     {
-        public int PageIndex { get; set; }
-
         public int PageSize { get; set; }
 
         public bool IsGetTotalCount { get; set; }

@@ -30,15 +30,7 @@ namespace Quantum.FrameWorkCore.WebUI.AttributeTool
             {
                 return new Dictionary<string, string>();
             }
-            string language;
-            try
-            {
-                language = UserContext.GetUserLanguages();
-            }
-            catch (Exception)
-            {
-                language = null;
-            }
+            var language = UserContext.GetUserLanguages();
             if (!string.IsNullOrEmpty(language) && all.TryGetValue(language, out var dic))
             {
                 return dic;

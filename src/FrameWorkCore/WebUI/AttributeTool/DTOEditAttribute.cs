@@ -10,25 +10,6 @@ namespace Quantum.FrameWorkCore.WebUI.AttributeTool
     public class DTOEditAttribute : Attribute
     {
         /// <summary>
-        /// 控件种类
-        /// </summary>
-        public enum ControlType
-        {
-            STRING, STRING_LONG, STRING_TEXT, LABEL, LONG_LABEL, HIDDEN, PASSWORD, DATE, BOOLEAN, SELECT, MULITSELECT, MULITSELECT_CASCADE, AUTOCOMPLATE, ADDRESS, NUMERICWITHUOM, TIME_SPAN, STATUS_BAR, WMS_STATUS_BAR
-        }
-
-        public DTOEditAttribute()
-        {
-        }
-
-        public DTOEditAttribute(ControlType controlType)
-        {
-            CType = controlType;
-        }
-
-        public ControlType CType { get; set; }
-
-        /// <summary>
         /// 字符格式规则
         /// </summary>
         public CharacterType CharacterType { get; set; }

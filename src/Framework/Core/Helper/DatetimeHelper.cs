@@ -45,7 +45,7 @@ namespace Quantum.Framework.Core.Helper
         /// <summary>
         /// 时区转换; 最小和最大日期不转换
         /// </summary>
-        public static DateTime ConvertTime(DateTime dateTime, TimeZoneInfo source, TimeZoneInfo destination)
+        private static DateTime ConvertTime(DateTime dateTime, TimeZoneInfo source, TimeZoneInfo destination)
         {
             if (dateTime == DateTime.MinValue || dateTime == DateTime.MaxValue)
             {

@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Quantum.Framework.RequestSessions;
 using Quantum.FrameWorkCore.Log;
-using Quantum.Framework.Core.NetCore.Modules.IDbRepositories;
 
 namespace Quantum.Framework.WebApp.RequestSessions;
 

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using Quantum.Framework.Core.NetCore.WebUI.UDF;
 using Quantum.FrameWorkCore.Log;
-using Quantum.Framework.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

@@ -1,11 +1,9 @@
 namespace Quantum.Framework.Core.StandardLib.CommonModels;
 
 /// <summary>
-/// One entry of the "DbInfos" list in appsettings: a named database connection.
+/// One entry of the "DbInfos" list in appsettings, found by its name.
 /// </summary>
 public class DbInfo
 {
     public string Name { get; set; }
-    public string DbType { get; set; }
-    public string ConnectionString { get; set; }
 }
