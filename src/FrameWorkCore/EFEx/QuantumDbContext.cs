@@ -11,6 +11,11 @@ public abstract class QuantumDbContext : DbContext
 {
     protected QuantumDbContext(DbContextOptions options) : base(options)
     {
+        // GetTotalCountFilter gives a request that counts its search a longer command timeout
+        if (Quantum.Framework.QuantumContexts.Context.CurrentWorkContext?.Items.TryGetValue("WorkContext_EfCommandTimeout", out var timeout) == true && timeout is int seconds)
+        {
+            Database.SetCommandTimeout(seconds);
+        }
     }
 
     public virtual bool IsGlobal => true;
