@@ -35,7 +35,6 @@ using OpenTelemetry.Instrumentation.Http;
 using Prometheus;
 using Quantum.Framework.ImportExport;
 using Quantum.Framework.ComponentModels;
-using Quantum.FrameWorkCore.BaseClass.Filter;
 using OpenTelemetry.Resources;
 
 namespace Quantum.Framework

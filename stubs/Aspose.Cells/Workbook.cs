@@ -232,9 +232,11 @@ namespace Aspose.Cells
             if (Worksheets.Count > 0)
             {
                 var cells = Worksheets[0].Cells;
-                for (int r = 0; r <= cells.MaxDataRow; r++)
+                int maxDataRow = cells.MaxDataRow;
+                int columnCount = cells.MaxDataColumn + 1;
+                for (int r = 0; r <= maxDataRow; r++)
                 {
-                    var line = Enumerable.Range(0, cells.MaxDataColumn + 1).Select(c => cells[r, c].StringValue).Select(v => v.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v);
+                    var line = Enumerable.Range(0, columnCount).Select(c => cells[r, c].StringValue).Select(v => v.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v);
                     writer.Write(string.Join(",", line) + "\r\n");
                 }
             }

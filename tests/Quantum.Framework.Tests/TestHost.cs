@@ -1,8 +1,11 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Quantum.Framework;
 using Quantum.Framework.WebApp.Hosting;
+using Quantum.FrameWorkCore.Redis;
+using StackExchange.Redis;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,6 +24,9 @@ public sealed class TestHost : IAsyncDisposable
     public HttpClient Client { get; private set; }
 
     public int Port { get; private set; }
+
+    /// <summary>The Redis the program uses, through its own connection.</summary>
+    public IDatabase Redis() => Host.Services.GetRequiredService<RedisConnection>().Database;
 
     public static async Task<TestHost> StartAsync(string hostKind = "WebMvc", string sysId = "SCM", params (string Name, string Value)[] environment)
     {

@@ -51,7 +51,7 @@ namespace Quantum.FrameWorkCore.Cache
             if (string.IsNullOrEmpty(id) && create && _httpContext.IsEnableSessionCookie())
             {
                 id = Guid.NewGuid().ToString("N");
-                var options = new QuantumCookieOptions { HttpOnly = true, Path = "/" };
+                var options = new QuantumCookieOptions { HttpOnly = true };
                 SetCookieDomain(options);
                 _httpContext.SetCookie(SessionCookieName, id, options);
                 _httpContext.SetItems(SessionItemKey, id);

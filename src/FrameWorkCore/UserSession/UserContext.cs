@@ -1,6 +1,6 @@
 using System;
 using Quantum.Framework;
-using Quantum.Framework.Core.StandardLib.Utility;
+using Quantum.Framework.WorkContexts.WorkContextProperties;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 
@@ -83,12 +83,7 @@ namespace Quantum.FrameWorkCore.UserSession
         public static TimeZoneInfo GetCurrentUserTimeZoneInfo()
         {
             var current = Current;
-            if (current?.TimeZone != null)
-            {
-                return current.TimeZone.TimeZone;
-            }
-            var showTimeZone = current?.GetLoginUser()?.SHOW_TIME_ZONE;
-            return string.IsNullOrWhiteSpace(showTimeZone) ? TimeZoneInfo.Local : TimeZoneHelper.FindSystemTimeZoneByAnyId(showTimeZone);
+            return (current?.TimeZone ?? new WorkContextTimeZoneInfo(current?.GetLoginUser()?.SHOW_TIME_ZONE)).TimeZone;
         }
     }
 }

@@ -25,13 +25,16 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 return text;
             }
-            var resource = _resources.GetOrAdd(language, LoadResource);
+            var resource = _resources.GetOrAdd(language, x => LoadResourceFile(x.ToLower()));
             return resource != null && resource.TryGetValue(text, out var translated) && !string.IsNullOrEmpty(translated) ? translated : text;
         }
 
-        private static Dictionary<string, string> LoadResource(string language)
+        /// <summary>
+        /// Resources/{name}.json of the program directory (键 -> 文本), null when there is none
+        /// </summary>
+        internal static Dictionary<string, string> LoadResourceFile(string name)
         {
-            var file = Path.Combine(AppContext.BaseDirectory, "Resources", language.ToLower() + ".json");
+            var file = Path.Combine(AppContext.BaseDirectory, "Resources", name + ".json");
             if (!File.Exists(file))
             {
                 return null;

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -27,18 +26,8 @@ namespace Quantum.Framework.QuantumContexts
         /// <summary>
         /// Null outside a request and outside a created scope.
         /// </summary>
-        public static IWorkContext CurrentWorkContext
-        {
-            get
-            {
-                if (_scopeWorkContext.Value != null)
-                {
-                    return _scopeWorkContext.Value;
-                }
-                var httpContext = RootServiceProvider?.GetService<IHttpContextAccessor>()?.HttpContext;
-                return httpContext?.RequestServices?.GetService<IWorkContext>();
-            }
-        }
+        public static IWorkContext CurrentWorkContext =>
+            _scopeWorkContext.Value ?? RootServiceProvider?.HttpContext()?.RequestServices?.GetService<IWorkContext>();
 
         public static T GetCurrentWorkContxt<T>() where T : IWorkContextCore
         {

@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Quantum.Framework.Redis;
 using Quantum.FrameWorkCore.Cache;
 using Quantum.FrameWorkCore.DistributedLock;
-using Quantum.FrameWorkCore.Redis;
 using StackExchange.Redis;
 using Xunit;
 
@@ -16,9 +15,6 @@ namespace Quantum.Framework.Tests.Cache;
 public class CacheAndRedisTests
 {
     private const string SessionCookie = "QtSessionId";
-
-    private static IDatabase Redis(TestHost host) =>
-        ConnectionMultiplexer.Connect(host.Host.Services.GetRequiredService<IRedisConfigManager>().GetRedisConnectionString()).GetDatabase();
 
     private static async Task<string> SetTemplate(TestHost host, string templateId, string cookie = null)
     {
@@ -58,7 +54,7 @@ public class CacheAndRedisTests
             Assert.Equal("", await GetTemplate(first, SessionCookie + "=other"));
 
             var key = "Session:" + cookie.Split('=')[1];
-            var redis = Redis(first);
+            var redis = first.Redis();
             Assert.Equal("T2", (string)await redis.HashGetAsync(key, "ImportTemplateID"));
             Assert.InRange((await redis.KeyTimeToLiveAsync(key)).Value, TimeSpan.FromMinutes(19), TimeSpan.FromMinutes(20));
         }
@@ -73,7 +69,7 @@ public class CacheAndRedisTests
     {
         await using var host = await TestHost.StartAsync();
         var cache = CacheManager.GetCache();
-        var redis = Redis(host);
+        var redis = host.Redis();
         var key = "CacheTest:" + Guid.NewGuid().ToString("N");
 
         cache.Set(key, "空");
@@ -107,8 +103,8 @@ public class CacheAndRedisTests
         client.HashMSet(key, new Dictionary<string, string> { ["db1"] = "old", ["db2"] = "x" }, TimeSpan.FromMinutes(30), true);
         client.HashMSet(key, new Dictionary<string, string> { ["db1"] = "new" }, TimeSpan.FromMinutes(30), true);
         Assert.Equal(new Dictionary<string, string> { ["db1"] = "new" }, await client.HashGetAllAsync(key));
-        Assert.InRange((await Redis(host).KeyTimeToLiveAsync(key)).Value, TimeSpan.FromMinutes(29), TimeSpan.FromMinutes(30));
-        await Redis(host).KeyDeleteAsync(key);
+        Assert.InRange((await host.Redis().KeyTimeToLiveAsync(key)).Value, TimeSpan.FromMinutes(29), TimeSpan.FromMinutes(30));
+        await host.Redis().KeyDeleteAsync(key);
     }
 
     [Fact]
@@ -122,9 +118,9 @@ public class CacheAndRedisTests
             using var second = new QuantumLockManager();
             Assert.Null(second.TryGetLockWithRenewal(key));
             // a holder that dies without releasing does not hold the lock for ever
-            Assert.InRange((await Redis(host).KeyTimeToLiveAsync(key)).Value, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(30));
+            Assert.InRange((await host.Redis().KeyTimeToLiveAsync(key)).Value, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(30));
         }
-        Assert.False(await Redis(host).KeyExistsAsync(key));
+        Assert.False(await host.Redis().KeyExistsAsync(key));
         using var third = new QuantumLockManager();
         Assert.NotNull(third.TryGetLockWithRenewal(key));
     }

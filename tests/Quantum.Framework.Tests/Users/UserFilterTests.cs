@@ -6,15 +6,12 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Quantum.Framework.QuantumContexts;
-using Quantum.Framework.Redis;
-using Quantum.FrameWorkCore.Redis;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Controller;
 using Quantum.FrameWorkCore.BaseClass.Filter;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.UserSession;
 using ScmSignIn;
-using StackExchange.Redis;
 using Xunit;
 
 namespace Quantum.Framework.Tests.Users;
@@ -78,9 +75,6 @@ public class UserFilterTests
         return (await response.Content.ReadAsStringAsync(), response);
     }
 
-    private static IDatabase Redis(TestHost host) =>
-        ConnectionMultiplexer.Connect(host.Host.Services.GetRequiredService<IRedisConfigManager>().GetRedisConnectionString()).GetDatabase();
-
     [Fact]
     public async Task OnlyAllowSysAccount_refuses_a_non_system_user_with_its_business_error_and_lets_a_system_user_pass()
     {
@@ -137,9 +131,9 @@ public class UserFilterTests
         mobileRequest.Headers.TryAddWithoutValidation("Authorization", "MobileUser " + mobileToken);
         Assert.Equal("touched", await (await host.Client.SendAsync(mobileRequest)).Content.ReadAsStringAsync());
 
-        Assert.InRange((await Redis(host).KeyTimeToLiveAsync(LoginUserStore.Key(ssid))).Value, TimeSpan.FromMinutes(6), TimeSpan.FromMinutes(7));
+        Assert.InRange((await host.Redis().KeyTimeToLiveAsync(LoginUserStore.Key(ssid))).Value, TimeSpan.FromMinutes(6), TimeSpan.FromMinutes(7));
         // only an app user's entry is extended, not a mobile user's
-        Assert.InRange((await Redis(host).KeyTimeToLiveAsync(LoginUserStore.Key(mobileToken))).Value, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+        Assert.InRange((await host.Redis().KeyTimeToLiveAsync(LoginUserStore.Key(mobileToken))).Value, TimeSpan.Zero, TimeSpan.FromMinutes(1));
     }
 
     [Fact]

@@ -1,9 +1,7 @@
-using Newtonsoft.Json;
 using Quantum.Framework.Core.StandardLib.Reflection;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
 using System.Reflection;
 
 namespace Quantum.FrameWorkCore.WebUI.AttributeTool
@@ -14,7 +12,7 @@ namespace Quantum.FrameWorkCore.WebUI.AttributeTool
     /// </summary>
     public static class CacheResources
     {
-        private static readonly Lazy<Dictionary<string, string>> _names = new Lazy<Dictionary<string, string>>(LoadNames);
+        private static readonly Lazy<Dictionary<string, string>> _names = new Lazy<Dictionary<string, string>>(() => C.LoadResourceFile("names") ?? new Dictionary<string, string>());
 
         public static string GetResourceName(string key)
         {
@@ -47,13 +45,6 @@ namespace Quantum.FrameWorkCore.WebUI.AttributeTool
                 name = TypeHelper.GetType(key)?.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName;
             }
             return C.R(string.IsNullOrEmpty(name) ? key : name);
-        }
-
-        private static Dictionary<string, string> LoadNames()
-        {
-            var file = Path.Combine(AppContext.BaseDirectory, "Resources", "names.json");
-            var names = File.Exists(file) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(file)) : null;
-            return names ?? new Dictionary<string, string>();
         }
     }
 }

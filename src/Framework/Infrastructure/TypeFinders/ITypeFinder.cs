@@ -15,7 +15,10 @@ public interface ITypeFinder
 /// </summary>
 public class AppDomainTypeFinder : ITypeFinder
 {
-    public IEnumerable<Type> FindClassesOfType<T>(bool onlyConcreteClasses = true)
+    /// <summary>
+    /// The Quantum.* / SCM.* assemblies of the program directory are loaded once, when the finder is made.
+    /// </summary>
+    public AppDomainTypeFinder()
     {
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll")
                      .Where(f => Path.GetFileName(f).StartsWith("Quantum.") || Path.GetFileName(f).StartsWith("SCM.")))
@@ -26,7 +29,10 @@ public class AppDomainTypeFinder : ITypeFinder
                 Assembly.LoadFrom(file);
             }
         }
+    }
 
+    public IEnumerable<Type> FindClassesOfType<T>(bool onlyConcreteClasses = true)
+    {
         return AppDomain.CurrentDomain.GetAssemblies()
             .Where(a => !a.IsDynamic)
             .SelectMany(GetTypes)

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.OpenApi.Models;
 using Quantum.FrameWorkCore.WebUI;
 using Swashbuckle.AspNetCore.SwaggerGen;
@@ -13,7 +14,7 @@ namespace Quantum.Framework.WebApp.Callbacks
     {
         public void Apply(OpenApiOperation operation, OperationFilterContext context)
         {
-            if (CallbackFilterTool.AllowAnonymous(context))
+            if (context.ApiDescription.ActionDescriptor.CheckCustomAttributesExist<AllowAnonymousAttribute>())
             {
                 return;
             }

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.OpenApi.Models;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Quantum.Framework.WebApp.Callbacks
 {
@@ -15,7 +14,7 @@ namespace Quantum.Framework.WebApp.Callbacks
         public void Apply(OpenApiOperation operation, OperationFilterContext context)
         {
             var requirement = new OpenApiSecurityRequirement();
-            if (!CallbackFilterTool.AllowAnonymous(context))
+            if (!context.ApiDescription.ActionDescriptor.CheckCustomAttributesExist<AllowAnonymousAttribute>())
             {
                 requirement.Add(new OpenApiSecurityScheme
                 {
@@ -23,21 +22,6 @@ namespace Quantum.Framework.WebApp.Callbacks
                 }, new List<string>());
             }
             operation.Security = new List<OpenApiSecurityRequirement> { requirement };
-        }
-    }
-
-    internal static class CallbackFilterTool
-    {
-        internal static bool AllowAnonymous(OperationFilterContext context)
-        {
-            return HasAttribute<AllowAnonymousAttribute>(context);
-        }
-
-        internal static bool HasAttribute<T>(OperationFilterContext context)
-        {
-            return context.MethodInfo != null
-                && (context.MethodInfo.GetCustomAttributes(true).OfType<T>().Any()
-                    || (context.MethodInfo.DeclaringType?.GetCustomAttributes(true).OfType<T>().Any() ?? false));
         }
     }
 }

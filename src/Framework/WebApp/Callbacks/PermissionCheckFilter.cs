@@ -12,7 +12,7 @@ namespace Quantum.Framework.WebApp.Callbacks
     {
         public void Apply(OpenApiOperation operation, OperationFilterContext context)
         {
-            if (!CallbackFilterTool.HasAttribute<OnlyAllowSysAccountFilterAttribute>(context))
+            if (!context.ApiDescription.ActionDescriptor.CheckCustomAttributesExist<OnlyAllowSysAccountFilterAttribute>())
             {
                 return;
             }

@@ -182,7 +182,7 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
                     {
                         Domain = options.Domain,
                         HttpOnly = options.HttpOnly,
-                        Path = options.Path ?? "/",
+                        Path = options.Path,
                         Secure = options.Secure
                     };
                     if (this.IsHttps())
@@ -240,7 +240,7 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
                 {
                     QuantumCookieOptions options = new QuantumCookieOptions();
                     // Default options carry only the shared domain: session lifetime, no HttpOnly,
-                    // no explicit path.
+                    // the default path /.
                     FrameWorkCore.Cache.SessionEx.SetCookieDomain(options);
 
                     SetCookie(key, value, options);

@@ -25,7 +25,7 @@ namespace Quantum.Framework.Core.StandardLib.InternalIOC
         /// <summary>
         /// gets or sets the path the cookie should apply to. Default if not provided is /
         /// </summary>
-        public string Path { get; set; }
+        public string Path { get; set; } = "/";
         /// <summary>
         /// 获取或设置 cookie 过期时间，默认值表示跟随会话
         /// </summary>

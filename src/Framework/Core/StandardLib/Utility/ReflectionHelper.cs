@@ -1,4 +1,5 @@
 using System.Reflection;
+using Quantum.Framework.Infrastructure.TypeFinders;
 
 namespace Quantum.Framework.Core.StandardLib.Utility;
 
@@ -21,27 +22,11 @@ public static class ReflectionHelper
     }
 
     /// <summary>
-    /// Every concrete class of the loaded assemblies (and of the contract assemblies) that can be
-    /// assigned to T.
+    /// Every concrete, non-generic class of the program's assemblies (those the type finder
+    /// loads, the contract assemblies among them) that can be assigned to T.
     /// </summary>
     public static List<Type> GetAssignableFrom<T>()
     {
-        var assemblies = AppDomain.CurrentDomain.GetAssemblies().Concat(GetContractAssemblys()).Distinct();
-        var baseType = typeof(T);
-        var types = new List<Type>();
-        foreach (var assembly in assemblies.Where(a => !a.IsDynamic))
-        {
-            Type[] assemblyTypes;
-            try
-            {
-                assemblyTypes = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                assemblyTypes = ex.Types.Where(t => t != null).ToArray();
-            }
-            types.AddRange(assemblyTypes.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && baseType.IsAssignableFrom(t)));
-        }
-        return types;
+        return Singleton<ITypeFinder>.Instance.FindClassesOfType<T>().Where(t => !t.IsGenericTypeDefinition).ToList();
     }
 }
