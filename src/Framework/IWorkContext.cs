@@ -53,7 +53,10 @@ namespace Quantum.Framework
 
         void SetWorkContextIdentityForMobileUser(string userId, string token, object user = null);
 
-        void SetWorkContextIdentityForTenantManagerUser(string userId, object user);
+        /// <summary>
+        /// The token becomes the identity's Ssid, which the filters read as the tenant token.
+        /// </summary>
+        void SetWorkContextIdentityForTenantManagerUser(string userId, object user, string token);
 
         void SetTimeZone(WorkContextTimeZoneInfo timeZoneInfo);
     }

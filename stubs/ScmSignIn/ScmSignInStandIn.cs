@@ -4,9 +4,15 @@
 // (LoginUserStore: key "LoginUser_" + SSID, the DTO_LOGIN_USER_INFO as JSON). This stand-in only
 // stores a given user that way, so that a run or a test can sign one in. It checks
 // no password: its HTTP action answers only when AppSetting:SignInStandInEnabled is "true".
+// It also reads a tenant manager's token (IIdentityInfoReaderForTenantManagerOpenApi) from the
+// users that it stores.
 using System;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Quantum.Framework.Core.IConfigAndServicesCenter;
 using Quantum.Framework.Core.StandardLib.InternalIOC;
 using Quantum.FrameWorkCore.BaseClass.Filter;
 using Quantum.FrameWorkCore.Cache;
@@ -48,6 +54,27 @@ namespace ScmSignIn
             ssid = ScmSignInStandIn.SignIn(user, ssid);
             QuantumHttpContextFactory.Context.SetCookie("SSID", ssid);
             return Json(new { ssid });
+        }
+    }
+
+    /// <summary>
+    /// A tenant manager's token is the SSID of a stored user: (token, the user's UserID, the user),
+    /// or no user for an unknown token.
+    /// </summary>
+    public class ScmSignInTenantManagerReader : IIdentityInfoReaderForTenantManagerOpenApi
+    {
+        public (string Token, string UserId, object User) GetTenantManagerLoginUser(string token)
+        {
+            var user = LoginUserStore.Get(token);
+            return (token, user?.UserID, user);
+        }
+    }
+
+    public class ScmSignInStandInRegister : IQuantumServiceRegister
+    {
+        public void ConfigureServices(IServiceCollection services, IConfiguration configuration, IHostEnvironment hostEnvironment)
+        {
+            services.AddSingleton<IIdentityInfoReaderForTenantManagerOpenApi, ScmSignInTenantManagerReader>();
         }
     }
 }

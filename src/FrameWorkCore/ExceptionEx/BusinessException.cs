@@ -18,11 +18,11 @@ namespace Quantum.FrameWorkCore.ExceptionEx
     }
 
     /// <summary>
-    /// 未登录
+    /// 未登录: a token failure that carries the sign-in address
     /// </summary>
-    public class NotLoginException : Exception
+    public class NotLoginException : TokenException
     {
-        public NotLoginException(string message) : base(message)
+        public NotLoginException(string message) : base(message, UserSession.UserContextEx.SSologinUrl)
         {
         }
     }
@@ -30,7 +30,7 @@ namespace Quantum.FrameWorkCore.ExceptionEx
     /// <summary>
     /// 令牌无效, 带登录地址
     /// </summary>
-    public class TokenException : Exception
+    public class TokenException : BusinessException
     {
         public TokenException(string message, string loginUrl) : base(message)
         {

@@ -79,9 +79,9 @@ namespace Quantum.Framework.WorkContexts
             UserType = user != null ? UserType.TenantUser : UserType.None;
         }
 
-        public void SetWorkContextIdentityForTenantManagerUser(string userId, object user)
+        public void SetWorkContextIdentityForTenantManagerUser(string userId, object user, string token)
         {
-            Identity = new WorkContextIdentity { IsAuthenticated = user != null, UserId = userId, User = user };
+            Identity = new WorkContextIdentity { IsAuthenticated = user != null, UserId = userId, Ssid = token, User = user };
             _isAppUser = false;
             UserType = user != null ? UserType.Application : UserType.None;
         }

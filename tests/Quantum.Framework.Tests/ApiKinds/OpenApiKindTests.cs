@@ -29,12 +29,14 @@ public class OpenApiKindTests
     }
 
     [Fact]
-    public async Task Swagger_document_lists_the_contract_services_v2_operations_with_the_token_scheme()
+    public async Task Swagger_document_lists_the_contract_services_v2_operations_and_each_WebApi_action_with_the_token_scheme()
     {
         await using var host = await TestHost.StartAsync("OpenApi");
 
         var document = JObject.Parse(await host.Client.GetStringAsync("swagger/v2/swagger.json"));
 
+        Assert.NotNull(document["paths"]["/ApiKindsOrder/v{version}/Echo"]["post"]);
+        Assert.NotNull(document["paths"]["/ApiKindsOrder/v{version}/Release"]["post"]);
         var release = document["paths"]["/v2/Order/Release"]["post"];
         Assert.NotNull(release);
         Assert.Equal("qt-rq-tk", (string)document["components"]["securitySchemes"]["Token"]["name"]);

@@ -26,10 +26,8 @@ public class ApiKindsOrderModel
 }
 
 /// <summary>
-/// A WebApi controller as a subsystem writes it (kept out of the OpenApi tests' Swagger document,
-/// which cannot describe its {controller}/{action} route parameters).
+/// A WebApi controller as a subsystem writes it (also listed in the OpenApi tests' Swagger document).
 /// </summary>
-[ApiExplorerSettings(IgnoreApi = true)]
 public class ApiKindsOrderController : BaseApiController
 {
     [AllowAnonymous]
@@ -102,14 +100,25 @@ public class WebApiKindTests
     }
 
     [Fact]
-    public async Task Action_without_AllowAnonymous_refuses_a_request_without_token()
+    public async Task Action_without_AllowAnonymous_refuses_a_request_without_token_with_the_sign_in_address()
     {
-        await using var host = await TestHost.StartAsync("WebApi");
+        const string body = "{\"OrderNo\":\"SO-1\",\"Qty\":1,\"At\":\"2024-01-02 08:00:00\"}";
+        await using (var host = await TestHost.StartAsync("WebApi", environment: ("AppSetting__SSOLoginUrl", "http://sso.test/login")))
+        {
+            var refused = await Post(host, "ApiKindsOrder/v1/Schedule", Json(body));
 
-        var refused = await Post(host, "ApiKindsOrder/v1/Schedule", Json("{\"OrderNo\":\"SO-1\",\"Qty\":1,\"At\":\"2024-01-02 08:00:00\"}"));
+            Assert.False((bool)refused["flag"]);
+            Assert.Equal((int)ResultCodeEnum.AuthFail, (int)refused["resultCode"]);
+            Assert.Equal("参数错误，缺少访问令牌信息！", (string)refused["msg"]);
+            Assert.Equal("http://sso.test/login", (string)refused["data"]);
+        }
+        await using (var host = await TestHost.StartAsync("OpenApi"))
+        {
+            var refused = await Post(host, "ApiKindsOrder/v1/Schedule", Json(body));
 
-        Assert.False((bool)refused["flag"]);
-        Assert.Null(refused["OrderNo"]);
+            Assert.False((bool)refused["flag"]);
+            Assert.Equal("参数错误，缺少访问令牌信息！", (string)refused["errorMessage"]);
+        }
     }
 
     [Fact]

@@ -25,7 +25,11 @@ public class DescribeModel
     [Display(Order = 1)] public string A { get; set; }
 }
 
-public class StatusConvert : IConvertValue
+public interface IStatusConvert
+{
+}
+
+public class StatusConvert : IStatusConvert, IConvertValue
 {
     public Dictionary<string, Dictionary<string, string>> GetConvertDictionary(string parameter) =>
         new() { { "zh-cn", new Dictionary<string, string> { { "1", "启用" }, { "0", "停用" } } } };
@@ -34,6 +38,7 @@ public class StatusConvert : IConvertValue
 public class ConvertModel
 {
     [ConvertValue(typeof(StatusConvert))] public string STATUS { get; set; }
+    [ConvertValue(typeof(IStatusConvert))] public string STATE { get; set; }
 }
 
 /// <summary>
@@ -217,15 +222,20 @@ public class BaseControllerActionTests : IClassFixture<WebMvcHostFixture>
         var png = Convert.FromBase64String(JToken.Parse(body).ToString());
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4).ToArray());
         Assert.Equal("Quantum.FrameworkCore.in18-en-us.js", (await Send(host, HttpMethod.Get, "Base/GetJsIn18Name", "Lang=en-us")).Body);
+        // a language that the subsystem's resource converter (SCM.ApiKinds.Contract) does not list
+        Assert.Equal("Quantum.FrameworkCore.in18-zh-cn.js", (await Send(host, HttpMethod.Get, "Base/GetJsIn18Name", "Lang=fr-fr")).Body);
     }
 
     [Fact]
-    public async Task OpenApi_GetConvertValue_answers_the_key_name_dictionary()
+    public async Task OpenApi_GetConvertValue_answers_the_key_name_dictionary_also_of_a_converter_named_by_its_interface()
     {
-        var (_, body, _) = await Send(host, HttpMethod.Get, "OpenApi/GetConvertValue?type=" + typeof(ConvertModel).FullName + "&name=STATUS");
-        var dic = JObject.Parse(body);
-        Assert.Equal("启用", (string)dic["1"]);
-        Assert.Equal("停用", (string)dic["0"]);
+        foreach (var name in new[] { "STATUS", "STATE" })
+        {
+            var (_, body, _) = await Send(host, HttpMethod.Get, "OpenApi/GetConvertValue?type=" + typeof(ConvertModel).FullName + "&name=" + name);
+            var dic = JObject.Parse(body);
+            Assert.Equal("启用", (string)dic["1"]);
+            Assert.Equal("停用", (string)dic["0"]);
+        }
         Assert.Equal("{}", (await Send(host, HttpMethod.Get, "OpenApi/GetConvertValue?type=" + typeof(ConvertModel).FullName + "&name=NONE")).Body);
     }
 }

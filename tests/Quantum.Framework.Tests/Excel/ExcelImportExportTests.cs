@@ -68,15 +68,15 @@ public class ExcelImportTestController : BaseController
         return Json(new { rows, errors = GetErrorData() });
     }
 
-    public ActionResult Export()
+    private static readonly List<ExcelOrder> Orders = new()
     {
-        var orders = new List<object>
-        {
-            new ExcelOrder { OrderNo = "E1", Qty = 5, Status = "C", Code = "ab", OrderTime = new DateTime(2015, 1, 2, 10, 0, 0) },
-            new ExcelOrder { OrderNo = "E2", Qty = 7, Status = "N", Code = "cd", OrderTime = new DateTime(2015, 1, 3) }
-        };
-        return ExportExcelWithAspose(new Dictionary<Type, List<object>> { [typeof(ExcelOrder)] = orders }, "订单.xlsx");
-    }
+        new ExcelOrder { OrderNo = "E1", Qty = 5, Status = "C", Code = "ab", OrderTime = new DateTime(2015, 1, 2, 10, 0, 0) },
+        new ExcelOrder { OrderNo = "E2", Qty = 7, Status = "N", Code = "cd", OrderTime = new DateTime(2015, 1, 3) }
+    };
+
+    public ActionResult Export() => ExportExcelWithAspose(new Dictionary<Type, List<object>> { [typeof(ExcelOrder)] = Orders.Cast<object>().ToList() }, "订单.xlsx");
+
+    public ActionResult ExportList() => ExportExcelWithAspose(Orders, "订单.xlsx");
 }
 
 /// <summary>
@@ -290,14 +290,21 @@ public class ExcelImportExportTests
             new FormUrlEncodedContent(new Dictionary<string, string> { ["searchParameters.PageInfo.PageSize"] = "10" })));
         Assert.True((bool)V(stored, "success"));
 
-        var response = await client.GetAsync("ExcelImportTest/Export");
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Equal(contentType, response.Content.Headers.ContentType.ToString());
-        Assert.Equal("订单" + suffix, response.Content.Headers.ContentDisposition.FileNameStar);
-        var sheet = Read(await response.Content.ReadAsByteArrayAsync(), format == "csv").Worksheets[0];
-        Assert.Equal(new[] { "单号", "数量", "状态", "编码", "下单时间", "备注" }, Row(sheet, 0));
-        Assert.Equal(new[] { "E1", "5", "完成", "ab", "2015-01-02 10:00:00", "" }, Row(sheet, 1));
-        Assert.Equal("E2", sheet.Cells[2, 0].StringValue);
+        // the overload of a type-to-rows map, and the one of a list
+        foreach (var action in new[] { "ExcelImportTest/Export", "ExcelImportTest/ExportList" })
+        {
+            var response = await client.GetAsync(action);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(contentType, response.Content.Headers.ContentType.ToString());
+            Assert.Equal("订单" + suffix, response.Content.Headers.ContentDisposition.FileNameStar);
+            var bytes = await response.Content.ReadAsByteArrayAsync();
+            // an xlsx or xls workbook starts with its container's signature, CSV with the header text
+            Assert.Equal(format == "csv", !(bytes[0] == 0x50 && bytes[1] == 0x4B) && bytes[0] != 0xD0);
+            var sheet = Read(bytes, format == "csv").Worksheets[0];
+            Assert.Equal(new[] { "单号", "数量", "状态", "编码", "下单时间", "备注" }, Row(sheet, 0));
+            Assert.Equal(new[] { "E1", "5", "完成", "ab", "2015-01-02 10:00:00", "" }, Row(sheet, 1));
+            Assert.Equal("E2", sheet.Cells[2, 0].StringValue);
+        }
     }
 
     [Fact]

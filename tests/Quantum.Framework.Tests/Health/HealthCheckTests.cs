@@ -60,7 +60,7 @@ public class HealthCheckTests
     {
         var redis = Redis();
         redis.KeyDelete(DatabaseResultsKey);
-        var host = await Start(("HealthTest__ConnectionString", connectionString));
+        var host = await Start(("DbInfos__0__Name", "HealthTest"), ("DbInfos__0__ConnectionString", connectionString));
         for (var i = 0; i < 100 && !redis.KeyExists(DatabaseResultsKey); i++) await Task.Delay(200);
         return (host, await Entries(host));
     }

@@ -5,13 +5,14 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Quantum.Framework.Core.IConfigAndServicesCenter;
+using Quantum.Framework.Core.StandardLib.InternalIOC;
 using Quantum.FrameWorkCore.EFEx;
 
 namespace Quantum.Framework.Tests.Health;
 
 // What a subsystem supplies for the database health check: its QuantumDbContext and the
-// IDbContextFactory, registered by its service register when its connection string is configured
-// (HealthTest__ConnectionString in the environment).
+// IDbContextFactory, registered by its service register when its database is configured
+// (the DbInfos entry "HealthTest", e.g. DbInfos__0__Name and DbInfos__0__ConnectionString in the environment).
 
 [Table("sys_upgrade_history")]
 public class SysUpgradeHistory
@@ -42,17 +43,17 @@ public class HealthTestDbContext(DbContextOptions options) : QuantumDbContext(op
     public DbSet<HealthOrder> Orders { get; set; }
 }
 
-public class HealthTestDbContextFactory(IConfiguration configuration) : IDbContextFactory
+public class HealthTestDbContextFactory : IDbContextFactory
 {
     public DbContext GetDBContext() =>
-        new HealthTestDbContext(new DbContextOptionsBuilder().UseMySQL(configuration["HealthTest:ConnectionString"]).Options);
+        new HealthTestDbContext(new DbContextOptionsBuilder().UseMySQL(StandardToolFactory.ToolInstanst.GetDbInfoByName("HealthTest").ConnectionString).Options);
 }
 
 public class HealthTestServiceRegister : IQuantumServiceRegister
 {
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration, IHostEnvironment hostEnvironment)
     {
-        if (!string.IsNullOrEmpty(configuration["HealthTest:ConnectionString"]))
+        if (StandardToolFactory.ToolInstanst.GetDbInfoByName("HealthTest", false) != null)
         {
             services.AddScoped<IDbContextFactory, HealthTestDbContextFactory>();
         }

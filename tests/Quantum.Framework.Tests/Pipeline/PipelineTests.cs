@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using Quantum.FrameWorkCore.UserSession;
+using ScmSignIn;
 using Xunit;
 
 namespace Quantum.Framework.Tests.Pipeline;
@@ -114,7 +116,7 @@ public class PipelineTests
     }
 
     [Fact]
-    public async Task The_Lang_cookie_picks_the_language_that_texts_are_translated_into()
+    public async Task The_Lang_cookie_or_in_the_WebApi_kind_Accept_Language_picks_the_language_that_texts_are_translated_into()
     {
         var resources = Path.Combine(AppContext.BaseDirectory, "Resources");
         Directory.CreateDirectory(resources);
@@ -129,6 +131,18 @@ public class PipelineTests
 
             var chinese = JObject.Parse(await host.Client.GetStringAsync("Base/TipList?title=" + Uri.EscapeDataString("订单-新建")));
             Assert.Equal("订单-新建", chinese.Value<string>("title"));
+
+            await using var webApi = await TestHost.StartAsync("WebApi");
+            var token = ScmSignInStandIn.SignIn(new DTO_LOGIN_USER_INFO { TTID = "T1", UserID = "U1" });
+            async Task<string> Get(string path)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, path);
+                request.Headers.Add("Accept-Language", "en-US");
+                request.Headers.Add("qt-rq-tk", token);
+                return await (await webApi.Client.SendAsync(request)).Content.ReadAsStringAsync();
+            }
+            Assert.Equal("Quantum.FrameworkCore.in18-en-us.js", await Get("Base/GetJsIn18Name"));
+            Assert.Equal("Order-New", JObject.Parse(await Get("Base/TipList?title=" + Uri.EscapeDataString("订单-新建"))).Value<string>("title"));
         }
         finally
         {

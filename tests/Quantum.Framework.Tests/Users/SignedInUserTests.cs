@@ -32,6 +32,8 @@ public class UsersProbeController : Controller
 
     public IActionResult UdfAction() => Content("udf");
 
+    public IActionResult DefaultAction() => Content("default");
+
     [AllowAnonymous]
     public IActionResult Open() => Content("open");
 }
@@ -85,12 +87,14 @@ public class SignedInUserTests
         var ssid = SignIn();
 
         var signedIn = await Send(host, HttpMethod.Get, "UsersProbe/Who", ("Cookie", "SSID=" + ssid));
+        var tenantManager = await Send(host, HttpMethod.Get, "UsersProbe/Who", ("Authorization", "TenantManagerUser " + ssid));
         var noCookie = await Send(host, HttpMethod.Get, "UsersProbe/Who");
         var unknown = await Send(host, HttpMethod.Get, "UsersProbe/Who", ("Cookie", "SSID=unknown-" + Guid.NewGuid()));
         // WebMvc reads no token header
         var header = await Send(host, HttpMethod.Get, "UsersProbe/Who", ("qt-rq-tk", ssid));
 
         Assert.Equal("T1/U1", signedIn.Body);
+        Assert.Equal("T1/U1", tenantManager.Body);
         foreach (var refused in new[] { noCookie, unknown, header })
         {
             Assert.DoesNotContain("T1/U1", refused.Body);
@@ -106,12 +110,14 @@ public class SignedInUserTests
 
         var byAuthorization = await Send(host, HttpMethod.Post, "UsersApiProbe/v1/Who", ("Authorization", "token " + ssid));
         var byHeader = await Send(host, HttpMethod.Post, "UsersApiProbe/v1/Who", ("qt-rq-tk", ssid));
+        var tenantManager = await Send(host, HttpMethod.Post, "UsersApiProbe/v1/Who", ("Authorization", "TenantManagerUser " + ssid));
         // AuthenticateOnlyForWebApiMiddleware signs in the user of the body's token
         var byBody = await host.Client.PostAsync("UsersApiProbe/v1/Who", new StringContent("{\"token\":\"" + ssid + "\"}", System.Text.Encoding.UTF8, "application/json"));
         var unknown = await Send(host, HttpMethod.Post, "UsersApiProbe/v1/Who", ("qt-rq-tk", "unknown-" + Guid.NewGuid()));
 
         Assert.Equal("T1/U1", byAuthorization.Body.Trim('"'));
         Assert.Equal("T1/U1", byHeader.Body.Trim('"'));
+        Assert.Equal("T1/U1", tenantManager.Body.Trim('"'));
         Assert.Equal("T1/U1", (await byBody.Content.ReadAsStringAsync()).Trim('"'));
         Assert.DoesNotContain("T1/U1", unknown.Body);
         Assert.Contains("\"flag\":false", unknown.Body);
@@ -142,7 +148,8 @@ public class SignedInUserTests
             ("ActionPermissionMap__1__SYSID", "SCM"), ("ActionPermissionMap__1__CONTROLLERNAME", "UsersProbe"), ("ActionPermissionMap__1__ACTIONNAME", "ButtonAction"), ("ActionPermissionMap__1__HTTPMETHOD", "GET"), ("ActionPermissionMap__1__MENUID", "M2"), ("ActionPermissionMap__1__FUNCTIONID", "Save"),
             ("ActionPermissionMap__2__SYSID", "SCM"), ("ActionPermissionMap__2__CONTROLLERNAME", "UsersProbe"), ("ActionPermissionMap__2__ACTIONNAME", "UdfAction"), ("ActionPermissionMap__2__HTTPMETHOD", "ANY"), ("ActionPermissionMap__2__FUNCTIONID", "Udf1"),
             ("ActionPermissionMap__3__SYSID", "SCM"), ("ActionPermissionMap__3__CONTROLLERNAME", "UsersProbe"), ("ActionPermissionMap__3__ACTIONNAME", "Open"), ("ActionPermissionMap__3__HTTPMETHOD", "ANY"), ("ActionPermissionMap__3__MENUID", "M9"),
-            ("ActionPermissionMap__4__SYSID", "OTHER"), ("ActionPermissionMap__4__CONTROLLERNAME", "UsersProbe"), ("ActionPermissionMap__4__ACTIONNAME", "Who"), ("ActionPermissionMap__4__HTTPMETHOD", "ANY"), ("ActionPermissionMap__4__MENUID", "M9"));
+            ("ActionPermissionMap__4__SYSID", "OTHER"), ("ActionPermissionMap__4__CONTROLLERNAME", "UsersProbe"), ("ActionPermissionMap__4__ACTIONNAME", "Who"), ("ActionPermissionMap__4__HTTPMETHOD", "ANY"), ("ActionPermissionMap__4__MENUID", "M9"),
+            ("ActionPermissionMap__5__SYSID", "SCM"), ("ActionPermissionMap__5__CONTROLLERNAME", "_DEFAULT_"), ("ActionPermissionMap__5__ACTIONNAME", "DefaultAction"), ("ActionPermissionMap__5__HTTPMETHOD", "ANY"), ("ActionPermissionMap__5__MENUID", "M1"));
 
         var menuUser = SignIn(menus: new() { new MenuRole { SysID = "SCM", MenuID = "M1" } });
         var otherSysMenuUser = SignIn(menus: new() { new MenuRole { SysID = "OTHER", MenuID = "M1" } });
@@ -171,6 +178,9 @@ public class SignedInUserTests
         Assert.Equal(HttpStatusCode.OK, await Status(buttonUser, "ButtonAction"));
         Assert.Equal(HttpStatusCode.Forbidden, await Status(menuUser, "ButtonAction"));
         Assert.Equal(HttpStatusCode.OK, await Status(menuUser, "ButtonAction", HttpMethod.Post));
+        // an action that only a _DEFAULT_ entry names
+        Assert.Equal(HttpStatusCode.OK, await Status(menuUser, "DefaultAction"));
+        Assert.Equal(HttpStatusCode.Forbidden, await Status(noRoleUser, "DefaultAction"));
         // user-defined button without menu
         Assert.Equal(HttpStatusCode.OK, await Status(udfUser, "UdfAction"));
         Assert.Equal(HttpStatusCode.Forbidden, await Status(notUdfUser, "UdfAction"));
@@ -235,7 +245,7 @@ public class SignedInUserTests
         Assert.Equal("MobileUser set by OpenApiToken", AuthWay(mobile));
 
         Assert.Contains("无法识别的认证类型", (await Authenticate(host, ("Authorization", "mobileuser " + ssid))).Failure.Message);
-        Assert.Contains("IIdentityInfoReaderForTenantManagerOpenApi没有实现", (await Authenticate(host, ("Authorization", "TenantManagerUser " + ssid))).Failure.Message);
+        Assert.Equal("TenantManagerUser set by OpenApiToken", AuthWay(await Authenticate(host, ("Authorization", "TenantManagerUser " + ssid))));
 
         // an Authorization header of another shape, or naming an unknown user, leaves the token headers to decide
         Assert.True((await Authenticate(host, ("Authorization", "token a b"), ("qt-rq-tk", ssid))).Succeeded);
@@ -244,7 +254,10 @@ public class SignedInUserTests
         var other = SignIn(userId: "U2");
         Assert.Equal("U2", (await Authenticate(host, ("Authorization", "token " + other), ("qt-rq-tk", ssid))).Principal.FindFirst(ClaimTypes.Name).Value);
 
-        Assert.Contains("IIdentityInfoReaderForTenantManagerOpenApi没有实现", (await Authenticate(host, ("qt-rq-tenant-tk", ssid))).Failure.Message);
+        var tenantManager = await Authenticate(host, ("qt-rq-tenant-tk", ssid));
+        Assert.Equal("TenantManagerUser set by OpenApiToken", AuthWay(tenantManager));
+        Assert.Equal("U1", tenantManager.Principal.FindFirst(ClaimTypes.Name).Value);
+        Assert.False((await Authenticate(host, ("qt-rq-tenant-tk", "unknown"))).Succeeded);
         Assert.Equal("Handle Authenticate Fail", (await Authenticate(host, ("qt-rq-tk", "unknown"))).Failure.Message);
     }
 

@@ -11,7 +11,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
     /// API控制器基类
     /// </summary>
     [ApiController]
-    [Route("{controller}/v{version:apiVersion}/{action}")]
+    [Route("[controller]/v{version:apiVersion}/[action]")]
     public abstract class BaseApiController : ControllerBase
     {
         protected BaseApiController()

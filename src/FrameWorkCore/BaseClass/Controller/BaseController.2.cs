@@ -242,7 +242,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
             {
                 if (excelFormat == "2003")
                     saveFormat = SaveFormat.Excel97To2003;
-                else
+                else if (!excelFormat.Equals("csv", StringComparison.OrdinalIgnoreCase))
                     saveFormat = SaveFormat.Xlsx;
             }
             string suffix = !String.IsNullOrEmpty(excelFormat) ? (excelFormat == "2003" ? ".xls" : ".xlsx") : ".xls";//若果在进入系统时没有加载Excel格式，那么采用默认的.xls格式

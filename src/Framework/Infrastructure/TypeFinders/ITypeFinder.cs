@@ -8,6 +8,8 @@ namespace Quantum.Framework.Infrastructure.TypeFinders;
 public interface ITypeFinder
 {
     IEnumerable<Type> FindClassesOfType<T>(bool onlyConcreteClasses = true);
+
+    IEnumerable<Type> FindClassesOfType(Type assignTypeFrom, bool onlyConcreteClasses = true);
 }
 
 /// <summary>
@@ -33,10 +35,15 @@ public class AppDomainTypeFinder : ITypeFinder
 
     public IEnumerable<Type> FindClassesOfType<T>(bool onlyConcreteClasses = true)
     {
+        return FindClassesOfType(typeof(T), onlyConcreteClasses);
+    }
+
+    public IEnumerable<Type> FindClassesOfType(Type assignTypeFrom, bool onlyConcreteClasses = true)
+    {
         return AppDomain.CurrentDomain.GetAssemblies()
             .Where(a => !a.IsDynamic)
             .SelectMany(GetTypes)
-            .Where(t => typeof(T).IsAssignableFrom(t) && t.IsClass && (!onlyConcreteClasses || !t.IsAbstract))
+            .Where(t => assignTypeFrom.IsAssignableFrom(t) && t.IsClass && (!onlyConcreteClasses || !t.IsAbstract))
             .ToList();
     }
 

@@ -116,6 +116,7 @@ public static class QuantumBootstraper
         {
             app.UseMiddleware<AuthenticateOnlyForWebApiMiddleware>();
         }
+        app.UseRequestLocalization();
         app.UseMiddleware<RequestLanguageMiddleware>();
         app.UseMiddleware<ScriptMiddleware>();
         if (appConfig.HostKind == AppHostKind.OpenApi)

@@ -8,6 +8,8 @@ namespace Quantum.Framework.Core.StandardLib.InternalIOC
     public interface IStandardTool
     {
         string GetAppSetting(string name);
+
+        CommonModels.DbInfo GetDbInfoByName(string name, bool isThrowExceptionOnNull = true);
     }
 
     public static class StandardToolFactory

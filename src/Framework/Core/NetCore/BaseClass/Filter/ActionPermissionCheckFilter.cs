@@ -67,7 +67,7 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.Filter
                 m.CONTROLLERNAME.Equals(controllerName, System.StringComparison.OrdinalIgnoreCase) &&
                 m.ACTIONNAME.Equals(actionName, System.StringComparison.OrdinalIgnoreCase) &&
                 (m.HTTPMETHOD == "ANY" || m.HTTPMETHOD == httpMethod)
-            ) ?? allPermissionMapDto.FindAll(m =>
+            ) is { Count: > 0 } controllerMap ? controllerMap : allPermissionMapDto.FindAll(m =>
                 m.CONTROLLERNAME == "_DEFAULT_" &&
                 m.ACTIONNAME.Equals(actionName, System.StringComparison.OrdinalIgnoreCase) &&
                 (m.HTTPMETHOD == "ANY" || m.HTTPMETHOD == httpMethod));

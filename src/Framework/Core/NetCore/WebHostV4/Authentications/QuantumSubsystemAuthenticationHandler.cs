@@ -154,7 +154,7 @@ namespace Quantum.Framework.Core.NetCore.WebHostV4.Authentications
                             else
                             {
                                 var tenantUser = tenantService.GetTenantManagerLoginUser(tokenValue);
-                                workContext.SetWorkContextIdentityForTenantManagerUser(tenantUser.Item2, tenantUser.Item3);
+                                workContext.SetWorkContextIdentityForTenantManagerUser(tenantUser.Item2, tenantUser.Item3, tenantUser.Item1);
                                 SetClaimsAuthWayInfo(workContext, claims, "TenantManagerUser set by OpenApiToken");
                             }
                             break;
@@ -209,7 +209,7 @@ namespace Quantum.Framework.Core.NetCore.WebHostV4.Authentications
                                 else
                                 {
                                     var tenantUser = tenantService.GetTenantManagerLoginUser(newToken);
-                                    workContext.SetWorkContextIdentityForTenantManagerUser(tenantUser.Item2, tenantUser.Item3);
+                                    workContext.SetWorkContextIdentityForTenantManagerUser(tenantUser.Item2, tenantUser.Item3, tenantUser.Item1);
                                     SetClaimsAuthWayInfo(workContext, claims, "TenantManagerUser set by OpenApiToken");
                                 }
                                 break;
@@ -242,7 +242,7 @@ namespace Quantum.Framework.Core.NetCore.WebHostV4.Authentications
             // A tenant manager is recognised by a non-null third tuple item.
             if (tenantManagerUser.Item3 != null)
             {
-                workContext.SetWorkContextIdentityForTenantManagerUser(tenantManagerUser.Item2, tenantManagerUser.Item3);
+                workContext.SetWorkContextIdentityForTenantManagerUser(tenantManagerUser.Item2, tenantManagerUser.Item3, tenantManagerUser.Item1);
                 SetClaimsAuthWayInfo(workContext, claims, "TenantManagerUser set by IQuantumIdentityInfoReader");
             }
             if (!workContext.Identity.IsAuthenticated)

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
+using Quantum.Framework.Infrastructure;
+using Quantum.Framework.Infrastructure.TypeFinders;
 
 namespace Quantum.Framework.Core.StandardLib.WebUI.AttributeTool
 {
@@ -10,9 +13,16 @@ namespace Quantum.Framework.Core.StandardLib.WebUI.AttributeTool
     {
         private static readonly ConcurrentDictionary<Type, object> _instances = new ConcurrentDictionary<Type, object>();
 
+        /// <summary>
+        /// For an interface or abstract type, the loaded concrete class that implements it; null when there is none.
+        /// </summary>
         public static object ResolveConvertValue(Type type)
         {
-            if (type == null || type.IsAbstract || type.IsInterface)
+            if (type != null && (type.IsAbstract || type.IsInterface))
+            {
+                type = Singleton<ITypeFinder>.Instance.FindClassesOfType(type).FirstOrDefault();
+            }
+            if (type == null)
             {
                 return null;
             }
