@@ -12,6 +12,7 @@ namespace Quantum.Framework.Core.StandardLib.WebUI.AttributeTool
     public static class ConvertValueRegister
     {
         private static readonly ConcurrentDictionary<Type, object> _instances = new ConcurrentDictionary<Type, object>();
+        private static readonly ConcurrentDictionary<Type, Type> _implementations = new ConcurrentDictionary<Type, Type>();
 
         /// <summary>
         /// For an interface or abstract type, the loaded concrete class that implements it; null when there is none.
@@ -20,7 +21,7 @@ namespace Quantum.Framework.Core.StandardLib.WebUI.AttributeTool
         {
             if (type != null && (type.IsAbstract || type.IsInterface))
             {
-                type = Singleton<ITypeFinder>.Instance.FindClassesOfType(type).FirstOrDefault();
+                type = _implementations.GetOrAdd(type, t => Singleton<ITypeFinder>.Instance.FindClassesOfType(t).FirstOrDefault());
             }
             if (type == null)
             {
