@@ -15,8 +15,8 @@ namespace Quantum.FrameWorkCore.BaseClass
 
         public ApiRequest() { }
         /// <summary>
-        /// Tries a JSON body first and falls back to form fields when the body is empty or does not
-        /// deserialize. The body must be seekable. The position is reset afterwards so later
+        /// Tries a JSON body first and falls back to the form fields of a form request when the body
+        /// is empty or does not deserialize. The body must be seekable. The position is reset afterwards so later
         /// readers still see the whole body.
         /// </summary>
         public ApiRequest(HttpContext context) {
@@ -39,7 +39,7 @@ namespace Quantum.FrameWorkCore.BaseClass
                     Data = mQuantumApiRequest.Data;
                 }
             }
-            if (string.IsNullOrEmpty(mResquestBody) || mQuantumApiRequest == null) {
+            if ((string.IsNullOrEmpty(mResquestBody) || mQuantumApiRequest == null) && context.Request.HasFormContentType) {
                 Access_Token = (string)context.Request.Form["Access_Token"];
                 Refer_Token = (string)context.Request.Form["Refer_Token"];
                 string DataString = (string)context.Request.Form["Data"];

@@ -33,7 +33,7 @@ public class ExcelOrder
     [DisplayName("状态"), ConvertValue(typeof(OrderStatusValues))]
     public string Status { get; set; }
 
-    [DisplayName("编码"), EvenLength]
+    [DisplayName("编码"), EvenLength, StringLength(4)]
     public string Code { get; set; }
 
     [DisplayName("下单时间")]
@@ -41,6 +41,24 @@ public class ExcelOrder
 
     [DisplayName("备注"), NotImport]
     public string Remark { get; set; }
+}
+
+[DisplayName("测试单据")]
+public class ExcelBill
+{
+    [PrimaryKey, DisplayName("单号")]
+    public string BillNo { get; set; }
+
+    public List<ExcelBillLine> Lines { get; set; }
+}
+
+public class ExcelBillLine
+{
+    [PrimaryKey, DisplayName("单号")]
+    public string BillNo { get; set; }
+
+    [DisplayName("物料"), StringLength(3)]
+    public string Sku { get; set; }
 }
 
 public class OrderStatusValues : IConvertValue
@@ -67,6 +85,9 @@ public class ExcelImportTestController : BaseController
         var rows = GetImportData<ExcelOrder>().Select(o => new { o.OrderNo, o.Qty, o.Status, o.Code, OrderTime = o.OrderTime.ToString("yyyy-MM-dd HH:mm:ss") });
         return Json(new { rows, errors = GetErrorData() });
     }
+
+    public ActionResult ImportedBills() =>
+        Json(new { rows = GetImportData<ExcelBill>().Select(b => b.BillNo + ":" + string.Join(",", (b.Lines ?? new()).Select(l => l.Sku))), errors = GetErrorData() });
 
     private static readonly List<ExcelOrder> Orders = new()
     {
@@ -107,14 +128,19 @@ public class ExcelImportExportTests
         return (host, client);
     }
 
-    private static byte[] Book(SaveFormat format, string sheetName, params string[][] rows)
+    private static byte[] Book(SaveFormat format, string sheetName, params string[][] rows) => Book(format, (sheetName, rows));
+
+    private static byte[] Book(SaveFormat format, params (string Name, string[][] Rows)[] sheets)
     {
         using var workbook = new Workbook();
         workbook.Worksheets.Clear();
-        var sheet = workbook.Worksheets.Add(sheetName);
-        for (int r = 0; r < rows.Length; r++)
-            for (int c = 0; c < rows[r].Length; c++)
-                sheet.Cells[r, c].PutValue(rows[r][c]);
+        foreach (var (sheetName, rows) in sheets)
+        {
+            var sheet = workbook.Worksheets.Add(sheetName);
+            for (int r = 0; r < rows.Length; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    sheet.Cells[r, c].PutValue(rows[r][c]);
+        }
         using var ms = new MemoryStream();
         workbook.Save(ms, format);
         return ms.ToArray();
@@ -126,12 +152,12 @@ public class ExcelImportExportTests
     private static string[] Row(Worksheet sheet, int row) =>
         Enumerable.Range(0, sheet.Cells.MaxDataColumn + 1).Select(c => sheet.Cells[row, c].StringValue).ToArray();
 
-    private static Task<HttpResponseMessage> Upload(HttpClient client, string action, byte[] file, string fileName, string typeName = null) =>
+    private static Task<HttpResponseMessage> Upload(HttpClient client, string action, byte[] file, string fileName, string typeName = null, string businessAction = "ExcelImportTest/Imported") =>
         client.PostAsync(action, new MultipartFormDataContent
         {
             { new ByteArrayContent(file), "files", fileName },
             { new StringContent("g-" + fileName), "guid" },
-            { new StringContent("ExcelImportTest/Imported"), "businessAction" },
+            { new StringContent(businessAction), "businessAction" },
             { new StringContent(typeName ?? TypeName), "typeName" }
         });
 
@@ -213,11 +239,13 @@ public class ExcelImportExportTests
         // cell faults: the rows still import, each row's messages are kept under its key
         var body = await Imported(client, await Upload(client, "Base/SaveImportData", Book(SaveFormat.Xlsx, "测试订单", Header,
             new[] { "B1", "x", "新建", "abc", "2015-01-01" },
-            new[] { "B2", "1", "作废", "ab", "2015-13-45" }), "faults.xlsx"));
+            new[] { "B2", "1", "作废", "ab", "2015-13-45" },
+            new[] { "B3", "1", "新建", "abcdef", "2015-01-01" }), "faults.xlsx"));
         var errors = (JObject)V(body, "errors");
+        Assert.Equal("工作薄测试订单的编码列值字符长度不能超过4个", (string)errors["B3"]);
         Assert.Equal("工作薄测试订单的数量列值类型必须为数字或带有小数点数字工作薄测试订单的编码列长度须为偶数", (string)errors["B1"]);
         Assert.Equal("工作薄测试订单的状态列值作废不合法,只能填写新建,完成。如果允许输入多个值,请使用英文逗号分隔工作薄测试订单的下单时间列值类型必须为日期格式，如：2015-01-01. ", (string)errors["B2"]);
-        Assert.Equal(2, ((JArray)V(body, "rows")).Count);
+        Assert.Equal(3, ((JArray)V(body, "rows")).Count);
 
         // an empty key cell, an unknown column, a missing sheet, a sheet with no rows
         Assert.Contains("工作簿中存在主键为空的行，请检查", await Fault(await Upload(client, "Base/SaveImportData",
@@ -230,9 +258,9 @@ public class ExcelImportExportTests
             Book(SaveFormat.Xlsx, "测试订单", Header), "empty.xlsx")));
     }
 
-    private static QtImportSetting Field(string id, string name, int seq, string primary = "N") => new()
+    private static QtImportSetting Field(string id, string name, int seq, string primary = "N", string template = "TPL1", string type = nameof(ExcelOrder), string subType = null, string sheet = null) => new()
     {
-        ImportType = nameof(ExcelOrder), ImportSubType = nameof(ExcelOrder), ImportOperation = "Import", ImportTemplateID = "TPL1",
+        ImportType = type, ImportSubType = subType ?? type, ImportSheetName = sheet, ImportOperation = "Import", ImportTemplateID = template,
         ImportFieldID = id, ImportFieldName = name, ImportSeqNo = seq, IsImport = "Y", IsImportPrimaryField = primary, IsImportMust = "N"
     };
 
@@ -253,6 +281,39 @@ public class ExcelImportExportTests
 
             CacheManager.GetCache().Set(key, new List<QtImportSetting> { Field("OrderNo", "订单号", 1, "Y"), Field("Qty", "件数", 2), Field("Code", "件数", 3) });
             Assert.Contains("列名[件数]重复", await Fault(await Upload(client, "Base/SaveImportDataBySetting", file, "dup.xlsx")));
+
+            // two templates that both match a single sheet, neither naming it: the first one reads it, and checks the text length
+            CacheManager.GetCache().Set(key, new[] { "TPL1", "TPL2" }.SelectMany(t => new[] { Field("OrderNo", "订单号", 1, "Y", t), Field("Code", "编码", 2, template: t) }).ToList());
+            body = await Imported(client, await Upload(client, "Base/SaveImportDataBySetting",
+                Book(SaveFormat.Xlsx, "测试订单", new[] { "订单号", "编码" }, new[] { "T1", "abcdef" }), "two.xlsx"));
+            Assert.Equal("工作薄测试订单的编码列值字符长度不能超过4个", (string)((JObject)V(body, "errors"))["T1"]);
+        }
+        finally
+        {
+            CacheManager.GetCache().Set<string>(key, null);
+        }
+    }
+
+    [Fact]
+    public async Task Import_by_setting_joins_the_detail_sheet_to_its_master_by_the_key_it_names()
+    {
+        var (host, client) = await StartSignedIn();
+        await using var _ = host;
+        var key = User.TTID + User.WHID + "QtImportSetting";
+        CacheManager.GetCache().Set(key, new List<QtImportSetting>
+        {
+            Field("BillNo", "单号", 1, "Y", type: nameof(ExcelBill), sheet: "单据"),
+            Field("BillNo", "单号", 1, "Y", type: nameof(ExcelBill), subType: nameof(ExcelBillLine), sheet: "明细"),
+            Field("Sku", "物料", 2, type: nameof(ExcelBill), subType: nameof(ExcelBillLine), sheet: "明细")
+        });
+        try
+        {
+            var file = Book(SaveFormat.Xlsx, ("单据", new[] { new[] { "单号" }, new[] { "D1" }, new[] { "D2" } }),
+                ("明细", new[] { new[] { "单号", "物料" }, new[] { "D1", "m1" }, new[] { "D1", "m2" }, new[] { "D2", "m345" } }));
+            var body = await Imported(client, await Upload(client, "Base/SaveImportDataBySetting", file, "bill.xlsx",
+                typeof(ExcelBill).AssemblyQualifiedName, "ExcelImportTest/ImportedBills"));
+            Assert.Equal(new[] { "D1:m1,m2", "D2:m345" }, ((JArray)V(body, "rows")).Select(r => (string)r).ToArray());
+            Assert.Equal("工作薄明细的物料列值字符长度不能超过3个", (string)((JObject)V(body, "errors"))["D2"]);
         }
         finally
         {
@@ -356,6 +417,9 @@ public class ExcelImportExportTests
         Assert.Equal(new[] { "c" }, controller.GetPrimaryKeyListBySetting(model, typeof(KeyModel), "STRING", new Dictionary<string, string> { ["C"] = "" }));
         // a type with no primary key gives an empty key
         Assert.Equal(new[] { "" }, controller.GetPrimaryKeyListBySetting(new ExcelImportExportTests(), typeof(ExcelImportExportTests), "STRING", null));
+
+        // with no key map a null value counts as empty text
+        Assert.Equal(new[] { "a,,," }, controller.GetKeyListBySetting(new KeyModel { A = "a" }, typeof(KeyModel), "STRING", null));
 
         var empty = new KeyModel { B = "b" };
         Assert.Throws<BusinessException>(() => controller.GetKeyListBySetting(empty, typeof(KeyModel), "STRING", map));

@@ -106,12 +106,13 @@ public class UserFilterTests
         var byReferToken = await Post("Who", "{\"Access_Token\":\"unknown\",\"Refer_Token\":\"" + token + "\"}");
         var byForm = await host.Client.PostAsync("UserFilterApiProbe/v1/Who", new FormUrlEncodedContent(new Dictionary<string, string> { ["Access_Token"] = token }));
         var none = await Post("Who", "{}");
+        var bodyless = await host.Client.PostAsync("UserFilterApiProbe/v1/Who", null);
         var unknown = await Post("Who", "{\"Access_Token\":\"unknown-" + Guid.NewGuid() + "\"}");
 
         Assert.Equal("T1/U1", byToken.Trim('"'));
         Assert.Equal("T1/U1", byReferToken.Trim('"'));
         Assert.Equal("T1/U1", (await byForm.Content.ReadAsStringAsync()).Trim('"'));
-        foreach (var refused in new[] { JObject.Parse(none), JObject.Parse(unknown) })
+        foreach (var refused in new[] { JObject.Parse(none), JObject.Parse(unknown), JObject.Parse(await bodyless.Content.ReadAsStringAsync()) })
         {
             Assert.False((bool)refused["flag"]);
             Assert.Equal("Not Login", (string)refused["msg"]);

@@ -140,7 +140,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
         public ActionResult DownloadByFileName(string srouceFileName, string downloadFileName)
         {
             //根据文件名获取文件内容
-            byte[] result = QuantumFtp.StaticDownLoadBytes(FtpInfo.GetDefault(), srouceFileName);
+            byte[] result = QuantumFtp.StaticDownLoadBytes(FtpInfo.GetDefault(), Path.GetFileName(srouceFileName));
             return File(result, "application/octet-stream", downloadFileName);     //FileContentResult
         }
 
@@ -212,7 +212,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
        
                 using (MemoryStream ms = ExportExcelWithAspose<T>(list, fileName, out String filedName, dt, typeName,saveFormat))
                 {
-                    return File(ms.ToArray(), contentType, Path.ChangeExtension(fileName, suffix));
+                    return File(ms.ToArray(), contentType, Path.ChangeExtension(filedName, suffix));
                 }
 
             }

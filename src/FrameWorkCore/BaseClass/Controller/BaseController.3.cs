@@ -133,7 +133,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
 
                             tempList = listImportSetting.Where(q => templateIDs.Contains(q.ImportTemplateID) && q.ImportSheetName == currentWorksheetName).Select(src => src.ImportTemplateID).ToList();
 
-                            listImportSetting = listImportSetting.Where(q => q.ImportTemplateID == tempList[0]).ToList();
+                            listImportSetting = listImportSetting.Where(q => q.ImportTemplateID == (tempList.Count > 0 ? tempList[0] : templateIDs[0])).ToList();
                         }
                         else
                         {
@@ -288,7 +288,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                     }
                                 }
                                 //添加明细需要的主键和关键字段
-                                bool IsMatch = true;
+                                bool IsMatch = !dicKey.Keys.Any(dicSubTableImportField.ContainsKey);
                                 foreach (KeyValuePair<string, string> dicPrimaryKeyItem in dicPrimaryKey)
                                 {
                                     // 检查dicPrimaryKeyItem的键是否不在子表设置中，并且在子表属性集合中找到匹配的属性名
@@ -355,7 +355,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                         //校验单据建议所有的导入数据都
                                         CheckImportDataBySetting(listInstance, listImportSetting, subTable);
                                         // 获取子表主键   
-                                        subTable.GetProperties().First(a =>
+                                        subTable.GetProperties().FirstOrDefault(a =>
                                             ReflectionTool.GetCustomAttributeEx<PrimaryKeyAttribute>(a, "PrimaryKeyAttribute") != null);
                                         // 新建一个字典对象itemSheetDic
                                         Dictionary<string, IList> itemSheetDic = new Dictionary<string, IList>();
@@ -462,7 +462,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                     // 获取工作簿里的数据，按主键或关键字去重后赋值给主表
                                     List<object> listItemObjTem = new List<object>();
                                     List<object> listItemObj = new List<object>();
-                                    if (listItemObj != null && subTableWorkSheet.Cells.MaxDataRow > 0)
+                                    if (listItemObj != null && subTableWorkSheet != null && subTableWorkSheet.Cells.MaxDataRow > 0)
                                     {
                                         SetDataByWorkSheetSetting(listItemObj, dicIndex, subTable, subTableWorkSheet, dicSubTableImportField, "",
                                             type, dicImportField, dicKey, dicPrimaryKey);

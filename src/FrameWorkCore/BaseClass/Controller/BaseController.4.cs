@@ -110,6 +110,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                                  where s.SYS_MODULE_VALUE != templateSet.SYS_MODULE_VALUE
                                                  where s.SYS_MODULE_VALUE.Split(',')[0] == childFullName
                                                  select s).ToList<TemplateSetDetail>();
+                        if (templateSetDetailList.Count == 0) continue;
                         Type child_type = Type.GetType(templateSetDetailList[0].SYS_MODULE_VALUE);
                         Aspose.Cells.Worksheet child_worksheet = workbook.Worksheets[templateSetDetailList[0].IMPORT_SHEET_NAME];
                         PropertyInfo[] list_child_PropertyInfo = ReflectionTool.GetPropertyInfosFromCache(child_type);

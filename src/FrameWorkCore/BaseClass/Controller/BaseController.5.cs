@@ -41,8 +41,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                 foreach (var field in frieldList)
                 {
                     var value = field.GetValue(obj); 
-                    // With no key map every property counts, and value.ToString() is called even
-                    // when the value is null.
+                    // With no key map every property counts; a null value counts as empty text.
                     if (dicKeyfield != null && dicKeyfield.Count > 0)
                     {
                         if (value != null && value.ToString() != "" && dicKeyfield.ContainsKey(field.Name))
@@ -56,9 +55,9 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                     }
                     else
                     {
-                        if (objecttype.ToUpper() == "LIST") { keyList.Add(value.ToString()); }
+                        if (objecttype.ToUpper() == "LIST") { keyList.Add(Convert.ToString(value)); }
                         else
-                        { keyStr += value.ToString() + ",";}
+                        { keyStr += Convert.ToString(value) + ",";}
                     }
                 }
                 //验证
@@ -433,11 +432,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                             if (oldType.IsGenericType ? Nullable.GetUnderlyingType(oldType).Name == "String" : oldType.Name == "String")
                                             {
                                                 int maxLength = AttrTool.GetStringLengthFromAttribute(null, pro, type);
-                                                // The length limit is only enforced when the value
-                                                // has fewer than two characters that are not line
-                                                // breaks; a longer value passes this check whatever
-                                                // its length.
-                                                if (maxLength > 0 && value.Length > maxLength && Regex.Matches(value, ".").Count < 2)
+                                                if (maxLength > 0 && value.Length > maxLength)
                                                 {
                                                     error += string.Format(C.R("工作薄{0}的{1}列值字符长度不能超过{2}个"), worksheet.Name, name, maxLength);
                                                 }
@@ -479,7 +474,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                             if (pro.PropertyType.IsGenericType ? Nullable.GetUnderlyingType(pro.PropertyType).Name == "String" : pro.PropertyType.Name == "String")
                             {
                                 int maxLength = AttrTool.GetStringLengthFromAttribute(null, pro, type);
-                                if (maxLength > 0 && value.Length > maxLength && Regex.Matches(value, ".").Count < 2)
+                                if (maxLength > 0 && value.Length > maxLength)
                                 {
                                     error += string.Format(C.R("工作薄{0}的{1}列值字符长度不能超过{2}个"), worksheet.Name, name, maxLength);
                                 }

@@ -216,7 +216,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                         else if ((propertyType.IsGenericType ? Nullable.GetUnderlyingType(propertyType) : propertyType).Name == "String")
                                         {
                                             int maxLength = AttrTool.GetStringLengthFromAttribute(null, property, type);
-                                            if ((maxLength > 0) && (cellValue.Length > maxLength) && (Regex.Matches(cellValue, ".").Count < 2))
+                                            if ((maxLength > 0) && (cellValue.Length > maxLength))
                                             {
                                                 rowError = rowError + string.Format(C.R("工作薄{0}的{1}列值字符长度不能超过{2}个"), worksheet.Name, name, maxLength);
                                             }
@@ -244,7 +244,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                             else if ((propertyType.IsGenericType ? Nullable.GetUnderlyingType(propertyType) : propertyType).Name == "String")
                             {
                                 int maxLength = AttrTool.GetStringLengthFromAttribute(null, property, type);
-                                if ((maxLength > 0) && (cellValue.Length > maxLength) && (Regex.Matches(cellValue, ".").Count < 2))
+                                if ((maxLength > 0) && (cellValue.Length > maxLength))
                                 {
                                     rowError = rowError + string.Format(C.R("工作薄{0}的{1}列值字符长度不能超过{2}个"), worksheet.Name, name, maxLength);
                                 }

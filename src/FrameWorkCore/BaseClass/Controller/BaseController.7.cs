@@ -96,7 +96,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                 string errStr = "";
                 object model = Activator.CreateInstance(type);
                 //临时存储主实体键值的字典
-                var orderKeyDic = orderKeyList.ToDictionary(key => key, key => key);
+                var orderKeyDic = (orderKeyList ?? new List<string>()).ToDictionary(key => key, key => key);
                 for (int i = 0; i < settingList.Count; i++)
                 {
                     string setLogic = settingList[i];
@@ -278,10 +278,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                             int length = AttrTool.GetStringLengthFromAttribute(null, propertyInfo, type);
                             if (length > 0)
                             {
-                                // The second condition never holds for text of two or more
-                                // characters, so in practice the length error can only fire for
-                                // very short values.
-                                if (value.Length > length && Regex.Matches(value, ".").Count < 2)
+                                if (value.Length > length)
                                 {
                                     errStr += string.Format(C.R("工作薄{0}的{1}列值字符长度不能超过{2}个"), worksheet.Name, setLogic, length);
                                 }

@@ -20,9 +20,9 @@ namespace Quantum.FrameWorkCore.BaseClass.Filter
         {
             get
             {
-                // An entry with a null ErrorMessage and a null Exception makes this throw, so
+                // An entry with an empty ErrorMessage and a null Exception makes this throw, so
                 // every entry needs one or the other.
-                return $"Model Validate Error, {string.Join(",", ValidateMessage.Select(x => $"{x.Key}: {x.Value.ErrorMessage ?? x.Value.Exception.FullMessage()}"))}";
+                return $"Model Validate Error, {string.Join(",", ValidateMessage.Select(x => $"{x.Key}: {(string.IsNullOrEmpty(x.Value.ErrorMessage) ? x.Value.Exception.FullMessage() : x.Value.ErrorMessage)}"))}";
             }
         }
 
