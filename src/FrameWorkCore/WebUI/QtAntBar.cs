@@ -146,13 +146,13 @@ namespace Quantum.FrameWorkCore.WebUI
                                 // converted.
                                 q.showstartdate = showstartdate = TimeZoneInfo.ConvertTime(DateTimeOffset, TimeZoneInfo.Local, TimeZoneHelper.FindSystemTimeZoneByAnyId(userObj.SHOW_TIME_ZONE)).ToString("yyyy-MM-dd HH:mm:ss");
                             }
+                        }
 
-                            //增加时间格式化
-                            DateTime showTempStart;
-                            if (DateTime.TryParse(showstartdate, out showTempStart))
-                            {
-                                showstartdate = showTempStart.ToString(userObj.GetUserDateTimeFormat());
-                            }
+                        //增加时间格式化
+                        DateTime showTempStart;
+                        if (DateTime.TryParse(showstartdate, out showTempStart))
+                        {
+                            showstartdate = showTempStart.ToString(userObj.GetUserDateTimeFormat());
                         }
 
 

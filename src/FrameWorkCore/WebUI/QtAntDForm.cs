@@ -898,9 +898,9 @@ span[data-valmsg-for],
 /* PC端专用样式 */
 
 /* 长文本控件占满整行 */
-.ant-form-item[propName*=""DESC""] .ant-form-grid,
-.ant-form-item[propName*=""REMARK""] .ant-form-grid,
-.ant-form-item[propName*=""NOTE""] .ant-form-grid {
+.ant-form-item[propName*=""DESC""],
+.ant-form-item[propName*=""REMARK""],
+.ant-form-item[propName*=""NOTE""] {
     grid-column: 1 / -1;
 }
 
@@ -1207,7 +1207,7 @@ QtAntForm.validateNumericInput = function(input) {
         var stepValue = parseFloat(step);
         if (!isNaN(stepValue)) {
             var remainder = numValue % stepValue;
-            if (Math.abs(remainder) > 0.0001) { // 允许浮点数精度误差
+            if (Math.abs(remainder) > 0.0001 && Math.abs(stepValue) - Math.abs(remainder) > 0.0001) { // 允许浮点数精度误差
                 isValid = false;
             }
         }
@@ -1281,7 +1281,7 @@ QtAntForm.initMultiSelect = function(fieldName, maxSelected, width, isReadonly) 
             
             var $checkbox = $('<input type=""checkbox"" class=""ant-multiselect-option-checkbox""' + 
                 (isSelected ? ' checked' : '') + ' />');
-            var $label = $('<span>' + text + '</span>');
+            var $label = $('<span></span>').text(text);
             
             $dropdownOption.append($checkbox).append($label);
             $dropdownOption.data('value', value);
@@ -1328,7 +1328,7 @@ QtAntForm.initMultiSelect = function(fieldName, maxSelected, width, isReadonly) 
             // 显示标签
             selectedTexts.forEach(function(text, index) {
                 var $tag = $('<span class=""ant-multiselect-tag""></span>');
-                var $tagText = $('<span class=""ant-multiselect-tag-text"">' + text + '</span>');
+                var $tagText = $('<span class=""ant-multiselect-tag-text""></span>').text(text);
                 var $closeBtn = $('<button type=""button"" class=""ant-multiselect-tag-close"">×</button>');
                 
                 $closeBtn.data('value', selectedValues[index]);
@@ -1339,7 +1339,7 @@ QtAntForm.initMultiSelect = function(fieldName, maxSelected, width, isReadonly) 
             // 显示前2个标签 + 剩余数量
             for (var i = 0; i < 2; i++) {
                 var $tag = $('<span class=""ant-multiselect-tag""></span>');
-                var $tagText = $('<span class=""ant-multiselect-tag-text"">' + selectedTexts[i] + '</span>');
+                var $tagText = $('<span class=""ant-multiselect-tag-text""></span>').text(selectedTexts[i]);
                 var $closeBtn = $('<button type=""button"" class=""ant-multiselect-tag-close"">×</button>');
                 
                 $closeBtn.data('value', selectedValues[i]);
@@ -1375,7 +1375,7 @@ QtAntForm.initMultiSelect = function(fieldName, maxSelected, width, isReadonly) 
         
         $dropdown.css({
             position: 'fixed',
-            top: buttonRect.bottom + 'px',
+            top: (top - window.pageYOffset) + 'px',
             left: buttonRect.left + 'px',
             width: width + 'px',
             'min-width': width + 'px'

@@ -1018,9 +1018,9 @@ namespace Quantum.FrameWorkCore.WebUI
             js.AppendLine("");
             js.AppendLine("    // 📊 第二步：查询总数");
             js.AppendLine("    function loadTotalCountStep2(page, pageSize, sortField, sortOrder) {");
-            // While a count request is outstanding, further calls return at once. If the user
-            // pages again before the count returns, the totals shown come from the first request.
-            js.AppendLine("        if (config.isLoadingTotal) return; // 防止重复请求");
+            // Each call numbers its request. If the user pages again before the count returns,
+            // only the newest request's answer sets the totals.
+            js.AppendLine("        const totalRequestId = config.totalRequestId = (config.totalRequestId || 0) + 1;");
             js.AppendLine("        config.isLoadingTotal = true;");
             js.AppendLine("        ");
             js.AppendLine("        const params = new URLSearchParams();");
@@ -1045,6 +1045,7 @@ namespace Quantum.FrameWorkCore.WebUI
             js.AppendLine("        })");
             js.AppendLine("        .then(response => response.json())");
             js.AppendLine("        .then(data => {");
+            js.AppendLine("            if (totalRequestId !== config.totalRequestId) return;");
             js.AppendLine("            // 📊 更新准确的分页信息");
             // records is read as the total row count and total as the page count. Either one
             // missing becomes 0.
@@ -1057,6 +1058,7 @@ namespace Quantum.FrameWorkCore.WebUI
             js.AppendLine("        })");
             js.AppendLine("        .catch(error => {");
             js.AppendLine("            console.error('总数查询失败:', error);");
+            js.AppendLine("            if (totalRequestId !== config.totalRequestId) return;");
             js.AppendLine("            config.isLoadingTotal = false;");
             js.AppendLine("            // 总数查询失败不影响数据显示，静默处理");
             // After a failed count, the totals stay at 0 from step 1. The label then shows a total
@@ -1072,11 +1074,12 @@ namespace Quantum.FrameWorkCore.WebUI
             js.AppendLine("        tbody.innerHTML = '';");
             js.AppendLine("        ");
             // A missing or empty rows array shows the empty message and returns early. No
-            // selection events are bound, and the header checkbox is not reset on this path.
+            // selection events are bound, but the header checkbox is reset.
             js.AppendLine("        if (!data.rows || data.rows.length === 0) {");
             js.AppendLine("            const emptyRow = document.createElement('tr');");
             js.AppendLine($"            emptyRow.innerHTML = '<td colspan=\"100%\" style=\"text-align: center; padding: 20px; color: #999;\">{C.R("暂无数据")}</td>';");
             js.AppendLine("            tbody.appendChild(emptyRow);");
+            js.AppendLine("            resetHeaderCheckboxState();");
             js.AppendLine("            return;");
             js.AppendLine("        }");
             js.AppendLine("        ");
@@ -1144,12 +1147,12 @@ namespace Quantum.FrameWorkCore.WebUI
             js.AppendLine("                            console.error(`Formatter '${column.formatter}' error:`, error);");
             // If a formatter throws, the raw value is shown as text, so one bad cell does not stop
             // the rest of the rows.
-            js.AppendLine("                            td.textContent = cellValue || '';");
+            js.AppendLine("                            td.textContent = cellValue == null ? '' : cellValue;");
             js.AppendLine("                        }");
             js.AppendLine("                    } else {");
             js.AppendLine("                        // 📝 默认文本显示");
-            // Any falsy value, including 0 and false, renders as an empty cell.
-            js.AppendLine("                        td.textContent = cellValue || '';");
+            // Only null or undefined renders as an empty cell; 0 and false are shown.
+            js.AppendLine("                        td.textContent = cellValue == null ? '' : cellValue;");
             js.AppendLine("                    }");
             js.AppendLine("                    ");
             js.AppendLine("                    tr.appendChild(td);");
@@ -1368,7 +1371,7 @@ namespace Quantum.FrameWorkCore.WebUI
             js.AppendLine("        });");
             js.AppendLine("        ");
             js.AppendLine("        // ESC键关闭弹窗");
-            js.AppendLine("        document.addEventListener('keydown', function(e) {");
+            js.AppendLine("        document.addEventListener('keydown', overlay.onEscKey = function(e) {");
             js.AppendLine("            if (e.key === 'Escape') {");
             js.AppendLine("                closeCustomAlert();");
             js.AppendLine("            }");
@@ -1380,6 +1383,7 @@ namespace Quantum.FrameWorkCore.WebUI
             // Only the first overlay in the document is removed.
             js.AppendLine("        const overlay = document.querySelector('.custom-alert-overlay');");
             js.AppendLine("        if (overlay) {");
+            js.AppendLine("            document.removeEventListener('keydown', overlay.onEscKey);");
             js.AppendLine("            overlay.remove();");
             js.AppendLine("        }");
             js.AppendLine("    };");
@@ -1519,7 +1523,7 @@ namespace Quantum.FrameWorkCore.WebUI
             js.AppendLine("    // 🎨 更新排序图标状态");
             js.AppendLine("    function updateSortIcons(sortField, sortOrder) {");
             js.AppendLine("        // 清除所有排序图标的活跃状态");
-            js.AppendLine("        const allSortIcons = document.querySelectorAll('.sort-icon');");
+            js.AppendLine($"        const allSortIcons = document.querySelectorAll('#{gridId}_container .sort-icon');");
             js.AppendLine("        allSortIcons.forEach(icon => {");
             js.AppendLine("            icon.classList.remove('sort-asc', 'sort-desc');");
             js.AppendLine("        });");
@@ -1528,7 +1532,7 @@ namespace Quantum.FrameWorkCore.WebUI
             js.AppendLine("        if (sortField) {");
             // The icon is found through the data-field attribute written with the header. Field
             // names must therefore be usable inside this selector.
-            js.AppendLine("            const currentIcon = document.querySelector(`.sort-icon[data-field=\"${sortField}\"]`);");
+            js.AppendLine("            const currentIcon = document.querySelector(`#${config.gridId}_container .sort-icon[data-field=\"${sortField}\"]`);");
             js.AppendLine("            if (currentIcon) {");
             js.AppendLine("                currentIcon.classList.add(sortOrder === 'asc' ? 'sort-asc' : 'sort-desc');");
             js.AppendLine("            }");

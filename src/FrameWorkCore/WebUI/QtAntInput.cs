@@ -194,8 +194,8 @@ namespace Quantum.FrameWorkCore.WebUI
             if (attr.DropDownListIsNeedEmpty)
             {
                 // The blank option is added first, so it stays at the top ahead of the converted
-                // options.
-                html.Append("<option value=\"\"> </option>");
+                // options. A readonly select disables it like the unselected options below.
+                html.Append($"<option value=\"\"{(roAttr != "" ? " disabled=\"disabled\"" : "")}> </option>");
             }
 
             // 添加实体中定义的选项
@@ -204,12 +204,12 @@ namespace Quantum.FrameWorkCore.WebUI
             // 获取转换后的默认值（从options中）
             string convertedDefaultValue = string.Empty;
             // A "DefaultValue" entry is taken out of the options before the loop so it is never
-            // rendered as a choice.
+            // rendered as a choice; on a new record it becomes the pre-selected key.
             if (htmlHelper.ViewData.Model == null && options.ContainsKey("DefaultValue"))
             {
                 convertedDefaultValue = options["DefaultValue"];
-                options.Remove("DefaultValue");
             }
+            options.Remove("DefaultValue");
 
             foreach (var option in options)
             {
@@ -226,7 +226,10 @@ namespace Quantum.FrameWorkCore.WebUI
                     // value's ToString().
                     optionsSelected = option.Key == v ? " selected=\"selected\"" : "";
                 }
-                html.Append($"<option value=\"{option.Key}\"{optionsSelected}>{option.Value}</option>");
+                // Browsers ignore readonly on a select, so a readonly select disables every option
+                // but the selected one.
+                string disabledAttr = roAttr != "" && optionsSelected == "" ? " disabled=\"disabled\"" : "";
+                html.Append($"<option value=\"{WebUtility.HtmlEncode(option.Key)}\"{optionsSelected}{disabledAttr}>{WebUtility.HtmlEncode(option.Value)}</option>");
             }
 
             html.Append("</select>");
@@ -263,7 +266,9 @@ namespace Quantum.FrameWorkCore.WebUI
             string requiredAttr = isRequired ? " required" : "";
 
             // A checked box posts "Y". An unchecked box posts nothing under HTML form rules.
-            return $"<input type=\"checkbox\" id=\"{pi.Name}\" name=\"{pi.Name}\" value=\"Y\" class=\"ant-checkbox\"{checkedAttr}{roAttr}{requiredAttr} />";
+            // Browsers ignore readonly on a checkbox, so a readonly box cancels its own click.
+            string roClickAttr = roAttr != "" ? " onclick=\"return false;\"" : "";
+            return $"<input type=\"checkbox\" id=\"{pi.Name}\" name=\"{pi.Name}\" value=\"Y\" class=\"ant-checkbox\"{checkedAttr}{roAttr}{roClickAttr}{requiredAttr} />";
         }
 
         /// <summary>
@@ -275,8 +280,8 @@ namespace Quantum.FrameWorkCore.WebUI
             string v = model?.ToString() ?? "";
 
             string roAttr = GetReadonlyAttribute(htmlHelper, attr);
-            // The format defaults to yyyy-MM-dd and is used for both the value text and the
-            // placeholder.
+            // The format defaults to yyyy-MM-dd and is used for the placeholder only: a date
+            // input takes its value as yyyy-MM-dd whatever the format.
             string format = !string.IsNullOrEmpty(attr.DateTimeFormat) ? attr.DateTimeFormat : "yyyy-MM-dd";
             string placeholderAttr = " placeholder=\"" + format + "\"";
             string requiredAttr = isRequired ? " required" : "";
@@ -286,7 +291,7 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 // DateTime.TryParse uses the current culture. A value it cannot parse is passed
                 // through unchanged.
-                v = dt.ToString(format);
+                v = dt.ToString("yyyy-MM-dd");
             }
 
             return $"<input type=\"date\" id=\"{pi.Name}\" name=\"{pi.Name}\" value=\"{WebUtility.HtmlEncode(v)}\" class=\"ant-picker\"{roAttr}{placeholderAttr}{requiredAttr} />";
@@ -393,7 +398,7 @@ namespace Quantum.FrameWorkCore.WebUI
                 // Selection uses an exact, case-sensitive match of each dictionary key against the
                 // split values.
                 string o_selected = selectedValues.Contains(item.Key) ? " selected=\"selected\"" : "";
-                html.Append($"<option value=\"{item.Key}\"{o_selected}>{item.Value}</option>");
+                html.Append($"<option value=\"{WebUtility.HtmlEncode(item.Key)}\"{o_selected}>{WebUtility.HtmlEncode(item.Value)}</option>");
             }
 
             html.Append("</select>");
@@ -467,17 +472,14 @@ $(function() {{
 
             if (convertAttr != null)
             {
-                // The argument true is passed so the converted dictionary excludes the
-                // DefaultValue key.
-                var convertedDict = convertAttr.GetKeyNameDictionary(true); // 传递true来排除DefaultValue键
+                // The argument true is passed, as QtTextInput's select does, so the converted
+                // dictionary keeps the DefaultValue key; AntSelect reads it and takes it out.
+                var convertedDict = convertAttr.GetKeyNameDictionary(true);
                 foreach (var kvp in convertedDict)
                 {
                     // TryAdd keeps the first entry when keys repeat, instead of throwing.
                     dict.TryAdd(kvp.Key, kvp.Value);
                 }
-
-                // 移除可能存在的DefaultValue键，确保不会被当作选项渲染
-                dict.Remove("DefaultValue");
             }
 
             // The returned dictionary is a fresh copy, so callers may remove keys from it without

@@ -206,7 +206,7 @@ namespace Quantum.FrameWorkCore.WebUI
                     }
                 }
                 SBHtml.Append("<input type=\"hidden\" name=\"" + WebUtility.HtmlEncode(name) + "\" id=\"" + WebUtility.HtmlEncode(name) + "\" value=\"" + WebUtility.HtmlEncode(value) + "\">");
-                SBHtml.Append("<div style=\"clear:both;\">");
+                SBHtml.Append("<div style=\"clear:both;\"></div>");
             }
             return new HtmlString(SBHtml.ToString());
         }

@@ -188,9 +188,8 @@ namespace Quantum.FrameWorkCore.WebUI
 
 
             }
-            // This looks at every parameter, not only the rendered ones, so the "more" menu is
-            // emitted whenever any button is IsDefaultHidden.
-            if (para.Where(a => a.IsDefaultHidden).ToList().Any())
+            // The "more" menu is emitted only when at least one hidden button was rendered into it.
+            if (sbMore.Length > 0)
             {
                 sbResult.Append("<div class='dropdown more k-button'  ><button  id='btnMore' name='btnMore' type='button' class='dropdownMenu' data-toggle='dropdown' aria-haspopup='true' aria-expanded='true' >" + C.R("更多") + "<span class='caret'></span></button>");
                 sbResult.Append("<ul class='dropdown-menu'>");
@@ -491,7 +490,7 @@ namespace Quantum.FrameWorkCore.WebUI
                     }
                     // Without a UdfModel key the key is read through the OraModel entity, and then
                     // through the ValidateModel entity if that gives nothing.
-                    primaryKey = TryGetKey(attrOraModel.DbContext, attrOraModel.OraModel, obj);
+                    primaryKey = attrOraModel == null ? "" : TryGetKey(attrOraModel.DbContext, attrOraModel.OraModel, obj);
                     if (string.IsNullOrEmpty(primaryKey) && validateModel != null)
                     {
                         primaryKey = TryGetKey(validateModel.DbContext, validateModel.OraModel, obj);

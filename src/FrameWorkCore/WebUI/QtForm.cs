@@ -256,9 +256,10 @@ namespace Quantum.FrameWorkCore.WebUI
             StringBuilder sb = new StringBuilder();
             if (udfParams.udfBool)
             {
-                // With no per-user settings, every property marked not displayed is emitted inside
+                // With no per-user settings, or settings the groups do not follow (no model
+                // attribute and no guid), every property marked not displayed is emitted inside
                 // the hidden list so its value still posts back.
-                if (udfParams.thisEditUdf == null || !udfParams.thisEditUdf.Any())
+                if (udfParams.thisEditUdf == null || !udfParams.thisEditUdf.Any() || (udfParams.udfAttr == null && udfParams.udfAttrForDTO == null && string.IsNullOrEmpty(fromGuid)))
                 {
                     if (modelContainIsDisplay.Any())
                     {
@@ -759,9 +760,9 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
                 }
                 if (!string.IsNullOrWhiteSpace(controlItem))
                 {
-                    // oraDisplayType is stripped as a bare word, which leaves an empty attribute
-                    // name in the li for these lines.
-                    var item = GroupContentItem.Replace("$propName$", listRecordSetLine[i].Name).Replace("$cnName$", listRecordSetLine[i].DisplayName).Replace("$style$", "").Replace("$className$", "").Replace("oraDisplayType", "").Replace("$inputHtml$", controlItem);
+                    // The $oraDisplayType$ placeholder is emptied, so these lines carry an empty
+                    // oraDisplayType attribute.
+                    var item = GroupContentItem.Replace("$propName$", listRecordSetLine[i].Name).Replace("$cnName$", listRecordSetLine[i].DisplayName).Replace("$style$", "").Replace("$className$", "").Replace("$oraDisplayType$", "").Replace("$inputHtml$", controlItem);
                     // Add throws on a duplicate name, so record-set line names must be unique and
                     // must not match a later property name.
                     dicAllControl.Add(listRecordSetLine[i].Name, item);

@@ -78,13 +78,13 @@ namespace Quantum.FrameWorkCore.WebUI
                 var QtImportTemplateList = Cache.CacheManager.GetCache().Get<List<QtImportTemplate>>(key);
                 if (QtImportTemplateList != null)
                 {
-                    // Only templates whose ImportOperation is "Import" count, and a list that is
-                    // empty after this filter falls back to the plain control below.
+                    // Only templates whose ImportOperation is "Import" count, and a list with none
+                    // of them for this DTO type falls back to the plain control below.
                     QtImportTemplateList = QtImportTemplateList.Where(q => q.ImportOperation == "Import").ToList();
-                    if (QtImportTemplateList.Count > 0)
+                    if (QtImportTemplateList.Any(s => s.ImportType == paras.T.Name))
                     {
-                        // Once flag is set, the plain control is skipped even if no template
-                        // matches this DTO type after the next filter.
+                        // flag is set only when a template matches this DTO type, so the plain
+                        // control is skipped only then.
                         flag = true;
                         var type = System.Type.GetType(str);
                         QtImportTemplateList = QtImportTemplateList.Where(s => s.ImportType == type.Name).ToList();
@@ -123,7 +123,8 @@ namespace Quantum.FrameWorkCore.WebUI
                     }
                 }
             }
-            // Runs for non-WMS types and for WMS types with no cached "Import" templates.
+            // Runs for non-WMS types and for WMS types with no cached "Import" template for the
+            // type.
             if (!flag)
             {
                 builder.AppendLine(GetHtml(paras,str));

@@ -61,7 +61,7 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 dt.Columns.Add(item.Name);
             }
-            dt.Rows.Add(o);
+            dt.Rows.Add(propertyInfos.Select(p => p.GetValue(o, null)).ToArray());
             return dt;
         }
         public static DataTable BuildDataTableByList<T>(List<T> entitys)
@@ -230,7 +230,7 @@ namespace Quantum.FrameWorkCore.WebUI
                         }
                         else
                         {
-                            value = ruleSetValue.Val;
+                            value = ruleSetValue.Val ?? String.Empty;
                         }
                         htmlValue = QtTextInput.QtMuiltSelect(htmlHelper, Guid.NewGuid().ToString("N"), ruleSetPropInfo.ConvertValueDic, value.TrimEnd(',').Split(',').ToList(), false, 150, 10000, false, new Dictionary<string, string>() { { "onchange", $@"Quantum.CalcRule(""{paras.ID}"")" } }).Value;
                     }
@@ -335,7 +335,7 @@ namespace Quantum.FrameWorkCore.WebUI
                                         <td class=""rulesetValue"">$ddlValue$</td>
                                         <td class=""add-remove""><a btnstyle='imgBtnAdd' style=""margin-bottom: 0"">$添加$</a> <a btnstyle='imgBtnDel' style=""margin-bottom: 0"">$删除$</a></td>";
 
-        public const string BindDDlChangeEvent = @"$('#$id$').data('kendoDropDownList');
+        public const string BindDDlChangeEvent = @"var dropdownlist = $('#$id$').data('kendoDropDownList');
                                                 dropdownlist.bind('change', function () { Quantum.CalcRule('$RuleTableID$'); } );";
 
         /// <summary>

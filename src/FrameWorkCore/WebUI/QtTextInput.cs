@@ -516,7 +516,7 @@ namespace Quantum.FrameWorkCore.WebUI
                             //获取登录用户的有效的utc时间
                             // UTC偏移量 = 目标时区与UCT时间的差
                             var sysTimeZ = TimeZoneHelper.FindSystemTimeZoneByAnyId(user.SHOW_TIME_ZONE);//税地时区
-                            var utcOffsetHour = sysTimeZ.BaseUtcOffset.Hours;
+                            var utcOffsetHour = sysTimeZ.GetUtcOffset(DateTime.UtcNow).TotalHours.ToString(CultureInfo.InvariantCulture);
 
                             //UTC偏移量 = 目标时区与UCT时间的差
                             if (htmlAttributes.ContainsKey("zoneOffset"))
@@ -665,7 +665,7 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 foreach (var kv in dic)
                 {
-                    sb.Append("<option value=\"" + kv.Key + "\">" + kv.Value + "</option>");
+                    sb.Append("<option value=\"" + HtmlEncoder.Default.Encode(kv.Key) + "\">" + HtmlEncoder.Default.Encode(kv.Value ?? "") + "</option>");
                 }
             }
             sb.Append("</select>");
@@ -701,7 +701,7 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 serverFilterUrl += "?selectedValue={0}";
                 var initSelectedValue = !string.IsNullOrEmpty(defaultValue) ? defaultValue : selectedValue;
-                string source = GetDataSourceOption(string.Format(serverFilterUrl, initSelectedValue));
+                string source = GetDataSourceOption(string.Format(serverFilterUrl, HttpUtility.UrlEncode(initSelectedValue)));
                 if (otherOptions == null)
                 {
                     otherOptions = new();
@@ -710,7 +710,7 @@ namespace Quantum.FrameWorkCore.WebUI
                 otherOptions.Add("filter", "'startswith'");
                 otherOptions.Add("dataTextField", "'Name'");
                 otherOptions.Add("dataValueField", "'Value'");
-                otherOptions.Add("value", "'" + initSelectedValue + "'");
+                otherOptions.Add("value", "'" + HttpUtility.JavaScriptStringEncode(initSelectedValue) + "'");
                 otherOptions.Add("dataSource", source);
                 sb.Append("$('#" + name + "').kendoDropDownList({" + GetOtherOption(otherOptions) + "});");
             }
@@ -761,7 +761,7 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 foreach (var kv in dic)
                 {
-                    sb.Append("<option value=\"" + kv.Key + "\">" + kv.Value + "</option>");
+                    sb.Append("<option value=\"" + HtmlEncoder.Default.Encode(kv.Key) + "\">" + HtmlEncoder.Default.Encode(kv.Value ?? "") + "</option>");
                 }
             }
             sb.Append("</select>");
@@ -791,19 +791,19 @@ namespace Quantum.FrameWorkCore.WebUI
         }
         static string GetDdlDefaultValue(string defaultValue, Dictionary<string, string> dic)
         {
-            if (defaultValue != null)
+            if (defaultValue != null && dic != null)
             {
                 if (dic.Keys.Contains(defaultValue))
                 {
-                    return "value: '" + defaultValue + "',";
+                    return "value: '" + HttpUtility.JavaScriptStringEncode(defaultValue) + "',";
                 }
                 if (dic.Values.Contains(defaultValue))
                 {
-                    return "value: '" + dic.Where(a => a.Value == defaultValue).First().Key + "',";
+                    return "value: '" + HttpUtility.JavaScriptStringEncode(dic.Where(a => a.Value == defaultValue).First().Key) + "',";
                 }
             }
 
-            return "value: '" + defaultValue + "',";
+            return "value: '" + HttpUtility.JavaScriptStringEncode(defaultValue) + "',";
         }
 
         public static HtmlString QtDropDownList(this IHtmlHelper htmlHelper, string name, Dictionary<string, string> dic, bool isReadOnly = false, bool isFilter = false, string defaultValue = "", bool isRequired = false, bool isCreateLaber = false, bool isNeedEmpty = true, Dictionary<string, string> otherOptions = null, string defaultStyle = "bigSelectbox", string textCopyID = "", bool serverFilter = false, string serverFilterUrl = "")
@@ -890,7 +890,7 @@ namespace Quantum.FrameWorkCore.WebUI
                     {
                         selected = "selected=\"selected\"";
                     }
-                    sb.Append("<option value=\"" + kv.Key + "\" " + selected + ">" + kv.Value + "</option>");
+                    sb.Append("<option value=\"" + HtmlEncoder.Default.Encode(kv.Key) + "\" " + selected + ">" + HtmlEncoder.Default.Encode(kv.Value ?? "") + "</option>");
 
                 }
             }
@@ -945,10 +945,10 @@ namespace Quantum.FrameWorkCore.WebUI
                 sb.Append(" required ");
             }
             sb.Append("  />");
-            var defaultValueStr = "'" + defaultValue + "'";
+            var defaultValueStr = "'" + HttpUtility.JavaScriptStringEncode(defaultValue) + "'";
             if (isMultipleCheck)
             {
-                defaultValueStr = string.IsNullOrEmpty(defaultValue) ? @"[]" : defaultValue;
+                defaultValueStr = string.IsNullOrEmpty(defaultValue) ? @"[]" : "JSON.parse('" + HttpUtility.JavaScriptStringEncode(defaultValue) + "')";
             }
             sb.Append(JsInitCascadeMultiselectTemplate.Replace("$JsonData$", JsonConvert.JsonSerializer(lists)).Replace("$ID$", name).Replace("$defaultValue$", defaultValueStr).Replace("$checkStrictly$", checkStrictly.ToString().ToLower()).Replace("$readonly$", isReadonly.ToString().ToLower()).Replace("$isMultiple$", isMultipleStr.ToString().ToLower()));
 
@@ -1553,7 +1553,7 @@ namespace Quantum.FrameWorkCore.WebUI
             }
             if (property.PropertyType == typeof(bool))
             {
-                value = (bool)model ? "true" : "false";
+                value = model != null && (bool)model ? "true" : "false";
                 checkedValue = "true";
             }
             if (htmlHelper.ViewData.Model == null)

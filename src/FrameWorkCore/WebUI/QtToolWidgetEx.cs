@@ -141,7 +141,7 @@ namespace Quantum.FrameWorkCore.WebUI
         /// <summary>
         /// 审计组件Html
         /// </summary>
-        public static string AuditWidgetHtml = $@"<div id='AuditWidget' class='rightContextWidget'>
+        public static string AuditWidgetHtml => $@"<div id='AuditWidget' class='rightContextWidget'>
                                                     <h3>{"审计".R()}</h3>
                                                     <div>
                                                         <div class='rightContextWidgetContent'>
@@ -153,7 +153,7 @@ namespace Quantum.FrameWorkCore.WebUI
         /// <summary>
         /// 审计组件Js
         /// </summary>
-        public static string AuditWidgetJs = $@"<script>
+        public static string AuditWidgetJs => $@"<script>
 $(function(){{
     function auditTryGetResourcesName(text) {{
         var matchs = text.match(/(?<=\()(.+?)(?=\))/g);
@@ -177,7 +177,7 @@ $(function(){{
             aUser.append(`<div class='auditDate'>${{auditEncode(Quantum.My97DatePickerFormat(auditData.dateOfOperation, '{UserSession.UserContext.GetLoginUser().GetUserDateTimeFormat()}'))}}</div>`);
             aUser.append(`<div class='auditDataHeader'>[${{auditEncode(auditTryGetResourcesName(auditData.tableName))}}]</div>`);
             if (auditData.operationType == '新增') {{
-                aUser.append(`<div class='auditData'>'{"新增".R()}'</div>`);
+                aUser.append(`<div class='auditData'>{"新增".R()}</div>`);
             }} else if (auditData.operationType == '修改') {{
                 for (var j = 0; j < auditData.childList.length; j++) {{
                     var lineContent = auditData.childList[j];
