@@ -49,6 +49,8 @@ public class ExcelBill
     [PrimaryKey, DisplayName("单号")]
     public string BillNo { get; set; }
 
+    public int? Qty { get; set; }
+
     public List<ExcelBillLine> Lines { get; set; }
 }
 
@@ -314,6 +316,36 @@ public class ExcelImportExportTests
                 typeof(ExcelBill).AssemblyQualifiedName, "ExcelImportTest/ImportedBills"));
             Assert.Equal(new[] { "D1:m1,m2", "D2:m345" }, ((JArray)V(body, "rows")).Select(r => (string)r).ToArray());
             Assert.Equal("工作薄明细的物料列值字符长度不能超过3个", (string)((JObject)V(body, "errors"))["D2"]);
+        }
+        finally
+        {
+            CacheManager.GetCache().Set<string>(key, null);
+        }
+    }
+
+    [Fact]
+    public async Task Import_by_template_joins_the_detail_sheet_to_its_master_by_the_key_field()
+    {
+        var (host, client) = await StartSignedIn();
+        await using var _ = host;
+        string bill = typeof(ExcelBill).AssemblyQualifiedName, line = typeof(ExcelBillLine).AssemblyQualifiedName;
+        var key = $"ImportAndExport_SCM_{User.DomainName}_{bill}_{OperationType.IMPORT}";
+        CacheManager.GetCache().Set(key, new TemplateSet
+        {
+            SYS_MODULE_VALUE = bill, IS_ACTIVE = "Y", TemplateSetDetailList = new()
+            {
+                new() { SYS_MODULE_VALUE = bill, FIELD_NAME = "BillNo", IS_KEY_FIELD = "Y", IMPORT_SHEET_NAME = "单据" },
+                new() { SYS_MODULE_VALUE = line, FIELD_NAME = "BillNo", IMPORT_SHEET_NAME = "明细" },
+                new() { SYS_MODULE_VALUE = line, FIELD_NAME = "Sku", IMPORT_SHEET_NAME = "明细" }
+            }
+        });
+        try
+        {
+            // the master's nullable Qty is no detail list
+            var file = Book(SaveFormat.Xlsx, ("单据", new[] { new[] { "BillNo" }, new[] { "D1" } }),
+                ("明细", new[] { new[] { "BillNo", "Sku" }, new[] { "D1", "m1" }, new[] { "D1", "m2" } }));
+            var body = await Imported(client, await Upload(client, "Base/SaveImportData", file, "template.xlsx", bill, "ExcelImportTest/ImportedBills"));
+            Assert.Equal(new[] { "D1:m1,m2" }, ((JArray)V(body, "rows")).Select(r => (string)r).ToArray());
         }
         finally
         {
