@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
 using Panda.DynamicWebApi;
 using Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Attributes;
 using Quantum.FrameWorkCore.ExceptionEx;
@@ -56,5 +57,16 @@ namespace SCM.ApiKinds.Contract
         {
             return input.OrderNo;
         }
+
+        /// <summary>
+        /// 订单导出: 文件、转向、状态码或JSON结果
+        /// </summary>
+        public IActionResult Export(OrderInput input) => input.OrderNo switch
+        {
+            "FILE" => new FileContentResult(new byte[] { 1, 2 }, "application/octet-stream"),
+            "GONE" => new StatusCodeResult(410),
+            "JSON" => new JsonResult(input),
+            _ => new RedirectResult("/orders/" + input.OrderNo)
+        };
     }
 }

@@ -6,6 +6,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using Quantum.Framework.Core.NetCore;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.Log;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -55,9 +57,9 @@ namespace Quantum.FrameWorkCore.Middleware
         /// <returns></returns>
         private async Task StaticitsBufferClearTask()
         {
-            while (true)
+            while (!_applicationLifetime.ApplicationStopping.IsCancellationRequested)
             {
-                Thread.Sleep(TimeSpan.FromSeconds(5));
+                await Task.Delay(TimeSpan.FromSeconds(5));
                 if (_requestQueue.Count > REQUEST_BUFFER_SIZE)
                 {
                     var requestOverflow = _requestQueue.Count - REQUEST_BUFFER_SIZE;
@@ -89,6 +91,8 @@ namespace Quantum.FrameWorkCore.Middleware
         {
             var interval = 50;
             var counter = 0;
+            // the durations of the requests completed in the current one-second window
+            var durations = new List<long>();
             while (true)
             {
                 //判断整个应用程序是否已经停止
@@ -100,6 +104,7 @@ namespace Quantum.FrameWorkCore.Middleware
                 counter++;
                 var queue = Interlocked.Exchange(ref _requestQueue, new ConcurrentQueue<long>());
                 _lastSecondsCompletedRequestQty += queue.Count;
+                durations.AddRange(queue);
                 if (counter >= 20)
                 {
                     var item = new QueueItem
@@ -108,11 +113,11 @@ namespace Quantum.FrameWorkCore.Middleware
                         Concurrent = _lastSecondsCompletedRequestQty,
                         InProcessingQty = _runningRequestCounter,
                     };
-                    if (queue.Any())
+                    if (durations.Any())
                     {
-                        item.MaxDuration = queue.Max();
-                        item.MinDuration = queue.Min();
-                        item.AvgDuration = (long)Math.Round(queue.Average());
+                        item.MaxDuration = durations.Max();
+                        item.MinDuration = durations.Min();
+                        item.AvgDuration = (long)Math.Round(durations.Average());
                     }
                     if (_isOutputStatusInfoToConsole)
                     {
@@ -138,6 +143,7 @@ namespace Quantum.FrameWorkCore.Middleware
                     _store.Enqueue(item);
                     counter = 0;
                     _lastSecondsCompletedRequestQty = 0;
+                    durations.Clear();
                 }
             }
             await Task.CompletedTask;
@@ -157,13 +163,13 @@ namespace Quantum.FrameWorkCore.Middleware
             {
                 Interlocked.Increment(ref _totalRequestCounter);
                 Interlocked.Increment(ref _runningRequestCounter);
-                _requestPathCache.TryAdd(context.Connection.Id, new RequestPathItem
+                _requestPathCache.TryAdd(context.TraceIdentifier, new RequestPathItem
                 {
                     Path = requestPath,
                     Stopwatch = stopwatch
                 });
 
-                if (context.Request.Path.HasValue && context.Request.Path.Value.StartsWith(STATS_PATH, StringComparison.OrdinalIgnoreCase))
+                if (context.Request.Path.HasValue && context.Request.Path.StartsWithSegments(STATS_PATH, StringComparison.OrdinalIgnoreCase))
                 {
                     await ProcessStatusPage(context);
                 }
@@ -189,7 +195,7 @@ namespace Quantum.FrameWorkCore.Middleware
             }
             finally
             {
-                _requestPathCache.TryRemove(context.Connection.Id, out var _);
+                _requestPathCache.TryRemove(context.TraceIdentifier, out var _);
                 EnqueueRequest(stopwatch);
                 stopwatch.Stop();
                 Interlocked.Decrement(ref _runningRequestCounter);
@@ -222,9 +228,11 @@ namespace Quantum.FrameWorkCore.Middleware
                     context.Response.StatusCode = apiStatusCode; //200--总是为200
                     context.Response.ContentType = ContentTypes.JSON_WITH_UTF_8_CONTENT;
                     var respone = context.Response.Body;
+                    // Only a business message reaches the client; any other error shows its
+                    // transaction id, and its text stays in the log.
                     await respone.WriteContent(new BaseClass.ApiResult
                     {
-                        msg = exception.FullMessage()
+                        msg = exception is BusinessException ? exception.Message : "业务处理异常，错误编号" + LogEx.GetTransactionId()
                     });
                 }
                 catch (Exception ex)

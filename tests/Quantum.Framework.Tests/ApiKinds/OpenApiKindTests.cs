@@ -71,6 +71,25 @@ public class OpenApiKindTests
         Assert.Contains("Qty", (string)invalid["errorMessage"]);
     }
 
+    [Fact]
+    public async Task File_redirect_and_status_results_pass_unwrapped_and_a_JsonResult_is_wrapped_by_its_value()
+    {
+        await using var host = await TestHost.StartAsync("OpenApi");
+        Task<HttpResponseMessage> Export(string orderNo) =>
+            host.Client.PostAsync("v2/Order/Export", new StringContent("{\"OrderNo\":\"" + orderNo + "\",\"Qty\":1}", Encoding.UTF8, "application/json"));
+
+        var file = await Export("FILE");
+        Assert.Equal("application/octet-stream", file.Content.Headers.ContentType.MediaType);
+        Assert.Equal(new byte[] { 1, 2 }, await file.Content.ReadAsByteArrayAsync());
+        var redirect = await Export("SO-1");
+        Assert.Equal(HttpStatusCode.Redirect, redirect.StatusCode);
+        Assert.Equal("/orders/SO-1", redirect.Headers.Location.OriginalString);
+        Assert.Equal(HttpStatusCode.Gone, (await Export("GONE")).StatusCode);
+        var json = JToken.Parse(await (await Export("JSON")).Content.ReadAsStringAsync());
+        Assert.True((bool)json["flag"]);
+        Assert.Equal("JSON", (string)json["data"]["OrderNo"]);
+    }
+
     public class Line
     {
         [Range(1, 10)]

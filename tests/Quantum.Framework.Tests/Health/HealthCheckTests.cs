@@ -37,7 +37,7 @@ public class HealthCheckTests
         Sql("DROP TABLE IF EXISTS sys_upgrade_history", "DROP TABLE IF EXISTS health_item", "DROP TABLE IF EXISTS health_order",
             "CREATE TABLE sys_upgrade_history (ID int PRIMARY KEY, VERSION_NO varchar(50), UPDATE_DATE datetime)",
             "INSERT INTO sys_upgrade_history VALUES (1, '7.0.9', '2024-01-01'), (2, '7.1.2', '2025-03-01'), (3, '7.1.10', '2024-06-01')",
-            complete ? "CREATE TABLE health_item (ID int PRIMARY KEY, NAME varchar(50))" : "CREATE TABLE health_item (ID int PRIMARY KEY)");
+            complete ? "CREATE TABLE health_item (ID int PRIMARY KEY, NAME varchar(50), NOTE varchar(50))" : "CREATE TABLE health_item (ID int PRIMARY KEY)");
         if (complete) Sql("CREATE TABLE health_order (ID int PRIMARY KEY, AMOUNT decimal(18,2))");
     }
 
@@ -107,12 +107,13 @@ public class HealthCheckTests
         Assert.Equal("Degraded", entries.GetProperty("数据库检查").GetProperty("status").GetString());
         var result = Assert.Single(DatabaseResults(entries));
         Assert.Equal("HealthTestDbContext数据库访问正常,版本7.1.2", result.Description);
-        Assert.Contains("表：health_item,缺少字段:NAME", result.Json);
+        // the entity types sharing health_item add their missing columns to its one entry
+        Assert.Contains("表：health_item,缺少字段:NAME,NOTE", result.Json);
         Assert.Contains("表：health_order不存在！", result.Json);
         Assert.DoesNotContain("sys_upgrade_history", result.Json);
 
         var page = await (await host.Client.GetAsync("health-txt")).Content.ReadAsStringAsync();
-        Assert.Contains("<td>health_item</td><td>表：health_item,缺少字段:NAME</td>", page);
+        Assert.Contains("<td>health_item</td><td>表：health_item,缺少字段:NAME,NOTE</td>", page);
     }
 
     [Fact]

@@ -29,6 +29,20 @@ public class HealthItem
     public string NAME { get; set; }
 }
 
+// shares health_item with HealthItem (table splitting)
+[Table("health_item")]
+public class HealthItemNote
+{
+    [Key] public int ID { get; set; }
+    public string NOTE { get; set; }
+}
+
+// mapped to a view: no table of its own
+public class HealthItemView
+{
+    public int ID { get; set; }
+}
+
 [Table("health_order")]
 public class HealthOrder
 {
@@ -41,6 +55,14 @@ public class HealthTestDbContext(DbContextOptions options) : QuantumDbContext(op
     public DbSet<SysUpgradeHistory> UpgradeHistories { get; set; }
     public DbSet<HealthItem> Items { get; set; }
     public DbSet<HealthOrder> Orders { get; set; }
+    public DbSet<HealthItemNote> ItemNotes { get; set; }
+    public DbSet<HealthItemView> ItemViews { get; set; }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<HealthItemNote>().HasOne<HealthItem>().WithOne().HasForeignKey<HealthItemNote>(x => x.ID);
+        modelBuilder.Entity<HealthItemView>().HasNoKey().ToView("health_item_view");
+    }
 }
 
 public class HealthTestDbContextFactory : IDbContextFactory

@@ -1,11 +1,25 @@
 using System.Net;
 using System.Text;
+using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 using Quantum.FrameWorkCore.UserSession;
 using ScmSignIn;
 using Xunit;
 
 namespace Quantum.Framework.Tests.Pipeline;
+
+[ApiExplorerSettings(IgnoreApi = true)]
+public class PipelineProbeController : Controller
+{
+    public async Task<IActionResult> Slow()
+    {
+        await Task.Delay(300);
+        return Content("slow");
+    }
+
+    // no view of this name exists: the view result fails past the exception filters
+    public IActionResult NoView() => View();
+}
 
 /// <summary>
 /// The request pipeline of the started program: headers, /req_stat, /ListAllRouteInfo, the IP allow-list,
@@ -44,6 +58,12 @@ public class PipelineTests
         await host.Client.GetAsync("ListAllRouteInfo");
         var second = JObject.Parse(await host.Client.GetStringAsync("req_stat"));
         Assert.True(second.Value<long>("TotalRequestQty") >= first.Value<long>("TotalRequestQty") + 2);
+
+        // a one-second window's durations take in all of its requests, not only its last 50 ms
+        await host.Client.GetAsync("PipelineProbe/Slow");
+        await Task.Delay(2500);
+        var store = JObject.Parse(await host.Client.GetStringAsync("req_stat"))["Store"];
+        Assert.Contains(store, s => s.Value<long>("MaxDuration") >= 300);
 
         var waiting = JObject.Parse(await host.Client.GetStringAsync("req_stat/WAIT_PATH"));
         Assert.Contains(waiting["CurrentPendings"], x => x.Value<string>("Path") == "/req_stat/WAIT_PATH");
@@ -88,6 +108,16 @@ public class PipelineTests
 
         await using var allowing = await TestHost.StartAsync(environment: ("AppSetting__ApisWhiteList", "10.1.0.0/16,127.0.0.0/8"));
         Assert.Equal(HttpStatusCode.NotFound, (await allowing.Client.GetAsync("Some/Page")).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_unhandled_error_answers_its_transaction_id_and_not_its_text()
+    {
+        await using var host = await TestHost.StartAsync();
+        var response = await host.Client.GetAsync("PipelineProbe/NoView");
+        var result = JObject.Parse(await response.Content.ReadAsStringAsync());
+        Assert.False(result.Value<bool>("flag"));
+        Assert.Equal("业务处理异常，错误编号" + response.Headers.GetValues("log_tid").Single(), result.Value<string>("msg"));
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using Quantum.Framework.Core.IConfigAndServicesCenter;
+using Quantum.Framework.Core.StandardLib.InternalIOC;
 using Quantum.FrameWorkCore.BaseClass.Controller;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.UserSession;
@@ -36,6 +37,15 @@ public class UsersProbeController : Controller
 
     [AllowAnonymous]
     public IActionResult Open() => Content("open");
+
+    [AllowAnonymous]
+    public IActionResult SetCookies()
+    {
+        QuantumHttpContextFactory.Context.SetCookie("Lang", "en");
+        QuantumHttpContextFactory.Context.SetCookie("SSID", "first");
+        QuantumHttpContextFactory.Context.SetCookie("SSID", "second");
+        return Content("cookies");
+    }
 }
 
 /// <summary>
@@ -100,6 +110,14 @@ public class SignedInUserTests
             Assert.DoesNotContain("T1/U1", refused.Body);
             Assert.Contains("用户未登录或会话已过期", refused.Body);
         }
+    }
+
+    [Fact]
+    public async Task Setting_the_SSID_again_replaces_its_value_and_keeps_the_other_cookies()
+    {
+        await using var host = await TestHost.StartAsync("WebMvc");
+        var response = await host.Client.GetAsync("UsersProbe/SetCookies");
+        Assert.Equal(new[] { "Lang=en", "SSID=second" }, response.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
     }
 
     [Fact]

@@ -13,7 +13,7 @@ namespace Quantum.Framework.Core.BaseClass.Controllers
         {
             // An unknown type, missing property or missing ConvertValueAttribute returns an empty
             // dictionary instead of null.
-            return TypeHelper.GetType(type)?.GetProperty(name)?.GetCustomAttribute<ConvertValueAttribute>()?.GetKeyNameDictionary()??new Dictionary<string, string>();
+            return TypeHelper.GetType(type)?.GetProperty(name ?? "")?.GetCustomAttribute<ConvertValueAttribute>()?.GetKeyNameDictionary()??new Dictionary<string, string>();
         }
     }
 }

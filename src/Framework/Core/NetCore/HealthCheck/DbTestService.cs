@@ -70,6 +70,11 @@ namespace Quantum.Framework.Core.NetCore.HealthCheck
             foreach (var e in mEntityTypes)
             {
                 var mTableName = e.GetTableName();
+                // An entity type mapped to no table (a view or a query) has no table to check.
+                if (mTableName == null)
+                {
+                    continue;
+                }
 
                 try
                 {
@@ -87,26 +92,29 @@ namespace Quantum.Framework.Core.NetCore.HealthCheck
                         _ => "SELECT COLUMN_NAME FROM information_schema.columns  Where TABLE_NAME = @tableName  And TABLE_SCHEMA = (SELECT DATABASE())"
                     }, new { tableName = mTableName });
                     var mDataBaseColumnNames = query.ToArray();
-                    // No columns returned is taken to mean the table does not exist.
+                    // No columns returned is taken to mean the table does not exist; entity types
+                    // sharing the table report it once.
                     if (mDataBaseColumnNames.Length == 0)
                     {
-                        dic.Add(mTableName, "表：" + mTableName + "不存在！");
+                        dic.TryAdd(mTableName, "表：" + mTableName + "不存在！");
                         continue;
                     }
                     #endregion
 
                     // Names are compared with exact, case-sensitive matching. Extra columns in the
-                    // database are not reported.
+                    // database are not reported. Entity types sharing a table add their missing
+                    // columns to the table's one entry.
                     var mNotExistColumNames = mEntityColumnNames.Where(p => mDataBaseColumnNames.Contains(p) == false).ToArray();
                     if (mNotExistColumNames != null && mNotExistColumNames.Length > 0)
                     {
-                        dic.Add(mTableName, "表：" + mTableName + ",缺少字段:" + string.Join(",", mNotExistColumNames));
+                        dic[mTableName] = (dic.TryGetValue(mTableName, out var mReported) ? mReported + "," : "表：" + mTableName + ",缺少字段:") + string.Join(",", mNotExistColumNames);
                     }
                 }
                 catch (Exception ex)
                 {
-                    // An error on one table is recorded under its name, and the loop goes on.
-                    dic.Add(mTableName, $"表：{mTableName},报错：{ex.Message}，StackTrace：{ex.FullMessageAndStackTrace()}");
+                    // An error on one table is recorded under its name unless the table already has
+                    // an entry, and the loop goes on.
+                    dic.TryAdd(mTableName, $"表：{mTableName},报错：{ex.Message}，StackTrace：{ex.FullMessageAndStackTrace()}");
                 }
             }
 

@@ -205,7 +205,8 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
                     if (key.Equals("SSID", StringComparison.CurrentCultureIgnoreCase))
                     {
                         // If an SSID cookie was already queued in this response, its value is
-                        // rewritten in place so only one SSID header is sent.
+                        // rewritten in place so only one SSID header is sent; each queued cookie
+                        // stays a header value of its own.
                         if (HttpContext.Response.Headers.TryGetValue("Set-Cookie", out var setCookieHeader))
                         {
                             var regOptions = RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled;
@@ -215,7 +216,7 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
                             if (Regex.Matches(setCookieHeader, pattern, regOptions).Count > 0)
                             {
                                 // 替换Set-Cookie Ssid 值
-                                setCookieHeader = Regex.Replace(setCookieHeader, pattern, $"SSID={value};", regOptions);
+                                setCookieHeader = setCookieHeader.Select(c => Regex.Replace(c, pattern, $"SSID={value};", regOptions)).ToArray();
                                 HttpContext.Response.Headers["Set-Cookie"] = setCookieHeader;
                                 // Returns without Append; the replaced header keeps the attributes
                                 // of the first write, so options given here are ignored.

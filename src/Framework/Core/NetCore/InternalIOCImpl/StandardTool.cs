@@ -86,9 +86,9 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
         /// <summary>
         /// objecttype LIST, in any case, returns one entry per value; any other value returns a
         /// single comma-joined string in a one-item list. With dicKeyfield given, only non-empty
-        /// properties named in its keys count; without it, every property is taken. A non-null obj
-        /// that yields nothing throws BusinessException, and a null obj returns an empty list or
-        /// [""].
+        /// properties named in its keys count; without it, every property is taken, a null value as
+        /// an empty one. A non-null obj that yields nothing throws BusinessException, and a null
+        /// obj returns an empty list or [""].
         /// </summary>
         public List<string> GetKeyListBySetting(object obj, Type type, string objecttype, Dictionary<string, string> dicKeyfield)
         {
@@ -122,11 +122,11 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
                     {
                         if (objecttype.ToUpper() == "LIST")
                         {
-                            rtlistInfo.Add(objvalue.ToString());
+                            rtlistInfo.Add(Convert.ToString(objvalue));
                         }
                         else
                         {
-                            rtstrInfo += objvalue.ToString() + ",";
+                            rtstrInfo += Convert.ToString(objvalue) + ",";
                         }
                     }
                 }
@@ -244,12 +244,13 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
             var serviceProvider = QuantumContexts.Context.RootServiceProvider;
             var qtNamingService = serviceProvider?.GetService<Quantum.Framework.Core.IConfigAndServicesCenter.IQtNamingServiceCenter>();
             // Only namespaces starting with SCM. are resolved through the naming service, using
-            // the text up to the second dot, e.g. SCM.Warehouse.Orders gives SCM.Warehouse.Apis.
+            // the text up to the second dot, e.g. SCM.Warehouse.Orders gives SCM.Warehouse.Apis
+            // (a namespace with no second dot is taken whole).
             // Anything else, or no registered service, returns null.
             if (qtNamingService != null && serverNamespace.StartsWith("SCM."))
             {
                 //获取到服务的名称，如SCM.Warehouse
-                var serviceName = serverNamespace.Substring(0, serverNamespace.IndexOf(".", 4)) + ".Apis";
+                var serviceName = (serverNamespace.IndexOf(".", 4) is var dot and > 0 ? serverNamespace.Substring(0, dot) : serverNamespace) + ".Apis";
 
                 // Blocks on the lookup; a null instance means no healthy instance, and the method
                 // returns null.

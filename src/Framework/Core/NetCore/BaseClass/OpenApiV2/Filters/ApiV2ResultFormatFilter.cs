@@ -21,9 +21,11 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Filters
             {
                 filterContext.Result = new ObjectResult(new ApiResponseModel<object>(((ObjectResult)filterContext.Result).Value));
             }
-            else
+            // A JsonResult's value is wrapped like an ObjectResult's; file, redirect, content and
+            // status code results pass through unchanged.
+            else if (filterContext.Result is JsonResult jsonResult)
             {
-                var result = new ApiResponseModel<object>(filterContext.Result);
+                var result = new ApiResponseModel<object>(jsonResult.Value);
                 filterContext.Result = new OkObjectResult(result);
             }
         }

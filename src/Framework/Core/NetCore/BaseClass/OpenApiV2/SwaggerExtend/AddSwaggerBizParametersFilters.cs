@@ -65,9 +65,8 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
                             },
                             Items = content.Value.Schema.Items,
                         };
-                        // This return leaves the whole operation, so any later content types and
-                        // responses of this operation are not wrapped.
-                        return;
+                        // The next content type and response are wrapped in turn.
+                        continue;
                     }
 
                     // 将之前的Schema.Reference.Id改成当前类的全名称，主要是为了重写构建Swagger返回对象信息，

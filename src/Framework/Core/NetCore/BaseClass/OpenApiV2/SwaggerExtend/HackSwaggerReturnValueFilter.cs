@@ -87,12 +87,11 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
                 .ToList()
                 .ForEach(e =>
                 {
-                    // Takes the first component whose key is contained in the reference id; a
-                    // shorter key that is a substring of another can win, and if nothing matches,
-                    // reading Value throws.
-                    var defKeyScheme = swaggerDoc.Components.Schemas.Where(s => e.Reference.Id.Contains(s.Key)).FirstOrDefault();
+                    // Takes the component whose key is the reference id; without one the
+                    // description stays empty.
+                    var defKeyScheme = swaggerDoc.Components.Schemas.Where(s => e.Reference.Id == s.Key).FirstOrDefault();
 
-                    e.Description = defKeyScheme.Value.Description;
+                    e.Description = defKeyScheme.Value?.Description;
                         });
 
 
