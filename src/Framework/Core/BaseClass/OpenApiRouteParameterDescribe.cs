@@ -22,6 +22,12 @@ namespace Quantum.Framework.Core.BaseClass
         /// </summary>
         protected RouteDescribeFilterContext Context { get; set; }
 
+        /// <summary>
+        /// The object types being expanded on the current path, so a type that holds itself (a
+        /// tree or parent link) is not expanded again.
+        /// </summary>
+        private readonly HashSet<Type> _expandingTypes = new HashSet<Type>();
+
         protected IEnumerable<RouteParameterDescribeInfo> GetRouteParameters<TIn>(IEnumerable<TIn> parameterDic)
         {
             // Null or empty input yields an empty sequence.
@@ -150,8 +156,20 @@ namespace Quantum.Framework.Core.BaseClass
                     }
                     // Objects, and arrays whose elements are objects, expand into their properties
                     // through GetRouteParameters. Only properties with both a getter and a setter
-                    // are listed, and those without JsonIgnore.
-                    routeParameter.ChildParameters = GetRouteParameters(arrayType.GetProperties().Where(p => p.CanRead && p.CanWrite && !p.IsDefined(typeof(JsonIgnoreAttribute)))).ToArray();
+                    // are listed, and those without JsonIgnore. A type already being expanded
+                    // further up gets no child entries.
+                    if (!_expandingTypes.Add(arrayType))
+                    {
+                        break;
+                    }
+                    try
+                    {
+                        routeParameter.ChildParameters = GetRouteParameters(arrayType.GetProperties().Where(p => p.CanRead && p.CanWrite && !p.IsDefined(typeof(JsonIgnoreAttribute)))).ToArray();
+                    }
+                    finally
+                    {
+                        _expandingTypes.Remove(arrayType);
+                    }
                     break;
 
             }

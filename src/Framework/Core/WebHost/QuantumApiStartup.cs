@@ -13,6 +13,8 @@ using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.WCFEx.ToApi.Common.Converters;
 using Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Filters;
 using Quantum.FrameWorkCore.BaseClass.Filter;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.Log;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -107,7 +109,9 @@ namespace Quantum.Framework.Core.WebHost
                     }, context);
 
                     var feature = context.Features.Get<IExceptionHandlerPathFeature>();
-                    ApiResult apiResult = new ApiResult() {msg = feature.Error.FullMessage()};
+                    // Only a business message reaches the client; any other error shows its
+                    // transaction id, and its text stays in the log.
+                    ApiResult apiResult = new ApiResult() {msg = feature.Error is BusinessException ? feature.Error.Message : "业务处理异常，错误编号" + LogEx.GetTransactionId()};
 
                     await context.Response.WriteAsync(JsonConvert.SerializeObject(apiResult));
                 }

@@ -58,10 +58,10 @@ namespace Allevik.Framework.Core.BaseClass
             // finishes or the enumerator is disposed, so services resolved from it must not be
             // kept past that.
             using var scope = _ServiceProvider.CreateScope();
-            // Every action descriptor is cast to ControllerActionDescriptor; a descriptor of
-            // another kind, such as from Razor Pages, makes the cast throw during enumeration.
+            // Only ControllerActionDescriptor items are taken; descriptors of another kind, such
+            // as from Razor Pages, are skipped.
             var actionDescriptors = scope.ServiceProvider.GetService<IActionDescriptorCollectionProvider>().ActionDescriptors.Items
-                .Cast<Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor>();
+                .OfType<Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor>();
             var filters = scope.ServiceProvider.GetServices<IOpenApiFilter>();
             foreach (var actionDescriptor in actionDescriptors)
             {
