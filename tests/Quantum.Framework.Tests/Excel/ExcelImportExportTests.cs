@@ -116,6 +116,9 @@ public class ExcelImportExportTests
         TTID = "T1", UserID = "excel-user", DomainName = "d1", WHID = "W1", SHOW_TIME_ZONE = "Asia/Tokyo"
     };
 
+    /// <summary>The cache key of the signed-in user's import settings.</summary>
+    private static readonly string SettingKey = User.TTID + User.WHID + "QtImportSetting";
+
     private static async Task<(TestHost Host, HttpClient Client)> StartSignedIn()
     {
         var host = await TestHost.StartAsync(environment: new[]
@@ -271,8 +274,7 @@ public class ExcelImportExportTests
     {
         var (host, client) = await StartSignedIn();
         await using var _ = host;
-        var key = User.TTID + User.WHID + "QtImportSetting";
-        CacheManager.GetCache().Set(key, new List<QtImportSetting> { Field("OrderNo", "订单号", 1, "Y"), Field("Qty", "件数", 2) });
+        CacheManager.GetCache().Set(SettingKey, new List<QtImportSetting> { Field("OrderNo", "订单号", 1, "Y"), Field("Qty", "件数", 2) });
         try
         {
             var file = Book(SaveFormat.Xlsx, "测试订单", new[] { "订单号", "件数", "无关列" },
@@ -281,18 +283,18 @@ public class ExcelImportExportTests
             // a column the setting does not name is skipped; a repeated key keeps its first row
             Assert.Equal(new[] { "S1|2", "S2|3" }, ((JArray)V(body, "rows")).Select(r => $"{V(r, "OrderNo")}|{V(r, "Qty")}").ToArray());
 
-            CacheManager.GetCache().Set(key, new List<QtImportSetting> { Field("OrderNo", "订单号", 1, "Y"), Field("Qty", "件数", 2), Field("Code", "件数", 3) });
+            CacheManager.GetCache().Set(SettingKey, new List<QtImportSetting> { Field("OrderNo", "订单号", 1, "Y"), Field("Qty", "件数", 2), Field("Code", "件数", 3) });
             Assert.Contains("列名[件数]重复", await Fault(await Upload(client, "Base/SaveImportDataBySetting", file, "dup.xlsx")));
 
             // two templates that both match a single sheet, neither naming it: the first one reads it, and checks the text length
-            CacheManager.GetCache().Set(key, new[] { "TPL1", "TPL2" }.SelectMany(t => new[] { Field("OrderNo", "订单号", 1, "Y", t), Field("Code", "编码", 2, template: t) }).ToList());
+            CacheManager.GetCache().Set(SettingKey, new[] { "TPL1", "TPL2" }.SelectMany(t => new[] { Field("OrderNo", "订单号", 1, "Y", t), Field("Code", "编码", 2, template: t) }).ToList());
             body = await Imported(client, await Upload(client, "Base/SaveImportDataBySetting",
                 Book(SaveFormat.Xlsx, "测试订单", new[] { "订单号", "编码" }, new[] { "T1", "abcdef" }), "two.xlsx"));
             Assert.Equal("工作薄测试订单的编码列值字符长度不能超过4个", (string)((JObject)V(body, "errors"))["T1"]);
         }
         finally
         {
-            CacheManager.GetCache().Set<string>(key, null);
+            CacheManager.GetCache().Set<string>(SettingKey, null);
         }
     }
 
@@ -301,8 +303,7 @@ public class ExcelImportExportTests
     {
         var (host, client) = await StartSignedIn();
         await using var _ = host;
-        var key = User.TTID + User.WHID + "QtImportSetting";
-        CacheManager.GetCache().Set(key, new List<QtImportSetting>
+        CacheManager.GetCache().Set(SettingKey, new List<QtImportSetting>
         {
             Field("BillNo", "单号", 1, "Y", type: nameof(ExcelBill), sheet: "单据"),
             Field("BillNo", "单号", 1, "Y", type: nameof(ExcelBill), subType: nameof(ExcelBillLine), sheet: "明细"),
@@ -319,7 +320,7 @@ public class ExcelImportExportTests
         }
         finally
         {
-            CacheManager.GetCache().Set<string>(key, null);
+            CacheManager.GetCache().Set<string>(SettingKey, null);
         }
     }
 
