@@ -86,11 +86,11 @@ namespace Quantum.FrameWorkCore.HealthCheck
         }
 
         private static async Task<List<QuantumServiceCheckResult>> CheckServiceByNacos() {
-            var neService = Quantum.Framework.QuantumContexts.Context.RootServiceProvider?.GetService<Quantum.Framework.Core.IConfigAndServicesCenter.IQtNamingServiceCenter>();
+            var mNamingService = Quantum.Framework.QuantumContexts.Context.RootServiceProvider?.GetService<Quantum.Framework.Core.IConfigAndServicesCenter.IQtNamingServiceCenter>();
             var mServiceTestResult = new List<QuantumServiceCheckResult>();
             // Looks up registered instances through the naming service, passing 100. A null naming
             // service throws here.
-            var mNacosInstances = await neService.GetAllInstance(100);
+            var mNacosInstances = await mNamingService.GetAllInstance(100);
             if (mNacosInstances?.Count > 0) {
                 var mHttpClientFactory = Quantum.Framework.QuantumContexts.Context.RootServiceProvider.GetRequiredService<System.Net.Http.IHttpClientFactory>();
                 foreach (var item in mNacosInstances) {
