@@ -27,8 +27,8 @@ namespace Quantum.FrameWorkCore.Middleware {
         public async Task Invoke(HttpContext context) {
             try {
                 //只是为了提前获取登录用户并放入用户上下文
-                string mString = await context.Request.ReadBody();
-                string mToken = TryGetToken(mString);
+                string mBodyString = await context.Request.ReadBody();
+                string mToken = TryGetToken(mBodyString);
                 if (!string.IsNullOrWhiteSpace(mToken)) {
                     UserContext.GetLoginUser(mToken);
                 }
