@@ -15,7 +15,7 @@ namespace Quantum.FrameWorkCore.Middleware
         private readonly RequestDelegate _next;
         private const string _logTidKey = "log_tid";
         private const string _handlerNodeKey = "handler-node";
-        private const string _corsHeader = "Origin-Agent-Cluster";
+        private const string _originAgentClusterKey = "Origin-Agent-Cluster";
 
         public LogTransactionIdMiddleware(RequestDelegate next)
         {
@@ -35,9 +35,9 @@ namespace Quantum.FrameWorkCore.Middleware
                 {
                     ctx.Response.Headers.Add(_handlerNodeKey, Environment.MachineName);
                 }
-                if (!ctx.Response.Headers.ContainsKey(_corsHeader))
+                if (!ctx.Response.Headers.ContainsKey(_originAgentClusterKey))
                 {
-                    ctx.Response.Headers.Add(_corsHeader, "?0");
+                    ctx.Response.Headers.Add(_originAgentClusterKey, "?0");
                 }
 
                 await Task.CompletedTask;
