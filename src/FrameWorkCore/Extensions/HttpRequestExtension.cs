@@ -101,8 +101,8 @@ namespace Quantum.FrameWorkCore.Extensions {
                     if (mConvertValueResolveType != null) {
                         var service = ConvertValueRegister.ResolveConvertValue(mConvertValueResolveType) as Quantum.FrameWorkCore.WebUI.AttributeTool.IConvertValue;
                         if (service != null) {
-                            var mConvertvalueDic = service.GetConvertDictionary(null).Select(x => x.Key).ToList();
-                            if (mConvertvalueDic == null || !mConvertvalueDic.Contains(mLang)) {
+                            var mLanguageKeys = service.GetConvertDictionary(null).Select(x => x.Key).ToList();
+                            if (mLanguageKeys == null || !mLanguageKeys.Contains(mLang)) {
                                 mLang = "zh-cn";
                             }
                         }
