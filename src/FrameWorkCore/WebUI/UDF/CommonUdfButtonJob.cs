@@ -28,8 +28,8 @@ namespace Quantum.FrameWorkCore.WebUI.UDF {
             // The delay is given in seconds and the timer takes milliseconds. For example, 30
             // seconds becomes 30000. The file is deleted when the timer fires, not before this
             // method returns.
-            System.Timers.Timer mtTimer = new MyTimer(delaySencods * 1000, MyTimer.DeleteFileDelegate) { filePath = fileFullPath } as MyTimer;
-            mtTimer.Start();
+            var timer = new MyTimer(delaySencods * 1000, MyTimer.DeleteFileDelegate) { filePath = fileFullPath };
+            timer.Start();
         }
     }
 }
