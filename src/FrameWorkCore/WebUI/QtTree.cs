@@ -37,7 +37,7 @@ namespace Quantum.FrameWorkCore.WebUI {
             }
             // source is written into the script unchanged, so it has to be a valid JavaScript
             // expression for a data source, such as a JSON array.
-            mStringBuilder.Append("dataSource: " + new HtmlString(source)?.ToString());
+            mStringBuilder.Append("dataSource: " + source);
             mStringBuilder.Append("});");
             mStringBuilder.Append("});");
             if (!isOnlyView) {
