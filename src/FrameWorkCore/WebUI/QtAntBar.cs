@@ -35,12 +35,12 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 for (var i = 0; i < statusBarParas.Count; i++)
                 {
-                    var q = statusBarParas[i];
+                    var para = statusBarParas[i];
                     // This writes an empty string back into the caller's step when by is null.
-                    q.by = q.by ?? "";
-                    var by = HtmlEncode(q.by);
-                    var status = HtmlEncode(C.R(q.status));
-                    var showdate = q.showdate ?? "";
+                    para.by = para.by ?? "";
+                    var by = HtmlEncode(para.by);
+                    var status = HtmlEncode(C.R(para.status));
+                    var showdate = para.showdate ?? "";
 
                     var userObj = UserContext.GetLoginUser();
                     if (!string.IsNullOrEmpty(showdate))
@@ -48,14 +48,14 @@ namespace Quantum.FrameWorkCore.WebUI
                         //如果用户选择了时区，则显示这个时区的时间
                         if (!string.IsNullOrWhiteSpace(userObj?.SHOW_TIME_ZONE))
                         {
-                            DateTime DateTimeOffset = DateTime.Now;
-                            if (DateTime.TryParse(showdate, out DateTimeOffset))
+                            DateTime createdDate = DateTime.Now;
+                            if (DateTime.TryParse(showdate, out createdDate))
                             {
                                 // The parsed time is read as server-local and shifted into the
                                 // user's zone. It is then written in the fixed yyyy-MM-dd HH:mm:ss
                                 // form so the TryParse below can read it back before applying the
                                 // user's own format.
-                                showdate = TimeZoneInfo.ConvertTime(DateTimeOffset, TimeZoneInfo.Local, TimeZoneHelper.FindSystemTimeZoneByAnyId(userObj.SHOW_TIME_ZONE)).ToString("yyyy-MM-dd HH:mm:ss");
+                                showdate = TimeZoneInfo.ConvertTime(createdDate, TimeZoneInfo.Local, TimeZoneHelper.FindSystemTimeZoneByAnyId(userObj.SHOW_TIME_ZONE)).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                         }
                     }
@@ -72,16 +72,15 @@ namespace Quantum.FrameWorkCore.WebUI
                     // no title and no date.
                     if (i != 0)
                     {
-                        if (!string.IsNullOrEmpty(q.date))
+                        if (!string.IsNullOrEmpty(para.date))
                         {
                             if (!string.IsNullOrEmpty(statusBarParas[i - 1].date))
                             {
                                 // The comparison uses the raw date fields, not showdate. Both must
                                 // be parseable by DateTime.Parse whenever both are non-empty.
-                                DateTime now = DateTime.Parse(q.date);
+                                DateTime stepDate = DateTime.Parse(para.date);
                                 DateTime prevTime = DateTime.Parse(statusBarParas[i - 1].date);
-                                int ret = DateTime.Compare(now, prevTime);
-                                if (ret < 0)
+                                if (DateTime.Compare(stepDate, prevTime) < 0)
                                 {
                                     res.Append(string.Format("<div class=\"img_bar_line\"><i></i><p>{0}</p></div>", status));
                                 }
@@ -124,12 +123,12 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 for (var i = 0; i < statusBarParas.Count; i++)
                 {
-                    var q = statusBarParas[i];
-                    q.by = q.by ?? "";
-                    var by = HtmlEncode(q.by);
-                    var status = HtmlEncode(C.R(q.status));
-                    var showstartdate = q.showstartdate ?? "";
-                    var showenddate = q.showenddate ?? "";
+                    var para = statusBarParas[i];
+                    para.by = para.by ?? "";
+                    var by = HtmlEncode(para.by);
+                    var status = HtmlEncode(C.R(para.status));
+                    var showstartdate = para.showstartdate ?? "";
+                    var showenddate = para.showenddate ?? "";
 
                     var userObj = UserContext.GetLoginUser();
                     // A step with no start date gets the blank wms style. A step with start and
@@ -138,13 +137,13 @@ namespace Quantum.FrameWorkCore.WebUI
                     {
                         if (!string.IsNullOrWhiteSpace(userObj?.SHOW_TIME_ZONE))
                         {
-                            DateTime DateTimeOffset = DateTime.Now;
-                            if (DateTime.TryParse(showstartdate, out DateTimeOffset))
+                            DateTime createdDate = DateTime.Now;
+                            if (DateTime.TryParse(showstartdate, out createdDate))
                             {
-                                // Converted times are also written back to q. A second pass over
+                                // Converted times are also written back to para. A second pass over
                                 // the same list would therefore shift times that were already
                                 // converted.
-                                q.showstartdate = showstartdate = TimeZoneInfo.ConvertTime(DateTimeOffset, TimeZoneInfo.Local, TimeZoneHelper.FindSystemTimeZoneByAnyId(userObj.SHOW_TIME_ZONE)).ToString("yyyy-MM-dd HH:mm:ss");
+                                para.showstartdate = showstartdate = TimeZoneInfo.ConvertTime(createdDate, TimeZoneInfo.Local, TimeZoneHelper.FindSystemTimeZoneByAnyId(userObj.SHOW_TIME_ZONE)).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                         }
 
@@ -160,10 +159,10 @@ namespace Quantum.FrameWorkCore.WebUI
                         {
                             if (!string.IsNullOrWhiteSpace(userObj?.SHOW_TIME_ZONE))
                             {
-                                DateTime DateTimeOffset = DateTime.Now;
-                                if (DateTime.TryParse(q.showenddate, out DateTimeOffset))
+                                DateTime createdDate = DateTime.Now;
+                                if (DateTime.TryParse(para.showenddate, out createdDate))
                                 {
-                                    q.showenddate = showenddate = TimeZoneInfo.ConvertTime(DateTimeOffset, TimeZoneInfo.Local, TimeZoneHelper.FindSystemTimeZoneByAnyId(userObj.SHOW_TIME_ZONE)).ToString("yyyy-MM-dd HH:mm:ss");
+                                    para.showenddate = showenddate = TimeZoneInfo.ConvertTime(createdDate, TimeZoneInfo.Local, TimeZoneHelper.FindSystemTimeZoneByAnyId(userObj.SHOW_TIME_ZONE)).ToString("yyyy-MM-dd HH:mm:ss");
                                 }
                             }
 
@@ -178,10 +177,10 @@ namespace Quantum.FrameWorkCore.WebUI
                         }
                         else
                         {
-                            DateTime showTempEnd_2;
-                            if (DateTime.TryParse(showenddate, out showTempEnd_2))
+                            DateTime showTempEnd;
+                            if (DateTime.TryParse(showenddate, out showTempEnd))
                             {
-                                showenddate = showTempEnd_2.ToString(userObj.GetUserDateTimeFormat());
+                                showenddate = showTempEnd.ToString(userObj.GetUserDateTimeFormat());
                             }
 
                             res.Append(string.Format("<div title=\"" + by + "\" class=\"img_bar_line_march_wms\"><p>{2}</p><i></i><p>{0}<br />{1}</p></div>", status, HtmlEncode(showenddate).Replace(" ", "<br />"), HtmlEncode(showstartdate).Replace(" ", "<br />")));
@@ -208,9 +207,8 @@ namespace Quantum.FrameWorkCore.WebUI
         /// </summary>
         public static string QtStatusBar(IHtmlHelper htmlHelper, PropertyInfo pi, DTOEditAttribute attr, Type t)
         {
-            var helper1 = new Base();
-            var modelTime = helper1.GetModelDataByPropertyName(htmlHelper, pi.Name);
-            string value = modelTime == null ? "" : modelTime.ToString();
+            var propertyValue = new Base().GetModelDataByPropertyName(htmlHelper, pi.Name);
+            string value = propertyValue == null ? "" : propertyValue.ToString();
 
             object[] keys = null;
             object modelDTO = htmlHelper.ViewData.Model;
@@ -220,22 +218,21 @@ namespace Quantum.FrameWorkCore.WebUI
                 // converter.
                 keys = GetPrimaryKey(modelDTO.GetType(), modelDTO);
             }
-            var analyzer = new List<StatusBarPara>();
+            var statusBarParas = new List<StatusBarPara>();
             if (ConvertValueRegister.ResolveConvertValue(attr.StatusBarConvertClass) is IConvertStatus convertService)
             {
                 // Steps are ordered by sort before rendering because each step's lit state depends
                 // on the step before it. OrderBy is stable, so equal sort values keep the
                 // converter's order.
-                analyzer = convertService.GetStatusBarParas(attr.StatusBarConvertType, keys).OrderBy(pa => pa.sort).ToList();
+                statusBarParas = convertService.GetStatusBarParas(attr.StatusBarConvertType, keys).OrderBy(pa => pa.sort).ToList();
             }
-            return htmlHelper.QtStatusBar(pi.Name, value, analyzer).Value;
+            return htmlHelper.QtStatusBar(pi.Name, value, statusBarParas).Value;
         }
 
         public static string QtWmsStatusBar(IHtmlHelper htmlHelper, PropertyInfo pi, DTOEditAttribute attr, Type t)
         {
-            var helper1 = new Base();
-            var modelTime = helper1.GetModelDataByPropertyName(htmlHelper, pi.Name);
-            string value = modelTime == null ? "" : modelTime.ToString();
+            var propertyValue = new Base().GetModelDataByPropertyName(htmlHelper, pi.Name);
+            string value = propertyValue == null ? "" : propertyValue.ToString();
 
             object[] keys = null;
             object modelDTO = htmlHelper.ViewData.Model;
@@ -243,12 +240,12 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 keys = GetPrimaryKey(modelDTO.GetType(), modelDTO);
             }
-            var analyzer = new List<StrongStatusBarPara>();
+            var strongStatusBarParas = new List<StrongStatusBarPara>();
             if (ConvertValueRegister.ResolveConvertValue(attr.StatusBarConvertClass) is IConvertStrongStatus convertService)
             {
-                analyzer = convertService.GetStrongStatusBarParas(attr.StatusBarConvertType, keys).OrderBy(pa => pa.sort).ToList();
+                strongStatusBarParas = convertService.GetStrongStatusBarParas(attr.StatusBarConvertType, keys).OrderBy(pa => pa.sort).ToList();
             }
-            return htmlHelper.QtStatusBar(pi.Name, value, analyzer).Value;
+            return htmlHelper.QtStatusBar(pi.Name, value, strongStatusBarParas).Value;
         }
 
         /// <summary>
