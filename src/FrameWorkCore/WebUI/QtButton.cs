@@ -141,7 +141,7 @@ namespace Quantum.FrameWorkCore.WebUI
             var sbMore = new StringBuilder();
             // For these system ids even a system user gets no blanket access and needs an explicit
             // standard button role like any other user.
-            string[] CheckRoleSysIds2 = new string[] { "wms", "tms", "configration" };
+            string[] checkRoleSysIds = new string[] { "wms", "tms", "configration" };
             foreach (var button in para)
             {
                 var id = ReflectionTool.GetPropertyValue("id", button.HtmlAttributes)?.ToString() ?? "";
@@ -158,7 +158,7 @@ namespace Quantum.FrameWorkCore.WebUI
                 }
                 else if (buildContext.UserIsLogin && !string.IsNullOrEmpty(buildContext.SysId))
                 {//gms_menu设置了sysid
-                    if (buildContext.LoginUser.IsSys && !CheckRoleSysIds2.Contains(buildContext.SysId, StringComparer.OrdinalIgnoreCase))
+                    if (buildContext.LoginUser.IsSys && !checkRoleSysIds.Contains(buildContext.SysId, StringComparer.OrdinalIgnoreCase))
                     {//admin全部都可以操作
                         enable = true;
                     }
