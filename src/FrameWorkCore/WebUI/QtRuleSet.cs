@@ -77,9 +77,8 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 newTable.Columns.Add(p.Name, EFEx.DynamicSearch.TypeUtil.GetUnNullableType(p.PropertyType));
             }
-            foreach (var t1 in entitys)
+            foreach (var item in entitys)
             {
-                var item = t1;
                 if (item.GetType() != t)
                 {
                     throw new Exception(C.R("要转换的集合元素类型不一致"));
