@@ -252,7 +252,7 @@ namespace Quantum.FrameWorkCore.WebUI
         /// </summary>
         private static string CreateCustomTag(MenuItem menuItem)
         {
-            return "<" + "ul" + "><li>" + menuItem.ChildMenuByHtml + "</li></" + "ul" + ">";
+            return "<ul><li>" + menuItem.ChildMenuByHtml + "</li></ul>";
         }
     }
 }
