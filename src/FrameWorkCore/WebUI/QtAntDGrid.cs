@@ -131,7 +131,7 @@ namespace Quantum.FrameWorkCore.WebUI
                 html.AppendLine($"                            <div class=\"ant-table-column-title\">");
                 html.AppendLine($"                                <span class=\"column-text\">{col.Title}</span>");
                 
-                // 🆕 添加排序图标（CSS绘制）
+                // 添加排序图标（CSS绘制）
                 if (col.Sortable)
                 {
                     html.AppendLine($"                                <span class=\"sort-icon\" data-field=\"{col.Field}\">");
@@ -244,7 +244,7 @@ namespace Quantum.FrameWorkCore.WebUI
             css.AppendLine($"    display: flex;");
             css.AppendLine($"    justify-content: space-between;");
             css.AppendLine($"    align-items: center;");
-            css.AppendLine($"    height: 45px;"); // 🔧 略微增加高度到45px
+            css.AppendLine($"    height: 45px;"); // 略微增加高度到45px
             css.AppendLine($"    padding: 0 16px;");
             css.AppendLine($"    border-bottom: 1px solid #f0f0f0;");
             css.AppendLine($"    background: #fafafa;");
@@ -454,7 +454,7 @@ namespace Quantum.FrameWorkCore.WebUI
             css.AppendLine($".ant-table-selection-column {{");
             css.AppendLine($"    width: 50px;");
             css.AppendLine($"    text-align: center;");
-            css.AppendLine($"    vertical-align: middle;"); // 🔧 添加垂直居中
+            css.AppendLine($"    vertical-align: middle;"); // 添加垂直居中
             css.AppendLine($"}}");
 
             // 序号列样式
@@ -614,7 +614,7 @@ namespace Quantum.FrameWorkCore.WebUI
             css.AppendLine($"    display: flex;");
             css.AppendLine($"    justify-content: space-between;");
             css.AppendLine($"    align-items: center;");
-            css.AppendLine($"    height: 43px;"); // 🔧 精确高度：45px - 2px边框 = 43px
+            css.AppendLine($"    height: 43px;"); // 精确高度：45px - 2px边框 = 43px
             css.AppendLine($"    padding: 0 16px;");
             css.AppendLine($"    background: #fafafa;");
             css.AppendLine($"    border-top: 1px solid #f0f0f0;");
@@ -924,8 +924,8 @@ namespace Quantum.FrameWorkCore.WebUI
                 title = c.Title,
                 width = c.Width,
                 formatter = c.Formatter,  // 关键：formatter信息
-                sortable = c.Sortable,     // 🆕 排序开关
-                originalIndex = c.OriginalIndex  // 🆕 原始索引，用于正确获取cell值（即使列被隐藏）
+                sortable = c.Sortable,     // 排序开关
+                originalIndex = c.OriginalIndex  // 原始索引，用于正确获取cell值（即使列被隐藏）
             });
             // Anonymous members serialize under their lower-case names. The script reads those
             // names, such as column.originalIndex and column.formatter.
@@ -1655,7 +1655,7 @@ namespace Quantum.FrameWorkCore.WebUI
 
                     var displayAttr = ReflectionTool.GetCustomAttributeEx<System.ComponentModel.DataAnnotations.DisplayAttribute>(prop);
                     
-                    // 🆕 检查格式化函数配置
+                    // 检查格式化函数配置
                     string formatter = null;
                     // Formatters are looked up by exact property name. A key that matches no
                     // visible column has no effect.
@@ -1670,9 +1670,9 @@ namespace Quantum.FrameWorkCore.WebUI
                         Title = C.R(displayAttr?.Name ?? prop.Name),
                         Width = GetColumnWidth(prop),
                         DataType = prop.PropertyType,
-                        Formatter = formatter,  // 🆕 设置格式化函数
-                        Sortable = GetColumnSortable(prop),  // 🆕 排序开关
-                        OriginalIndex = propIndex  // 🆕 原始索引，用于正确获取cell值
+                        Formatter = formatter,  // 设置格式化函数
+                        Sortable = GetColumnSortable(prop),  // 排序开关
+                        OriginalIndex = propIndex  // 原始索引，用于正确获取cell值
                     });
                 }
             }
@@ -1685,7 +1685,7 @@ namespace Quantum.FrameWorkCore.WebUI
                 {
                     var col = tableColumns[colIndex];
                     
-                    // 🆕 检查格式化函数配置
+                    // 检查格式化函数配置
                     string formatter = null;
                     if (paras.ColFormatter != null && paras.ColFormatter.ContainsKey(col.ColumnName))
                     {
@@ -1698,9 +1698,9 @@ namespace Quantum.FrameWorkCore.WebUI
                         Title = C.R(col.ColumnName),
                         Width = GetColumnWidth(col.DataType),
                         DataType = col.DataType,
-                        Formatter = formatter,  // 🆕 设置格式化函数
-                        Sortable = GetColumnSortable(col.DataType),  // 🆕 排序开关
-                        OriginalIndex = colIndex  // 🆕 原始索引，用于正确获取cell值
+                        Formatter = formatter,  // 设置格式化函数
+                        Sortable = GetColumnSortable(col.DataType),  // 排序开关
+                        OriginalIndex = colIndex  // 原始索引，用于正确获取cell值
                     });
                 }
             }
@@ -1916,12 +1916,12 @@ namespace Quantum.FrameWorkCore.WebUI
             public string Title { get; set; }
             public string Width { get; set; }
             public Type DataType { get; set; }
-            public string Formatter { get; set; }  // 🆕 格式化函数名称
+            public string Formatter { get; set; }  // 格式化函数名称
             /// <summary>
             /// The default is always overwritten by GetColumnSortable when columns are built.
             /// </summary>
-            public bool Sortable { get; set; } = true;  // 🆕 排序开关，默认支持排序
-            public int OriginalIndex { get; set; }  // 🆕 原始索引，用于正确获取cell值（即使列被隐藏）
+            public bool Sortable { get; set; } = true;  // 排序开关，默认支持排序
+            public int OriginalIndex { get; set; }  // 原始索引，用于正确获取cell值（即使列被隐藏）
         }
         
         #endregion
