@@ -476,24 +476,22 @@ namespace Quantum.FrameWorkCore.WebUI
             string primaryKey = "";
             try
             {
-                object obj = htmlHelper.ViewData.Model;
-                if (obj != null)
+                object model = htmlHelper.ViewData.Model;
+                if (model != null)
                 {
                     if (udfModel != null && !string.IsNullOrEmpty(udfModel.PrimaryKey))
                     {
                         // Composite keys are listed comma-separated in the attribute and returned
                         // joined by "|", for example "A1|7".
                         var keys = udfModel.PrimaryKey.Split(',');
-                        var valuesTemp = EntityKeyHelper.Instance.GetKeys(keys, obj);
-                        var values = string.Join("|", valuesTemp);
-                        return values;
+                        return string.Join("|", EntityKeyHelper.Instance.GetKeys(keys, model));
                     }
                     // Without a UdfModel key the key is read through the OraModel entity, and then
                     // through the ValidateModel entity if that gives nothing.
-                    primaryKey = attrOraModel == null ? "" : TryGetKey(attrOraModel.DbContext, attrOraModel.OraModel, obj);
+                    primaryKey = attrOraModel == null ? "" : TryGetKey(attrOraModel.DbContext, attrOraModel.OraModel, model);
                     if (string.IsNullOrEmpty(primaryKey) && validateModel != null)
                     {
-                        primaryKey = TryGetKey(validateModel.DbContext, validateModel.OraModel, obj);
+                        primaryKey = TryGetKey(validateModel.DbContext, validateModel.OraModel, model);
                     }
                 }
             }
@@ -506,7 +504,7 @@ namespace Quantum.FrameWorkCore.WebUI
             return primaryKey;
         }
 
-        private static string TryGetKey(Type context, Type oraModel, object obj)
+        private static string TryGetKey(Type context, Type oraModel, object dto)
         {
             try
             {
@@ -517,7 +515,7 @@ namespace Quantum.FrameWorkCore.WebUI
                     var objClone = Activator.CreateInstance(oraModel);//克隆一个类
                     // The DTO is mapped onto a fresh entity instance, so key metadata can be read
                     // from the entity type the context knows.
-                    objClone = Quantum.Framework.QuantumContexts.Context.Mapper.Map(obj, objClone, obj.GetType(), objClone.GetType());
+                    objClone = Quantum.Framework.QuantumContexts.Context.Mapper.Map(dto, objClone, dto.GetType(), objClone.GetType());
                     var values = EntityKeyHelper.Instance.GetKeys(objClone, ctx, oraModel);
                     return string.Join("|", values);
                 }
