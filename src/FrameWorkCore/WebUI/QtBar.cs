@@ -86,12 +86,12 @@ namespace Quantum.FrameWorkCore.WebUI
                             if (!string.IsNullOrEmpty(statusBarParas[i - 1].date))
                             {
                                 DateTime compareDate = DateTime.Parse(para.date);
-                                DateTime afterDate = DateTime.Parse(statusBarParas[i - 1].date);
+                                DateTime prevDate = DateTime.Parse(statusBarParas[i - 1].date);
                                 // A step whose date is earlier than the previous step's date is
                                 // drawn as an unlit line without title or date. This treats it as
                                 // not reached on the current pass. An equal or later date lights
                                 // it.
-                                if (DateTime.Compare(compareDate, afterDate) < 0)
+                                if (DateTime.Compare(compareDate, prevDate) < 0)
                                 {
                                     SBHtml.Append(string.Format("<div class=\"img_bar_line\"><i></i><p>{0}</p></div>", C.R(para.status)));
                                 }
