@@ -13,7 +13,7 @@ namespace Quantum.FrameWorkCore.WebUI {
     public class RuleSetValueBinder: IModelBinder {
         public Task BindModelAsync(ModelBindingContext bindingContext) {
             List<RuleSetValue> mValue = new List<RuleSetValue>();
-            string mFormValue = bindingContext.ActionContext.HttpContext.Request.Form[(bindingContext.ModelName + "Value")];
+            string mFormValue = bindingContext.ActionContext.HttpContext.Request.Form[bindingContext.ModelName + "Value"];
             if (!string.IsNullOrEmpty(mFormValue)) {
                 // The field is read as a JSON array. Malformed JSON throws here rather than
                 // failing the binding.
