@@ -65,11 +65,11 @@ namespace Quantum.FrameWorkCore.WebUI
             var builder = new StringBuilder();
             // The type key is "FullName,AssemblyName", so Type.GetType can resolve it from any
             // loaded assembly; the same string goes to the client as the template identifier.
-            var str = paras.T.FullName + "," + paras.T.Assembly.GetName().Name;
-            var flag = false;
+            var typeKey = paras.T.FullName + "," + paras.T.Assembly.GetName().Name;
+            var templateShown = false;
             var loginUser = UserSession.UserContext.GetLoginUser();
             //如果是出入库 导出 重构成新的
-            if (str.Contains("SCM.WMS7.DTO"))
+            if (typeKey.Contains("SCM.WMS7.DTO"))
             {
                 var whdto = Cache.SessionEx.NewInstanceEachCall.GetSession<DTO_WMS_WAREHOUSE_INFO>("WmsWareHouses");
                 // The cache key joins tenant, warehouse and a fixed suffix; the warehouse chosen
@@ -83,10 +83,10 @@ namespace Quantum.FrameWorkCore.WebUI
                     QtImportTemplateList = QtImportTemplateList.Where(q => q.ImportOperation == "Import").ToList();
                     if (QtImportTemplateList.Any(s => s.ImportType == paras.T.Name))
                     {
-                        // flag is set only when a template matches this DTO type, so the plain
+                        // templateShown is set only when a template matches this DTO type, so the plain
                         // control is skipped only then.
-                        flag = true;
-                        var type = System.Type.GetType(str);
+                        templateShown = true;
+                        var type = System.Type.GetType(typeKey);
                         QtImportTemplateList = QtImportTemplateList.Where(s => s.ImportType == type.Name).ToList();
                         // The first distinct ImportSettingID is treated as the original template;
                         // it gets the main download button and is removed from the extra buttons
@@ -94,11 +94,11 @@ namespace Quantum.FrameWorkCore.WebUI
                         var importSettingID = QtImportTemplateList.Select(q => q.ImportSettingID).Distinct().FirstOrDefault();
                         var model = QtImportTemplateList.Find(q => q.ImportTemplateID == importSettingID);
                         // 下载初始模版
-                        var downJs = string.Format("Quantum.DownloadImportTemplate('{0}')", str + "|" + importSettingID);
+                        var downJs = string.Format("Quantum.DownloadImportTemplate('{0}')", typeKey + "|" + importSettingID);
                         // Placeholders are replaced on the whole builder after both fragments are
                         // appended, so $importID$ in the script is filled in as well.
                         builder.AppendLine(htmlTemplateImport.Replace("$JsDownLoad$", downJs));
-                        builder.AppendLine(GetScripts(paras, str));
+                        builder.AppendLine(GetScripts(paras, typeKey));
                         builder = builder.Replace("$importID$", paras.ImportId);
                         builder = builder.Replace("$DownLoadText$", "下载模板".R());
                         // When no template's ImportTemplateID equals the setting ID, model is null
@@ -111,10 +111,10 @@ namespace Quantum.FrameWorkCore.WebUI
                             // A fresh GUID per button keeps element ids unique even when templates
                             // share a name.
                             var id = Guid.NewGuid().ToString();
-                            string downJs1 = string.Format("Quantum.DownloadImportTemplate('{0}')", str + "|" + item.ImportTemplateID);
+                            string templateDownJs = string.Format("Quantum.DownloadImportTemplate('{0}')", typeKey + "|" + item.ImportTemplateID);
                             // Only the template name is HTML-encoded; the type string and template
                             // id go into the onclick unencoded.
-                            TemplateHtml.AppendFormat("<button id='filedownload{0}' name='filedownload' onclick= \"{1}\" type='button' class='k-button' role='button'>{2}</button>", id, downJs1, WebUtility.HtmlEncode(item.ImportTemplateName));
+                            TemplateHtml.AppendFormat("<button id='filedownload{0}' name='filedownload' onclick= \"{1}\" type='button' class='k-button' role='button'>{2}</button>", id, templateDownJs, WebUtility.HtmlEncode(item.ImportTemplateName));
                         }
                         // $templateID$ is replaced only after $importID$, so template HTML
                         // containing that token is left as is.
@@ -125,29 +125,29 @@ namespace Quantum.FrameWorkCore.WebUI
             }
             // Runs for non-WMS types and for WMS types with no cached "Import" template for the
             // type.
-            if (!flag)
+            if (!templateShown)
             {
-                builder.AppendLine(GetHtml(paras,str));
+                builder.AppendLine(GetHtml(paras,typeKey));
                 #region QTMS下载模版提示
                 // The change warning is shown only when the app's SysID equals CommonApp.TMS,
                 // ignoring case.
                 var sysId = StandardToolFactory.ToolInstanst.GetAppSetting("SysID");
                 if (CommonApp.TMS.Equals(sysId, StringComparison.OrdinalIgnoreCase))
                 {
-                    var tmsSetting = from q in ReflectionTool.GetPropertyInfosFromCache(System.Type.GetType(str))
+                    var sortedProperties = from q in ReflectionTool.GetPropertyInfosFromCache(System.Type.GetType(typeKey))
                                      orderby q.Name select q;
-                    if (tmsSetting.Any())
+                    if (sortedProperties.Any())
                     {
                         // The fingerprint is kept per system, type and user, so each user sees the
                         // warning once per change.
-                        var key = sysId + "_" + str + "_" + loginUser.UserID;
+                        var key = sysId + "_" + typeKey + "_" + loginUser.UserID;
                         var property = "property";
                         var propertyTime = "propertytime";
                         var hashDatas = Cache.CacheManager.GetCache().GetHash<string>(key, true);
                         // The MD5 of the sorted property names is the fingerprint; renaming,
                         // adding or removing a property changes it, while a type change alone does
                         // not.
-                        var md5Encryption = Encrypt.Md5Encrypt.Md5EncryptString(string.Join(",", tmsSetting.Select(q => q.Name)));
+                        var md5Encryption = Encrypt.Md5Encrypt.Md5EncryptString(string.Join(",", sortedProperties.Select(q => q.Name)));
                         if (hashDatas != null && hashDatas.Any())
                         {
                             // The indexer throws if the stored hash lacks the "property" key.
@@ -156,8 +156,8 @@ namespace Quantum.FrameWorkCore.WebUI
                                 // Days since the previous fingerprint was stored; 0 is shown as 1,
                                 // so a same-day change reads "within 1 day".
                                 int diffDays = (int)(DateTime.Now - Convert.ToDateTime(hashDatas[propertyTime])).TotalDays;
-                                var messgqe = string.Format(@"<span style=""color:red;margin-left: 20px;"">" + "{0}天内模版发生更新,请下载最新模板".R() + "</span>",diffDays == 0 ? 1 : diffDays);
-                                builder.AppendLine($"{messgqe}");
+                                var message = string.Format(@"<span style=""color:red;margin-left: 20px;"">" + "{0}天内模版发生更新,请下载最新模板".R() + "</span>",diffDays == 0 ? 1 : diffDays);
+                                builder.AppendLine(message);
                                 hashDatas = new Dictionary<string, string>
                                 {
                                     { property, md5Encryption },
@@ -182,7 +182,7 @@ namespace Quantum.FrameWorkCore.WebUI
                     }
                 }
                 #endregion
-                builder.AppendLine(GetScripts(paras, str));
+                builder.AppendLine(GetScripts(paras, typeKey));
                 builder = builder.Replace("$importID$", paras.ImportId);
                 builder = builder.Replace("$DownLoadText$", "下载模板".R());
             }
