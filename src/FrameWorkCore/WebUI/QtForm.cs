@@ -808,92 +808,72 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
                     {
 
                         case DTOEditAttribute.ControlType.PASSWORD:
-                            var otem1 = QtTextInput.QtPassword(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem1));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtPassword(htmlHelper, propertyInfo, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.STRING:
                             // Decimal and int properties marked STRING render as numeric inputs,
                             // DateTime as date pickers; other numeric types stay text.
                             if (propertyInfo.PropertyType == typeof(decimal?) || propertyInfo.PropertyType == typeof(decimal) || propertyInfo.PropertyType == typeof(Int32 ) || propertyInfo.PropertyType == typeof(Int32?) )
                             {
-                                var otemn = QtTextInput.QtNumericText(htmlHelper, propertyInfo, attr, t, realDefaultValue: defaultValue);
-                                dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otemn).Replace("$oraDisplayType$", "Number"));
+                                dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtNumericText(htmlHelper, propertyInfo, attr, t, realDefaultValue: defaultValue)).Replace("$oraDisplayType$", "Number"));
                             }
                             else if (propertyInfo.PropertyType == typeof(DateTime?) || propertyInfo.PropertyType == typeof(DateTime))
                             {
-                                var otemd = QtTextInput.QtDatePickerText(htmlHelper, propertyInfo, attr, t);
-                                dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otemd).Replace("$oraDisplayType$", "Date"));
+                                dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtDatePickerText(htmlHelper, propertyInfo, attr, t)).Replace("$oraDisplayType$", "Date"));
                             }
                             else
                             {
-                                var otem2 = QtTextInput.QtStringText(htmlHelper, propertyInfo, attr, t, defaultValue);
-                                dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem2).Replace("$oraDisplayType$", "Text"));
+                                dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtStringText(htmlHelper, propertyInfo, attr, t, defaultValue)).Replace("$oraDisplayType$", "Text"));
                             }
                             break;
                         case DTOEditAttribute.ControlType.STRING_LONG:
-                            var otem3 = QtTextInput.QtStringLongText(htmlHelper, propertyInfo, attr, t, defaultValue);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem3));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtStringLongText(htmlHelper, propertyInfo, attr, t, defaultValue)));
                             break;
                         case DTOEditAttribute.ControlType.STRING_TEXT:
-                            var otem4 = QtTextInput.QtTextarea(htmlHelper, propertyInfo, attr, t, defaultValue);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem4));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtTextarea(htmlHelper, propertyInfo, attr, t, defaultValue)));
                             break;
                         case DTOEditAttribute.ControlType.BOOLEAN:
-                            var otem5 = QtTextInput.QtCheckBox(htmlHelper, propertyInfo, true, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem5));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtCheckBox(htmlHelper, propertyInfo, true, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.SELECT:
-                            var otem6 = QtTextInput.QtDropDownList(htmlHelper, propertyInfo, attr, t, defaultValue);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem6));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtDropDownList(htmlHelper, propertyInfo, attr, t, defaultValue)));
                             break;
                         case DTOEditAttribute.ControlType.DATE:
-                            var otem8 = QtTextInput.QtDatePickerText(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem8));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtDatePickerText(htmlHelper, propertyInfo, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.AUTOCOMPLATE:
-                            var otem9 = QtTextInput.QtAutoComplate(htmlHelper, propertyInfo, attr, t, null);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem9));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtAutoComplate(htmlHelper, propertyInfo, attr, t, null)));
                             break;
                         case DTOEditAttribute.ControlType.STATUS_BAR:
-                            var otem12 = QtBar.QtStatusBar(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem12));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtBar.QtStatusBar(htmlHelper, propertyInfo, attr, t)));
                             break;
 
                         case DTOEditAttribute.ControlType.WMS_STATUS_BAR:
-                            var otem13 = QtBar.QtWmsStatusBar(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem13));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtBar.QtWmsStatusBar(htmlHelper, propertyInfo, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.LABEL:
-                            var otem131 = QtTextInput.QtLabel(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem131));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtLabel(htmlHelper, propertyInfo, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.LONG_LABEL:
-                            var otem12000 = QtTextInput.QtLongLabel(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem12000));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtLongLabel(htmlHelper, propertyInfo, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.NUMERICWITHUOM:
-                            var otem15 = QtTextInput.QtNumericWithUom(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem15));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtNumericWithUom(htmlHelper, propertyInfo, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.MULITSELECT:
-                            var otem16 = QtTextInput.QtMuiltSelect(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem16));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtMuiltSelect(htmlHelper, propertyInfo, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.ADDRESS:
-                            var otem17 = QtTextInput.QtAddress(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem17));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtAddress(htmlHelper, propertyInfo, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.MULITSELECT_CASCADE:
-                            var otem18 = QtTextInput.QtCascadeMuiltSelect(htmlHelper, propertyInfo, attr, t);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem18));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtCascadeMuiltSelect(htmlHelper, propertyInfo, attr, t)));
                             break;
                         case DTOEditAttribute.ControlType.TIME_SPAN:
-                            var otem60 = QtTextInput.QtNumericText(htmlHelper, propertyInfo, attr, t, realDefaultValue: defaultValue);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem60).Replace("$oraDisplayType$", "Number"));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtNumericText(htmlHelper, propertyInfo, attr, t, realDefaultValue: defaultValue)).Replace("$oraDisplayType$", "Number"));
                             break;
                         default:
-                            var otem10 = QtTextInput.QtStringText(htmlHelper, propertyInfo, attr, t, defaultValue);
-                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", otem10));
+                            dicAllControl.Add(propertyInfo.Name, item.Replace("$inputHtml$", QtTextInput.QtStringText(htmlHelper, propertyInfo, attr, t, defaultValue)));
                             break;
                     }
                 }
