@@ -483,19 +483,19 @@ namespace Quantum.FrameWorkCore.WebUI
                         {
                             // The current value of the field is kept as the lookup's initial text,
                             // so an edited record still shows its stored value.
-                            var pro_id = GetValueFromHtmlTag(newHtml);
+                            var currentValue = GetValueFromHtmlTag(newHtml);
                             var advancedSearchMetadataScanService = Context.RootServiceProvider.GetRequiredService<AdvancedSearchMetadataScanService>();
-                            AdvancedDataSourceModel dt = null;
+                            AdvancedDataSourceModel sourceModel = null;
                             var source = HttpUtility.UrlDecode(HttpUtility.HtmlDecode(item.AdvancedSearchSource));
                             if (source.IsValidJson())
                             {
                                 // When the source arrives as JSON, field mappings and the rule set
                                 // come from it; the pipe form carries neither, so the callback
                                 // body stays empty.
-                                dt = JsonConvert.DeserializeObject<AdvancedDataSourceModel>(source);
+                                sourceModel = JsonConvert.DeserializeObject<AdvancedDataSourceModel>(source);
 
-                                subSystemName = dt.subSystem;
-                                dtoModelTypeName = dt.dataSource;
+                                subSystemName = sourceModel.subSystem;
+                                dtoModelTypeName = sourceModel.dataSource;
                             }
                             else
                             {
@@ -505,7 +505,7 @@ namespace Quantum.FrameWorkCore.WebUI
                                 {
                                     break;
                                 }
-                                dt = new AdvancedDataSourceModel();
+                                sourceModel = new AdvancedDataSourceModel();
                                 // Only the first two segments are used; anything after a second
                                 // separator is ignored.
                                 var sourceArray = source?.Split('|');
@@ -545,7 +545,7 @@ namespace Quantum.FrameWorkCore.WebUI
                                             AdvancedSearchType = firstModel.AutoComplateAdvancedSearchType,
                                             AdvancedSearchAction = action,
                                             IsMatch = true,
-                                            DefaultText = pro_id,
+                                            DefaultText = currentValue,
                                             SndID = firstModel.SndID,
                                             AutoComplateCallBack = "AdvancedSearch_Field_" + item.PropName +
                                                                    "_CallbackForSetFiledValue"
@@ -556,9 +556,9 @@ namespace Quantum.FrameWorkCore.WebUI
                                 var callbackStr = new StringBuilder(@"<script type='text/javascript'>
 function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)");
                                         callbackStr.AppendLine("{");
-                                        if (!dt.fieldMappings.IsNullOrEmpty())
+                                        if (!sourceModel.fieldMappings.IsNullOrEmpty())
                                         {
-                                            foreach (var itemfm in dt.fieldMappings)
+                                            foreach (var itemfm in sourceModel.fieldMappings)
                                             {
                                                 // Mapping names are JavaScript-string-encoded
                                                 // because they are written inside quoted selector
@@ -571,7 +571,7 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
                                         callbackStr.Append(@"}</script>");
 
                                         var autoComplateHtml = QtTextInput.QtAutoComplate(null
-                                            , advanceSearchOption, null, dt.ruleSet);
+                                            , advanceSearchOption, null, sourceModel.ruleSet);
                                         Regex regadvan = new Regex(@"<input[\S\s]*?>", RegexOptions.IgnoreCase);
                                         newHtml = regadvan.Replace(newHtml,
                                             autoComplateHtml + callbackStr.ToString());
@@ -612,7 +612,7 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
                 if (item.IsRequired == 2)//添加只读和可编辑控件必输标记
                 {
                     var insert = @"  required='required' ManualRequired='true' ";
-                    var insert1 = @" class='requird-laber' ";
+                    var requiredLabelClass = @" class='requird-laber' ";
 
                     // The check runs against the original item HTML, not newHtml, so a field
                     // already rendered with a required label gets none of these inserts, including
@@ -628,7 +628,7 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
 
                         newHtml = newHtml.Replace(@".RecordValue' ", @".RecordValue' " + insert);///时区输入框
                         newHtml = newHtml.Replace(@".RecordValue"" ", @".RecordValue"" " + insert);///时区输入框
-                        newHtml = newHtml.Replace("' class='normal-label'", @"' " + insert1);///标识必输的标题
+                        newHtml = newHtml.Replace("' class='normal-label'", @"' " + requiredLabelClass);///标识必输的标题
                         // Every closing li in the item is rewritten; the item is a single li from
                         // GroupContentItem, so this appends exactly one validation message span
                         // bound to the property name.
@@ -1003,8 +1003,7 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
                         }
 
                         var rectSetList = Base.GetUdfRecordSetLine(t);
-                        // The non-short-circuit | evaluates both operands; the result equals ||.
-                        if (groupName == "自定义" | innerForm)
+                        if (groupName == "自定义" || innerForm)
                         {
                             foreach (var item in rectSetList)
                             {
@@ -1046,7 +1045,7 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
                     }
                 }
             }
-            if (groupName == "自定义" | innerForm)
+            if (groupName == "自定义" || innerForm)
             {
                 foreach (var item in Base.GetUdfRecordSetLine(t))
                 {
@@ -1069,7 +1068,7 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
         {
             // An explicit IsAdd wins; otherwise a null model means add mode, choosing the add
             // action and the default dropdown selections.
-            var @add = para.IsAdd ?? htmlHelper.ViewData.Model == null;
+            var isAdd = para.IsAdd ?? htmlHelper.ViewData.Model == null;
             var html = FormDiv;
             var dom = FormDom;
 
@@ -1080,10 +1079,10 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
                 // The quick navigation placeholder is always blanked here, so group buttons never
                 // render.
                 html = html.Replace("$quickNav$", "");
-                dom = dom.Replace("$formAction$", @add ? para.AddAction : para.EditAction);
+                dom = dom.Replace("$formAction$", isAdd ? para.AddAction : para.EditAction);
                 dom = dom.Replace("$formID$", para.FormId);
                 dom = dom.Replace("$formContent$", BuildGroupContent(htmlHelper, listGroup, para.T, para.FormId, para.FormGuid, para.TranslateMap, false
-                    , @add));
+                    , isAdd));
                 html = html.Replace("$formDom$", dom);
             }
             else
@@ -1091,7 +1090,7 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
                 ///Model构建的类，只包含一个从根目录开始的BUILD
                 dom = dom.Replace("$formID$", para.FormId);
                 dom = dom.Replace("$formContent$", BuildGroupContent(htmlHelper, null, para.T, para.FormId, para.FormGuid, para.TranslateMap, true
-                    , @add));
+                    , isAdd));
                 // In inner mode only the form is returned, without the editPage wrapper, and the
                 // form action placeholder stays in the markup.
                 html = dom;
@@ -1101,15 +1100,12 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
             const string FocusTextHtml =
                 "var focusTextName = $(\":text[readonly!='readonly'] \").not($(\".Wdate\")).first().attr(\"id\"); \r\n" +
                 " if(focusTextName!=null && focusTextName!=undefined && focusTextName!='') $(\"#\"+focusTextName).focus();";
-            //需要隐藏的部分
-            var hideUdfSubModuleItemScript = FocusTextHtml;
-            var hideUdfSubModuleItemStyleScript = GetHideUdfSubModule(para.T);
 
 
 
-            var form1label = "  <script>  $(function () {  " + hideUdfSubModuleItemScript + "});</script>";
-            var hideUdfSubModuleItemStyle = " <style>" + hideUdfSubModuleItemStyleScript + " </style>";
-            return html + form1label + hideUdfSubModuleItemStyle;
+            var focusScript = "  <script>  $(function () {  " + FocusTextHtml + "});</script>";
+            var hideUdfSubModuleItemStyle = " <style>" + GetHideUdfSubModule(para.T) + " </style>";
+            return html + focusScript + hideUdfSubModuleItemStyle;
         }
 
         private static string GetHideUdfSubModule(Type dto)
@@ -1123,12 +1119,12 @@ function " + advanceSearchOption.AutoComplateCallBack + @"(dataObj,controlType)"
                     // Only sub-modules with IsShow 0 contribute selectors; each module id becomes
                     // an id selector.
                     udfSubModuleList = udfSubModuleList.Where(a => a.IsShow == 0).ToList();
-                    List<string> ss = new List<string>();
+                    List<string> selectors = new List<string>();
                     foreach (var itemSubModule in udfSubModuleList)
                     {
-                        ss.AddRange(itemSubModule.ModuleIds.Select(a => "#" + a));
+                        selectors.AddRange(itemSubModule.ModuleIds.Select(a => "#" + a));
                     }
-                    sb.Append(string.Join(",", ss));
+                    sb.Append(string.Join(",", selectors));
                     // Hidden sub-modules are moved off-screen as well as hidden so they take no
                     // space.
                     sb.Append("{display:none;position: absolute;left: -1000px;top: -1000px;} ");
