@@ -7,7 +7,6 @@ using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.ShortCode;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.Utility;
-using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.WebUI.AttributeTool;
 using Quantum.FrameWorkCore.Reflection;
 using System;
@@ -229,8 +228,7 @@ namespace Quantum.FrameWorkCore.WebUI
 
         static HtmlString InternalQtStringTextForDatePicker(string id, string name, string value, string fmtValue, string format, ValidateRule validateRule, bool isCreateLaber, Dictionary<string, string> htmlAttributes, string type = "text", string laberName = null, bool isMask = false)
         {
-            var inputId = id;
-            StringBuilder sb = CreateInputHtml(name, value, validateRule, htmlAttributes, inputId, type);
+            StringBuilder sb = CreateInputHtml(name, value, validateRule, htmlAttributes, id, type);
             if (isMask)
             {
                 sb = new StringBuilder(MaskDiv.Replace("$controlHtmlString$", sb.ToString()));
@@ -474,16 +472,16 @@ namespace Quantum.FrameWorkCore.WebUI
             string dateFmt = "yyyy-MM-dd";
             string timeFmt = "HH:mm:ss";
 
-            string originFnt;
+            string originFmt;
             string[] fmtSplit = format.Split(' ');
             if (fmtSplit.Length == 1)
             {
-                originFnt = dateFmt;
+                originFmt = dateFmt;
             }
             else
             {
                 timeFmt = fmtSplit[1];
-                originFnt = dateFmt + " " + timeFmt;
+                originFmt = dateFmt + " " + timeFmt;
             }
 
             htmlAttributes.TryAdd("autocomplete", "off");
@@ -521,11 +519,11 @@ namespace Quantum.FrameWorkCore.WebUI
                             //UTC偏移量 = 目标时区与UCT时间的差
                             if (htmlAttributes.ContainsKey("zoneOffset"))
                             {
-                                htmlAttributes["zoneOffset"] = utcOffsetHour.ToString();
+                                htmlAttributes["zoneOffset"] = utcOffsetHour;
                             }
                             else
                             {
-                                htmlAttributes.Add("zoneOffset", utcOffsetHour.ToString());
+                                htmlAttributes.Add("zoneOffset", utcOffsetHour);
                             }
                         }
                     }
@@ -567,7 +565,7 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 DateTime dateObject = DateTime.Parse(value);
 
-                value = dateObject.ToString(originFnt);
+                value = dateObject.ToString(originFmt);
                 fmtValue = dateObject.ToString(format);
                 isValueAllFmt = true;
             }
@@ -843,14 +841,14 @@ namespace Quantum.FrameWorkCore.WebUI
                 }
             }
 
-            List<string> strs = new List<string>();
+            List<string> selectedValues = new List<string>();
             if (!string.IsNullOrEmpty(value))
             {
-                strs = value.Split(',').ToList();
+                selectedValues = value.Split(',').ToList();
             }
 
             bool isRequired = GetValidateRule(property, property.DeclaringType).Required;
-            return QtMuiltSelect(htmlHelper, property.Name, isRequired, true, dic, strs, attr.Width, attr.MaxSeleted, attr.Alias, attr.ReadOnly).ToString();
+            return QtMuiltSelect(htmlHelper, property.Name, isRequired, true, dic, selectedValues, attr.Width, attr.MaxSeleted, attr.Alias, attr.ReadOnly).ToString();
 
         }
 
@@ -950,7 +948,7 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 defaultValueStr = string.IsNullOrEmpty(defaultValue) ? @"[]" : "JSON.parse('" + HttpUtility.JavaScriptStringEncode(defaultValue) + "')";
             }
-            sb.Append(JsInitCascadeMultiselectTemplate.Replace("$JsonData$", JsonConvert.JsonSerializer(lists)).Replace("$ID$", name).Replace("$defaultValue$", defaultValueStr).Replace("$checkStrictly$", checkStrictly.ToString().ToLower()).Replace("$readonly$", isReadonly.ToString().ToLower()).Replace("$isMultiple$", isMultipleStr.ToString().ToLower()));
+            sb.Append(JsInitCascadeMultiselectTemplate.Replace("$JsonData$", JsonConvert.JsonSerializer(lists)).Replace("$ID$", name).Replace("$defaultValue$", defaultValueStr).Replace("$checkStrictly$", checkStrictly.ToString().ToLower()).Replace("$readonly$", isReadonly.ToString().ToLower()).Replace("$isMultiple$", isMultipleStr));
 
             return new HtmlString(sb.ToString());
         }
@@ -961,10 +959,10 @@ namespace Quantum.FrameWorkCore.WebUI
             //获取数据集合
             Type type = attr.CascadeDataSource;
             bool isReadOnly = false;//前台禁用控件
-            var drodDwonData = new List<CascadeMultiSelectParams>();
+            var cascadeData = new List<CascadeMultiSelectParams>();
             if (type != null)
             {
-                drodDwonData = (ConvertValueRegister.ResolveConvertValue(type) as ICascadeData).GetCascadeData();
+                cascadeData = (ConvertValueRegister.ResolveConvertValue(type) as ICascadeData).GetCascadeData();
             }
 
 
@@ -996,7 +994,7 @@ namespace Quantum.FrameWorkCore.WebUI
             }
 
             bool isRequired = GetValidateRule(pi, pi.DeclaringType).Required;
-            return QtCascadeMuiltSelect(htmlHelper, pi.Name, isRequired, true, drodDwonData, value, attr.CascadeCheckStrictly, attr.Alias, isReadOnly, attr.CascadeIsMultiCheck).ToString();
+            return QtCascadeMuiltSelect(htmlHelper, pi.Name, isRequired, true, cascadeData, value, attr.CascadeCheckStrictly, attr.Alias, isReadOnly, attr.CascadeIsMultiCheck).ToString();
 
         }
 
@@ -1379,8 +1377,7 @@ namespace Quantum.FrameWorkCore.WebUI
         }}
     }}
 }}");
-            string s = $"{sb.ToString()}";
-            return s;
+            return sb.ToString();
         }
 
         static ValidateRule GetValidateRule<TModel, TProperty>(Expression<Func<TModel, TProperty>> expression)
@@ -1769,14 +1766,14 @@ namespace Quantum.FrameWorkCore.WebUI
             var html = InternalQtStringText(name, value, rule, isCreateLaber, htmlAttribute, "text", laberName).Value;
             string setDecimals = isDegits ? "0" : "2";
             string setMaxNum = "";
-            string setMixNum = ",min:0";//最小值
+            string setMinNum = ",min:0";//最小值
             if (IsNegativeNumber)
             {
-                setMixNum = "";
+                setMinNum = "";
             }
             else if (!string.IsNullOrEmpty(minValue))
             {
-                setMixNum = ",min:" + minValue;
+                setMinNum = ",min:" + minValue;
             }
 
             FormatSetting(name, ref setDecimals, ref setMaxNum);
@@ -1789,7 +1786,7 @@ namespace Quantum.FrameWorkCore.WebUI
                 setDecimals = decimals;
             }
             var setMaxNumber = string.IsNullOrEmpty(maxValue) ? setMaxNum : ",max:" + maxValue;
-            html = html + "<script>$('#" + name + "').kendoNumericTextBox({format: 'n" + setDecimals + "',decimals:" + setDecimals + setMixNum + setMaxNumber + "});</script>";
+            html = html + "<script>$('#" + name + "').kendoNumericTextBox({format: 'n" + setDecimals + "',decimals:" + setDecimals + setMinNum + setMaxNumber + "});</script>";
             return html;
         }
 
@@ -1904,9 +1901,9 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 translationName = CacheResources.GetResourceName(propertyName, true);
             }
-            var lblScript = "<span id='lbl_" + propertyName + "' class='" + (validateRule.Required ? "requird-laber" : "normal-label") + "'>" + translationName + ":</span>";
+            var labelHtml = "<span id='lbl_" + propertyName + "' class='" + (validateRule.Required ? "requird-laber" : "normal-label") + "'>" + translationName + ":</span>";
 
-            return lblScript + content + "<span class=\"k-invalid-msg\"  data-for=\"" + propertyName + "\" ></span>";
+            return labelHtml + content + "<span class=\"k-invalid-msg\"  data-for=\"" + propertyName + "\" ></span>";
         }
     }
 }
