@@ -397,8 +397,8 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 // Selection uses an exact, case-sensitive match of each dictionary key against the
                 // split values.
-                string o_selected = selectedValues.Contains(item.Key) ? " selected=\"selected\"" : "";
-                html.Append($"<option value=\"{WebUtility.HtmlEncode(item.Key)}\"{o_selected}>{WebUtility.HtmlEncode(item.Value)}</option>");
+                string optionSelected = selectedValues.Contains(item.Key) ? " selected=\"selected\"" : "";
+                html.Append($"<option value=\"{WebUtility.HtmlEncode(item.Key)}\"{optionSelected}>{WebUtility.HtmlEncode(item.Value)}</option>");
             }
 
             html.Append("</select>");
