@@ -1,15 +1,15 @@
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
-using Allevik.Framework.Core.BaseClass.Filerts;
-using Allevik.Framework.Core.BaseClass.Model;
-using Allevik.Framework.Core.StandardLib.Reflection;
-using Allevik.FrameWorkCore.BaseClass;
-using Allevik.FrameWorkCore.BaseClass.Controller;
+using Quantum.Framework.Core.BaseClass.Filerts;
+using Quantum.Framework.Core.BaseClass.Model;
+using Quantum.Framework.Core.StandardLib.Reflection;
+using Quantum.FrameWorkCore.BaseClass;
+using Quantum.FrameWorkCore.BaseClass.Controller;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Allevik.Framework.Core.BaseClass
+namespace Quantum.Framework.Core.BaseClass
 {
     /// <summary>
     /// 路由描述类
