@@ -89,9 +89,9 @@ public class QtHealthCheckResponse
             }
 
             var status = $"<span style='color:{color}'>检查内容：{entry.Key}</span>";
-            var stringBuilder1 = new StringBuilder();
+            var entryBuilder = new StringBuilder();
             // Multi-line descriptions become HTML line breaks. A null Description throws here.
-            stringBuilder1.AppendLine($"检查结果：{entry.Value.Description!.Replace(Environment.NewLine, "<br/>")}");
+            entryBuilder.AppendLine($"检查结果：{entry.Value.Description!.Replace(Environment.NewLine, "<br/>")}");
             if (entry.Value.Data.Any())
             {
                 var first = entry.Value.Data.First();
@@ -103,38 +103,38 @@ public class QtHealthCheckResponse
                     foreach (var item in entry.Value.Data)
                         if (item.Value is HealthCheckResult healthCheckResult)
                         {
-                            var color1 = "black";
+                            var resultColor = "black";
                             switch (healthCheckResult.Status)
                             {
                                 case HealthStatus.Unhealthy:
-                                    color1 = "red";
+                                    resultColor = "red";
                                     break;
                                 case HealthStatus.Degraded:
-                                    color1 = "darkorange";
+                                    resultColor = "darkorange";
                                     break;
                             }
 
-                            var stringBuilder2 = new StringBuilder();
-                            var frameStatus = $"<span style='color:{color1}'>{item.Key}</span>";
-                            stringBuilder2.AppendLine("<table border='1' cellspacing='0' cellpadding='0'>");
+                            var tableBuilder = new StringBuilder();
+                            var frameStatus = $"<span style='color:{resultColor}'>{item.Key}</span>";
+                            tableBuilder.AppendLine("<table border='1' cellspacing='0' cellpadding='0'>");
                             foreach (var keyValuePair in healthCheckResult.Data)
-                                stringBuilder2.AppendLine(string.Format(TrDom, keyValuePair.Key, keyValuePair.Value));
-                            stringBuilder2.AppendLine("</table>");
-                            stringBuilder1.AppendLine(string.Format(FieldsetDom, frameStatus, stringBuilder2));
+                                tableBuilder.AppendLine(string.Format(TrDom, keyValuePair.Key, keyValuePair.Value));
+                            tableBuilder.AppendLine("</table>");
+                            entryBuilder.AppendLine(string.Format(FieldsetDom, frameStatus, tableBuilder));
                         }
                 }
                 else
                 {
-                    var stringBuilder2 = new StringBuilder();
-                    stringBuilder2.AppendLine("<table border='1' cellspacing='0' cellpadding='0'>");
+                    var tableBuilder = new StringBuilder();
+                    tableBuilder.AppendLine("<table border='1' cellspacing='0' cellpadding='0'>");
                     foreach (var (key, value) in entry.Value.Data)
-                        stringBuilder2.AppendLine(string.Format(TrDom, key, value));
-                    stringBuilder2.AppendLine("</table>");
-                    stringBuilder1.AppendLine(stringBuilder2.ToString());
+                        tableBuilder.AppendLine(string.Format(TrDom, key, value));
+                    tableBuilder.AppendLine("</table>");
+                    entryBuilder.AppendLine(tableBuilder.ToString());
                 }
             }
 
-            stringBuilder.AppendLine(string.Format(FieldsetDom, status, stringBuilder1));
+            stringBuilder.AppendLine(string.Format(FieldsetDom, status, entryBuilder));
         }
 
         var allContent = string.Format(HtmlDom, stringBuilder.ToString());
