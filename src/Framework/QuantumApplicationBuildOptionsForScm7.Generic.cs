@@ -98,9 +98,9 @@ namespace Quantum.Framework
                 // The factory runs only on first resolve. Startup succeeds, but resolving this
                 // interface throws NotSupportedException when the registered config does not
                 // implement it.
-                services.AddSingleton<IQuantumCustmizeAppHostConfig>(a =>
+                services.AddSingleton<IQuantumCustmizeAppHostConfig>(serviceProvider =>
                 {
-                    var allevikAppHostConfig = a.GetRequiredService<IQuantumAppHostConfig>();
+                    var allevikAppHostConfig = serviceProvider.GetRequiredService<IQuantumAppHostConfig>();
                     // 检查接口类型并返回
                     if (allevikAppHostConfig is IQuantumCustmizeAppHostConfig customAppHostConfig)
                     {
@@ -119,8 +119,8 @@ namespace Quantum.Framework
                 // Tracing is registered only when the SysId is not "Gateway", an endpoint is
                 // configured and PathBase is set. If any of these fails, no OpenTelemetry services
                 // are added at all.
-                bool isProblemFlag = appConfig.SysId != "Gateway";
-                if (otelEndpoint.IsNotNullOrEmpty() && isProblemFlag && serviceName.IsNotNullOrEmpty())
+                bool isNotGateway = appConfig.SysId != "Gateway";
+                if (otelEndpoint.IsNotNullOrEmpty() && isNotGateway && serviceName.IsNotNullOrEmpty())
                 {
                     services.AddOpenTelemetry()
                     //添加追踪：负责收集请求-响应周期的详细数据（如 HTTP 请求、数据库查询），生成 TraceSpan 并导出到后端系统（Jaeger/Zipkin 等）。
