@@ -47,12 +47,12 @@ namespace Quantum.Framework.Core.NetCore.Middleware
             // match.
             if (requesetPathParts.Any())
             {
-                Func<bool> isMatchedPath1 = () =>
+                Func<bool> isFirstPartMatched = () =>
                         Regex.IsMatch(requesetPathParts[0], allowAnonymousPathForFramework, RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                Func<bool> isMatchedPath2 = () =>
+                Func<bool> isSecondPartMatched = () =>
                          requesetPathParts.Length >= 2 && Regex.IsMatch(requesetPathParts[1], allowAnonymousPathForFramework, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-                if (isMatchedPath1() || isMatchedPath2())
+                if (isFirstPartMatched() || isSecondPartMatched())
                 {
                     await _next(context);
                     return;
@@ -308,9 +308,9 @@ namespace Quantum.Framework.Core.NetCore.Middleware
             /// <returns>掩码中二进制1的个数</returns>
             public int GetMaskIntValue(string ipMask)
             {
-                byte[] byts = IPAddress.Parse(ipMask).GetAddressBytes();
-                int j = 0;
-                foreach (var b in byts)
+                byte[] maskBytes = IPAddress.Parse(ipMask).GetAddressBytes();
+                int onesCount = 0;
+                foreach (var b in maskBytes)
                 {
                     string bin = Convert.ToString(b, 2);// 转换为二进制字符串
                     int binOnes = 0;
@@ -321,9 +321,9 @@ namespace Quantum.Framework.Core.NetCore.Middleware
                             binOnes++;
                         }
                     }
-                    j += binOnes;
+                    onesCount += binOnes;
                 }
-                return j;
+                return onesCount;
             }
 
         }

@@ -38,7 +38,7 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
                 swaggerDoc.Paths.Remove(path);
             }
 
-            OpenApiSchema falgSchema = new()
+            OpenApiSchema flagSchema = new()
             {
                 AdditionalPropertiesAllowed = true,
                 Description = memoryCacheResource.R("响应标识"),
@@ -126,7 +126,7 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
                 apiResult.Properties = new Dictionary<string, OpenApiSchema>
                     {
                     {
-                        "flag", falgSchema
+                        "flag", flagSchema
                     },
                     {
                         "requestId",requestIdSchema
@@ -139,7 +139,7 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
                     },
                     };
 
-                var sschema = new OpenApiSchema()
+                var dataSchema = new OpenApiSchema()
                 {
                     Properties = new Dictionary<string, OpenApiSchema>(),
                     Reference = new OpenApiReference { Id = tycKey[i], Type = ReferenceType.Schema },
@@ -148,7 +148,7 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
                 };
                 // data references the original component, so its own properties appear there and
                 // not in the wrapper.
-                apiResult.Properties.Add("data", sschema);
+                apiResult.Properties.Add("data", dataSchema);
 
 
                 if (!swaggerDoc.Components.Schemas.ContainsKey(wrapTypeKey))
@@ -169,7 +169,7 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
                     apiResult.Properties = new Dictionary<string, OpenApiSchema>
                     {
                     {
-                        "flag", falgSchema
+                        "flag", flagSchema
                     },
                     {
                         "requestId",requestIdSchema
@@ -183,40 +183,40 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
 
                     };
                     string[] idKeys = e.Reference.Id.Split("tyc");
-                    OpenApiSchema sshB = new OpenApiSchema()
+                    OpenApiSchema dataSchema = new OpenApiSchema()
                     {
                         Properties = new Dictionary<string, OpenApiSchema>(),
                         Items = e.Items,
                     };
-                    sshB.AdditionalPropertiesAllowed = true;
+                    dataSchema.AdditionalPropertiesAllowed = true;
                     // Only ids of the exact form format "tyc" type are parsed; any other shape
                     // leaves data untyped.
                     if (idKeys.Length == 2)
                     {
                         if (idKeys[0] != "")
                         {
-                            sshB.Format = idKeys[0];
+                            dataSchema.Format = idKeys[0];
                         }
 
                         // Array ids carry a "--" suffix, so the type is matched by prefix rather
                         // than taken as is.
                         if (idKeys[1].Contains("array--"))
                         {
-                            sshB.Type = "array";
+                            dataSchema.Type = "array";
                         }
                         else
                         {
-                            sshB.Type = idKeys[1];
+                            dataSchema.Type = idKeys[1];
                         }
 
-                        if (sshB.Items != null)
+                        if (dataSchema.Items != null)
                         {
                             // For arrays the item format overrides any format read from the id.
-                            sshB.Format = sshB.Items.Format;
+                            dataSchema.Format = dataSchema.Items.Format;
                         }
                     }
 
-                    apiResult.Properties.Add("data", sshB);
+                    apiResult.Properties.Add("data", dataSchema);
 
                     swaggerDoc.Components.Schemas.Add(e.Reference.Id, apiResult);
                 }
@@ -233,7 +233,7 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
                     Properties = new Dictionary<string, OpenApiSchema>
                     {
                         {
-                            "Flag", falgSchema
+                            "Flag", flagSchema
                         },
                         {
                             "RequestId",requestIdSchema
@@ -272,13 +272,13 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.SwaggerExtend
             }
             for (int i = 0; i < count; i++)
             {
-                var klsss = assemblies[i].GetLoadableTypes().ToArray();
-                var ccc = klsss.Length;
-                for (int kx = 0; kx < ccc; kx++)
+                var loadableTypes = assemblies[i].GetLoadableTypes().ToArray();
+                var typeCount = loadableTypes.Length;
+                for (int typeIndex = 0; typeIndex < typeCount; typeIndex++)
                 {
-                    if (klsss[kx].Name.Equals(typeName))
+                    if (loadableTypes[typeIndex].Name.Equals(typeName))
                     {
-                        return klsss[kx];
+                        return loadableTypes[typeIndex];
                     }
                 }
             }
