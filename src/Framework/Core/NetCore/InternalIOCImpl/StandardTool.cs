@@ -59,12 +59,12 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
             List<Quantum.FrameWorkCore.CommonModels.QtImportSetting> rt = null;
             if(Quantum.FrameWorkCore.UserSession.UserContext.IsLogin())
             {
-                var la = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
-                var wh = Quantum.FrameWorkCore.Cache.SessionEx.NewInstanceEachCall.GetSession<Quantum.FrameWorkCore.CommonModels.DTO_WMS_WAREHOUSE_INFO>("WmsWareHouses");
+                var loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+                var warehouse = Quantum.FrameWorkCore.Cache.SessionEx.NewInstanceEachCall.GetSession<Quantum.FrameWorkCore.CommonModels.DTO_WMS_WAREHOUSE_INFO>("WmsWareHouses");
                 // The cache key combines TTID with the warehouse chosen in the session, or the
                 // login user's WHID when none is chosen, so settings are kept per TTID and
                 // warehouse.
-                var key = la.TTID + (wh != null ? wh.WH_GID : la.WHID) + "QtImportSetting";
+                var key = loginUser.TTID + (warehouse != null ? warehouse.WH_GID : loginUser.WHID) + "QtImportSetting";
                 var list = Quantum.FrameWorkCore.Cache.CacheManager.GetCache().Get<List<Quantum.FrameWorkCore.CommonModels.QtImportSetting>>(key);
                 if (list != null)
                 {
