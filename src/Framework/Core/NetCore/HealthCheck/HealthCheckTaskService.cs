@@ -25,10 +25,10 @@ internal class HealthCheckTaskService(IWorkContext workContext, IRedisClient red
         {
             // Skipped under a debugger, so debugging sessions write no results.
             if (Debugger.IsAttached) return;
-            using var qm = new QuantumLockManager();
+            using var lockManager = new QuantumLockManager();
             // Only the lock holder writes, so when several instances share Redis just one of them
             // runs the test.
-            if (qm.TryGetLockWithRenewal($"{DatabaseHealthCheckBackgroundService.DatabaseHealthCheckKey}:Lock") == null) return;
+            if (lockManager.TryGetLockWithRenewal($"{DatabaseHealthCheckBackgroundService.DatabaseHealthCheckKey}:Lock") == null) return;
             var list = DatabaseHealthCheck();
             // 将每个HealthCheckResult序列化为JSON字符串，以描述为键
             var serializedResult = new Dictionary<string, string>();

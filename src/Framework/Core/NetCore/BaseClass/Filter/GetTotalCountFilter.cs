@@ -24,8 +24,8 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.Filter
                     {
                         if (sp.PageInfo.IsGetTotalCount)
                         {
-                            var wc = context.HttpContext.RequestServices.GetCurrentWorkContext();
-                            wc.Items["WorkContext_EfCommandTimeout"] = 120;
+                            var workContext = context.HttpContext.RequestServices.GetCurrentWorkContext();
+                            workContext.Items["WorkContext_EfCommandTimeout"] = 120;
                         }
                     }
                 }

@@ -65,20 +65,19 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Filters
             if (tokenString == null || tenantTokenString == null)
             {
                 //如果请求头信息未携带，但是workcontext信息存在。
-                if (_workContextCore is IWorkContext)
+                if (_workContextCore is IWorkContext workContext)
                 {
-                    var w = _workContextCore as IWorkContext;
-                    if (w.UserType == UserType.TenantUser)
+                    if (workContext.UserType == UserType.TenantUser)
                     {
-                        tokenString = w.Identity?.Ssid;
+                        tokenString = workContext.Identity?.Ssid;
                     }
-                    else if (w.UserType == UserType.Application)
+                    else if (workContext.UserType == UserType.Application)
                     {
-                        tenantTokenString = w.Identity?.Ssid;
+                        tenantTokenString = workContext.Identity?.Ssid;
                     }
-                    else if (w.UserType == UserType.TenantAndUser)
+                    else if (workContext.UserType == UserType.TenantAndUser)
                     {
-                        tokenString = w.Identity?.Ssid;
+                        tokenString = workContext.Identity?.Ssid;
                     }
                 }
             }
@@ -87,12 +86,12 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Filters
             //添加GET方式
             if (string.IsNullOrEmpty(transactionId) && string.IsNullOrEmpty(tokenString))
             {
-                var obj = filterContext.ActionArguments?.FirstOrDefault().Value;//拿第一个参数试一试，根据微软的官方文档，我们Action通常是有1个参数
-                if (obj != null)
+                var firstArgument = filterContext.ActionArguments?.FirstOrDefault().Value;//拿第一个参数试一试，根据微软的官方文档，我们Action通常是有1个参数
+                if (firstArgument != null)
                 {
-                    var type = obj.GetType();
-                    tokenString = type.GetProperty("tk")?.GetValue(obj) as string ?? type.GetProperty("token")?.GetValue(obj) as string;
-                    transactionId = (type.GetProperty("rid"))?.GetValue(obj) as string;
+                    var type = firstArgument.GetType();
+                    tokenString = type.GetProperty("tk")?.GetValue(firstArgument) as string ?? type.GetProperty("token")?.GetValue(firstArgument) as string;
+                    transactionId = (type.GetProperty("rid"))?.GetValue(firstArgument) as string;
                 }
             }
 
