@@ -59,7 +59,7 @@ namespace Quantum.Framework.Core.NetCore.WebHostV4.StartupServices
                 options.ValueCountLimit = int.MaxValue;
                 options.ValueLengthLimit = int.MaxValue;
                 options.KeyLengthLimit = int.MaxValue;
-                options.MultipartBodyLengthLimit = 2147483647; // 2GB
+                options.MultipartBodyLengthLimit = int.MaxValue; // 2GB
                 options.MultipartBoundaryLengthLimit = int.MaxValue;
 
             });
@@ -153,9 +153,9 @@ namespace Quantum.Framework.Core.NetCore.WebHostV4.StartupServices
                     options.DefaultHttpVerb = "POST";
                     options.RemoveActionPostfixes.Clear();
                     options.GetRestFulActionName = (actionName) => { return actionName; };
-                    foreach (var assi in ReflectionHelper.GetContractAssemblys())
+                    foreach (var assembly in ReflectionHelper.GetContractAssemblys())
                     {
-                        options.AddAssemblyOptions(assi, null, "POST");
+                        options.AddAssemblyOptions(assembly, null, "POST");
                     }
                 });
 
@@ -173,7 +173,7 @@ namespace Quantum.Framework.Core.NetCore.WebHostV4.StartupServices
         {
             services.Configure<RequestLocalizationOptions>(options =>
             {
-                var supportedCultures = newCultureInfoS(appBuildContext);
+                var supportedCultures = GetSupportedCultures(appBuildContext);
                 foreach (var cultureInfo in supportedCultures)
                 {
                     cultureInfo.DateTimeFormat.ShortDatePattern = "yyyy-MM-dd";
@@ -186,9 +186,9 @@ namespace Quantum.Framework.Core.NetCore.WebHostV4.StartupServices
         }
 
 
-        private List<CultureInfo> newCultureInfoS(QuantumApplicationBuildContext appBuildContext)
+        private List<CultureInfo> GetSupportedCultures(QuantumApplicationBuildContext appBuildContext)
         {
-            string[] cns = new string[]
+            string[] cultureNames = new string[]
             {
                 "en-us",
                 "en",
@@ -206,20 +206,20 @@ namespace Quantum.Framework.Core.NetCore.WebHostV4.StartupServices
                 "zh-tw"
             };
 
-            var CultureInfos = new List<CultureInfo>(cns.Length);
-            foreach (var aa in cns)
+            var cultureInfos = new List<CultureInfo>(cultureNames.Length);
+            foreach (var cultureName in cultureNames)
             {
                 try
                 {
-                    CultureInfos.Add(new CultureInfo(aa));
+                    cultureInfos.Add(new CultureInfo(cultureName));
                 }
                 catch (CultureNotFoundException ex)
                 {
-                    appBuildContext.BootstrapLogger.LogWarning(ex, "语言" + aa + "初始化失败");
+                    appBuildContext.BootstrapLogger.LogWarning(ex, "语言" + cultureName + "初始化失败");
                     continue;
                 }
             }
-            return CultureInfos;
+            return cultureInfos;
         }
 
 
