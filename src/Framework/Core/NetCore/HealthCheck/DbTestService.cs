@@ -42,7 +42,7 @@ namespace Quantum.Framework.Core.NetCore.HealthCheck
 
         private HealthCheckResult TestConnection(DbContext dbContext, string ttid = "")
         {
-            var tttName = string.IsNullOrWhiteSpace(ttid) ? "" : "租户" + ttid + ",";
+            var tenantPrefix = string.IsNullOrWhiteSpace(ttid) ? "" : "租户" + ttid + ",";
 
             try
             {
@@ -55,11 +55,11 @@ namespace Quantum.Framework.Core.NetCore.HealthCheck
                 .FirstOrDefault())
                 as string;
 
-                return HealthCheckResult.Healthy(tttName + dbContext.GetType().Name + "数据库访问正常,版本" + version, null);
+                return HealthCheckResult.Healthy(tenantPrefix + dbContext.GetType().Name + "数据库访问正常,版本" + version, null);
             }
             catch (Exception ex)
             {
-                return HealthCheckResult.Unhealthy($"{tttName}{dbContext.GetType().Name}数据库访问报错：{ex.Message}，ConnectionString:{SaltEncrypt.SaltEncryptString(dbContext.Database.GetDbConnection().ConnectionString)}", ex, null);
+                return HealthCheckResult.Unhealthy($"{tenantPrefix}{dbContext.GetType().Name}数据库访问报错：{ex.Message}，ConnectionString:{SaltEncrypt.SaltEncryptString(dbContext.Database.GetDbConnection().ConnectionString)}", ex, null);
             }
         }
 
@@ -78,8 +78,7 @@ namespace Quantum.Framework.Core.NetCore.HealthCheck
 
                 try
                 {
-                    var mmmmProperties = e.GetProperties();
-                    var mEntityColumnNames = mmmmProperties.Select(p => p.GetColumnName()).ToArray();
+                    var mEntityColumnNames = e.GetProperties().Select(p => p.GetColumnName()).ToArray();
 
                     #region 获取物理表集
                     // Oracle's user_tab_columns lists only tables owned by the connected user. Any

@@ -66,14 +66,14 @@ namespace Quantum.Framework.Core.NetCore.InternalIOCImpl
 
         public void DeleteCookie(string query, QuantumCookieOptions options)
         {
-            var def = new CookieOptions
+            var cookieOptions = new CookieOptions
             {
                 Domain = options.Domain,
                 HttpOnly = options.HttpOnly,
                 Path = options.Path,
                 Secure = options.Secure
             };
-            HttpContext?.Response.Cookies.Delete(query, def);
+            HttpContext?.Response.Cookies.Delete(query, cookieOptions);
         }
 
         public string[] GetAllFormKeys()

@@ -100,7 +100,7 @@ namespace Quantum.Framework.Core.NetCore.Middleware
             // {"controllers":[...]} becomes {"controllers":[...],"isChanged":true
             // ,"resourceVersion":"..."}. This relies on the cached string ending in "}".
             var result = ",\"isChanged\":" + isChanged.ToString().ToLower() + " ,\"resourceVersion\":\"" + serverRescource + "\"}";
-            var res = new StringBuilder(_AllRouteJson).Remove(_AllRouteJson.Length - 1, 1).Append(result); ;
+            var res = new StringBuilder(_AllRouteJson).Remove(_AllRouteJson.Length - 1, 1).Append(result);
             await context.Response.WriteAsync(res.ToString());
         }
 
