@@ -67,7 +67,7 @@ namespace Quantum.Framework.Core.BaseClass
                     throw new ArgumentException("parameterDic,传值错误!!, "+typeof(TIn).FullName + "此类型没有处理值!");
                 }
 
-                var mode = new RouteParameterDescribeInfo
+                var parameterInfo = new RouteParameterDescribeInfo
                 {
                     Name = name,
                     Description = description,
@@ -75,8 +75,8 @@ namespace Quantum.Framework.Core.BaseClass
                     IsRequire = !TypeHelper.IsAssignableFrom(PropType, typeof(Nullable<>)),
                     ConvertValueTypeString = ConvertValueTypeString
                 };
-                MakeChildParameters(mode, PropType);
-                yield return mode;
+                MakeChildParameters(parameterInfo, PropType);
+                yield return parameterInfo;
             }
 
         }

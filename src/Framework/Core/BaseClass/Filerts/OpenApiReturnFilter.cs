@@ -24,15 +24,15 @@ namespace Quantum.Framework.Core.BaseClass.Filerts
         {
             // The declared return type is described as is, so a Task or ActionResult wrapper is
             // not unwrapped here.
-            Type ttype = actionDescriptor.MethodInfo.ReturnType;
+            Type returnType = actionDescriptor.MethodInfo.ReturnType;
 
             RouteParameterDescribeInfo returnParameter = new RouteParameterDescribeInfo()
             {
                 Description = actionDescriptor.MethodInfo.GetXmlCommentDescribe("returns"),
-                Type = TypeHelper.GetQuantumOpenApiTypeCode(ttype)
+                Type = TypeHelper.GetQuantumOpenApiTypeCode(returnType)
             };
             // Adds nested parameter descriptions for the members of the return type.
-            MakeChildParameters(returnParameter, ttype);
+            MakeChildParameters(returnParameter, returnType);
             return returnParameter;
         }
     }
