@@ -48,10 +48,10 @@ namespace Quantum.Framework.Core.WebHost
 
         protected void RemoveUserFilter(Type type)
         {
-            var filterTypes = FilertTypes.FirstOrDefault(x => x.Type == type);
+            var filterType = FilertTypes.FirstOrDefault(x => x.Type == type);
             if (type == null)
                 return;
-            FilertTypes.Remove(filterTypes);
+            FilertTypes.Remove(filterType);
         }
 
         public override void ConfigureServices(IServiceCollection services)

@@ -80,9 +80,9 @@ namespace Quantum.Framework.Core.WebHost
                 //添加文件注释
                 var basePath = AppDomain.CurrentDomain.BaseDirectory;
                 var xmlPaths = new DirectoryInfo(basePath).GetFiles("Quantum.Framework.Core.*.xml");//获取framework文档说明
-                var xmlPaths1 = new DirectoryInfo(basePath).GetFiles("SCM.*.xml");//获取本项目生成的文档注释
+                var contractXmlPaths = new DirectoryInfo(basePath).GetFiles("SCM.*.xml");//获取本项目生成的文档注释
 
-                foreach (FileInfo f in xmlPaths.Concat(xmlPaths1).ToArray())
+                foreach (FileInfo f in xmlPaths.Concat(contractXmlPaths).ToArray())
                 {
                     options.IncludeXmlComments(f.FullName, true);
                 }

@@ -55,7 +55,7 @@ namespace Quantum.Framework.Core.WebHost
                 options.ValueCountLimit = int.MaxValue;
                 options.ValueLengthLimit = int.MaxValue;
                 options.KeyLengthLimit = int.MaxValue;
-                options.MultipartBodyLengthLimit = 2147483647;
+                options.MultipartBodyLengthLimit = int.MaxValue;
                 options.MultipartBoundaryLengthLimit = int.MaxValue;
             });
         }
