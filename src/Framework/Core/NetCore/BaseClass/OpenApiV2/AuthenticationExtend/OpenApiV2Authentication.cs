@@ -1,4 +1,0 @@
-namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.AuthenticationExtend
-{
-
-}
