@@ -35,7 +35,7 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.AuthenticationExten
         private (string, string) GetTransactionIdAndToken(HttpContext httpContext)
         {
             var transactionId = (string)httpContext.Request.Headers["qt-rq-id"];
-            var tokenString = ((string)httpContext.Request.Headers["qt-rq-tk"]);
+            var tokenString = (string)httpContext.Request.Headers["qt-rq-tk"];
             return (transactionId, tokenString);
         }
     }

@@ -34,10 +34,10 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Filters
                     responseData.errorMessage = ex.Message.Replace("Model Validate Error", C.R("参数错误"));
                     break;
 
-                case BusinessException b:
+                case BusinessException businessException:
 
-                    responseData.errorCode = b.MesssageCode;
-                    responseData.errorMessage = b.Message;
+                    responseData.errorCode = businessException.MesssageCode;
+                    responseData.errorMessage = businessException.Message;
                     break;
                 default:
                     // Unexpected errors send the client only the transaction id, while the full

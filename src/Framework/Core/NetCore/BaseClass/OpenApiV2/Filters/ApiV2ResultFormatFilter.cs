@@ -17,9 +17,9 @@ namespace Quantum.Framework.Core.NetCore.BaseClass.OpenApiV2.Filters
                 model = new ApiResponseModel<object>("");
                 filterContext.Result = new OkObjectResult(model);
             }
-            else if (filterContext.Result is ObjectResult)
+            else if (filterContext.Result is ObjectResult objectResult)
             {
-                filterContext.Result = new ObjectResult(new ApiResponseModel<object>(((ObjectResult)filterContext.Result).Value));
+                filterContext.Result = new ObjectResult(new ApiResponseModel<object>(objectResult.Value));
             }
             // A JsonResult's value is wrapped like an ObjectResult's; file, redirect, content and
             // status code results pass through unchanged.
