@@ -23,11 +23,11 @@ public class DatabaseHealthCheck : BaseHealthCheck
         {
             var services = QuantumContexts.Context.RootServiceProvider;
             using var serviceScope = services?.CreateScope();
-            var valueForKeysAsync = await serviceScope!.ServiceProvider.GetService<IRedisClient>()!
+            var storedResults = await serviceScope!.ServiceProvider.GetService<IRedisClient>()!
                 .HashGetAllAsync(DatabaseHealthCheckBackgroundService.DatabaseHealthCheckKey);
             // Values are boxed as object so the dictionary fits HealthCheckResult's data type; the
             // HTML writer relies on these values being HealthCheckResult.
-            var keyValuePairs = valueForKeysAsync.ToDictionary(x => x.Key, x => (object)JsonConvert.DeserializeObject<HealthCheckResult>(x.Value!));
+            var keyValuePairs = storedResults.ToDictionary(x => x.Key, x => (object)JsonConvert.DeserializeObject<HealthCheckResult>(x.Value!));
             var hasProblem = keyValuePairs.Any(a =>
             {
                 var healthCheckResult = (HealthCheckResult)a.Value!;
