@@ -58,7 +58,7 @@ namespace Quantum.Framework.Core.NetCore.Middleware
                     if (context.Response.ContentType != null && context.Response.ContentType.StartsWith("text/html"))
                     {
                         var cacheKey = _pageJsCache.GetPageJsKey();
-                        Dictionary<string, string> oldDic = _memoryCache.GetOrCreate(cacheKey, entry =>
+                        Dictionary<string, string> pageScripts = _memoryCache.GetOrCreate(cacheKey, entry =>
                         {
                             // Keys are lowered once here so lookups by the lowered
                             // controller/action name are case-insensitive.
@@ -69,7 +69,7 @@ namespace Quantum.Framework.Core.NetCore.Middleware
                             return dic;
                         });
 
-                        if (oldDic != null && oldDic.Any())
+                        if (pageScripts != null && pageScripts.Any())
                         {
                             // Throws when the route has no controller or action; the catch below
                             // logs it and the page is sent unchanged.
@@ -80,7 +80,7 @@ namespace Quantum.Framework.Core.NetCore.Middleware
                             var key = controllerName + "/" + actionName;
 
                             string newJsCode = null;
-                            if (oldDic.TryGetValue(key, out newJsCode))
+                            if (pageScripts.TryGetValue(key, out newJsCode))
                             {
                                 var jsCode = "<script>\r\n// <![CDATA[\r\n" + newJsCode + "\r\n//]]>\r\n</script>";
                                 await context.Response.WriteAsync(jsCode);

@@ -36,12 +36,11 @@ namespace Quantum.Framework.Core.NetCore.Middleware
             // label.
             if (string.IsNullOrEmpty(xmlDescribe) && describe != null)
             {
-                var memberInfo = describe;
                 switch (nodeName.ToLower())
                 {
                     case "summary":
                     case "returns":
-                        xmlDescribe = memberInfo.Name;
+                        xmlDescribe = describe.Name;
                         break;
 
                     default:
