@@ -69,23 +69,23 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
             {
                 throw new BusinessException(C.R("工作薄中没有数据!"));
             }
-            List<string> settingList = new List<string>();
-            string TimeZone;
+            List<string> columnNames = new List<string>();
+            string showTimeZone;
             string keyVal;//通过excel上传进来的主键字段值
             // Headers are read left to right and stop at the first blank header cell; columns
             // after a gap are never imported.
             for (int i = 0; i < columnCount + 1; i++)
             {
-                string settingName = cells[0, i].StringValue.Trim();
-                if (string.IsNullOrEmpty(settingName))
+                string columnName = cells[0, i].StringValue.Trim();
+                if (string.IsNullOrEmpty(columnName))
                 {
                     break;
                 }
-                settingList.Add(settingName);
+                columnNames.Add(columnName);
             }
             // All date and time cells are converted in the display time zone of the logged-in
             // user.
-            TimeZone = WorkContext.GetLoginUser().SHOW_TIME_ZONE;
+            showTimeZone = WorkContext.GetLoginUser().SHOW_TIME_ZONE;
 
             keyVal = string.Empty;
             // Data rows start at row 1. Each row builds one new instance of the target type and
@@ -97,18 +97,18 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                 object model = Activator.CreateInstance(type);
                 //临时存储主实体键值的字典
                 var orderKeyDic = (orderKeyList ?? new List<string>()).ToDictionary(key => key, key => key);
-                for (int i = 0; i < settingList.Count; i++)
+                for (int i = 0; i < columnNames.Count; i++)
                 {
-                    string setLogic = settingList[i];
+                    string columnName = columnNames[i];
                     // A header with no mapping is tried as a property name directly.
-                    string devLogic = dic.ContainsKey(setLogic) ? dic[setLogic] : setLogic;
-                    PropertyInfo propertyInfo = type.GetProperty(devLogic);
+                    string propertyName = dic.ContainsKey(columnName) ? dic[columnName] : columnName;
+                    PropertyInfo propertyInfo = type.GetProperty(propertyName);
                     if (propertyInfo == null)
                     {
                         // On a plain import, unknown columns are skipped only when they have no
                         // mapping; a mapped header whose property does not exist falls through to
                         // the error below.
-                        if (dicKeyField == null && !dic.ContainsKey(setLogic))
+                        if (dicKeyField == null && !dic.ContainsKey(columnName))
                         {
                             continue;
                         }
@@ -117,16 +117,16 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                             // On a detail import, a column not on the detail type is used only
                             // when it is a master key field, and it is then read through the
                             // master type's property.
-                            if (!dicMaster!.ContainsKey(setLogic) || !dicKeyField.ContainsKey(dicMaster[setLogic]))
+                            if (!dicMaster!.ContainsKey(columnName) || !dicKeyField.ContainsKey(dicMaster[columnName]))
                             {
                                 continue;
                             }
-                            propertyInfo = mastertype.GetProperty(dicMaster[setLogic]);
+                            propertyInfo = mastertype.GetProperty(dicMaster[columnName]);
                         }
                     }
                     if (propertyInfo == null)
                     {
-                        ThrowCellNameNotExistException(setLogic);
+                        ThrowCellNameNotExistException(columnName);
                     }
                     var notImportAttribute = propertyInfo.GetCustomAttributeEx<NotImportAttribute>("NotImportAttribute");  //判断导入时是否忽略
                     if (notImportAttribute != null)
@@ -136,7 +136,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                     }
 
 
-                    // The cell index uses the header position, so the column order in settingList
+                    // The cell index uses the header position, so the column order in columnNames
                     // must match the sheet.
                     string value = cells[j, i].StringValue.Trim();
                     //过滤暂估订单导入的注①和注②
@@ -154,37 +154,37 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                         result = validateAttr.Validate(model, propertyInfo, value);
                         if (!result.Flag)
                         {
-                            errStr += string.Format(C.R("工作薄{0}的{1}列{2}"), worksheet.Name, setLogic, result.Message);
+                            errStr += string.Format(C.R("工作薄{0}的{1}列{2}"), worksheet.Name, columnName, result.Message);
                         }
 
                     }
                     if (!string.IsNullOrEmpty(value))
                     {
 
-                        var type1 = propertyInfo.PropertyType;
+                        var propertyType = propertyInfo.PropertyType;
                         var dtoEditAttribute = propertyInfo.GetCustomAttributeEx<DTOEditAttribute>("DTOEditAttribute");
-                        ConvertValueAttribute ConvertValueAttribute;
+                        ConvertValueAttribute convertValueAttribute;
                         if (dtoEditAttribute != null)
                         {
                             if (dtoEditAttribute.ValidateIsEmail)//邮箱
                             {
                                 if (!string.IsNullOrEmpty(StringUtil.GetValidateMessage(CharacterType.Email, value)))
                                 {
-                                    errStr += string.Format(C.R("工作薄{0}的{1}列邮箱格式错误."), worksheet.Name, setLogic);
+                                    errStr += string.Format(C.R("工作薄{0}的{1}列邮箱格式错误."), worksheet.Name, columnName);
                                 }
                             }
                             if (dtoEditAttribute.ValidateIsMobile)//手机号
                             {
                                 if (!string.IsNullOrEmpty(StringUtil.GetValidateMessage(CharacterType.Mobile, value)))
                                 {
-                                    errStr += string.Format(C.R("工作薄{0}的{1}列请输入合法的手机号."), worksheet.Name, setLogic);
+                                    errStr += string.Format(C.R("工作薄{0}的{1}列请输入合法的手机号."), worksheet.Name, columnName);
                                 }
                             }
                             if (dtoEditAttribute.ValidateIsPeriod)//验证工作时间段格式是否为:8:00-12:00,13:00-17:00
                             {
                                 if (!string.IsNullOrEmpty(StringUtil.GetValidateMessage(CharacterType.Period, value)))
                                 {
-                                    errStr += string.Format(C.R("工作薄{0}的{1}列必须为:8:00-12:00,13:00-17:00格式时间段."), worksheet.Name, setLogic);
+                                    errStr += string.Format(C.R("工作薄{0}的{1}列必须为:8:00-12:00,13:00-17:00格式时间段."), worksheet.Name, columnName);
                                 }
                             }
                             if (dtoEditAttribute.ValidateSpecialCharacter)//验证特殊字符
@@ -192,20 +192,20 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                 string errStrInfo = string.Empty;
                                 if (!value.IsSpecialCharacter(ref errStrInfo))
                                 {
-                                    errStr += string.Format(C.R("工作薄{0}的{1}列,") + errStrInfo, worksheet.Name, setLogic);
+                                    errStr += string.Format(C.R("工作薄{0}的{1}列,") + errStrInfo, worksheet.Name, columnName);
                                 }
                             }
                         }
 
-                        ConvertValueAttribute = propertyInfo.GetCustomAttributeEx<ConvertValueAttribute>("ConvertValueAttribute");
-                        if (ConvertValueAttribute != null)//如果有转换属性
+                        convertValueAttribute = propertyInfo.GetCustomAttributeEx<ConvertValueAttribute>("ConvertValueAttribute");
+                        if (convertValueAttribute != null)//如果有转换属性
                         {
 
-                            var vdic = ConvertValueAttribute.GetKeyNameDictionary();
+                            var vdic = convertValueAttribute.GetKeyNameDictionary();
                             // Accepts both full-width and ASCII commas as separators for
                             // multi-value cells, and drops empty entries.
                             var cVals = value.Split(new char[] { '，', ',' }, StringSplitOptions.RemoveEmptyEntries);
-                            string unExistHeader = string.Empty;
+                            string invalidValues = string.Empty;
                             string existvalues = string.Empty;
                             foreach (var cVal in cVals)
                             {
@@ -221,18 +221,18 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                     // A name missing from the city list is tried against the
                                     // county list instead; any match is added as a county key to
                                     // the same value.
-                                    if (devLogic.ToString().ToUpper() == "SRC_CITY" || devLogic.ToString().ToUpper() == "DEST_CITY" || devLogic.ToString().ToUpper() == "CITYID")
+                                    if (propertyName.ToUpper() == "SRC_CITY" || propertyName.ToUpper() == "DEST_CITY" || propertyName.ToUpper() == "CITYID")
                                     {//目前只考虑市级的转换问题 , 这里会存在区级整个覆盖掉的问题 由于区级转市是不需要处理重新赋值的基本上相当于验证就行了 我们以市级转区为主 
-                                        if (devLogic.ToString().ToUpper() == "SRC_CITY")
+                                        if (propertyName.ToUpper() == "SRC_CITY")
                                             propertyInfo = type.GetProperty("SRC_COUNTY_ID");
-                                        if (devLogic.ToString().ToUpper() == "DEST_CITY")
+                                        if (propertyName.ToUpper() == "DEST_CITY")
                                             propertyInfo = type.GetProperty("DEST_COUNTY_ID");
-                                        if (devLogic.ToString().ToUpper() == "CITYID")
+                                        if (propertyName.ToUpper() == "CITYID")
                                             propertyInfo = type.GetProperty("CountyID");
-                                        ConvertValueAttribute = propertyInfo.GetCustomAttributeEx<ConvertValueAttribute>("ConvertValueAttribute");
-                                        if (ConvertValueAttribute != null)
+                                        convertValueAttribute = propertyInfo.GetCustomAttributeEx<ConvertValueAttribute>("ConvertValueAttribute");
+                                        if (convertValueAttribute != null)
                                         { //覆盖掉区级处理 
-                                            vdic = ConvertValueAttribute.GetKeyNameDictionary();
+                                            vdic = convertValueAttribute.GetKeyNameDictionary();
                                             var cVals_new = value.Split(new char[] { '，', ',' }, StringSplitOptions.RemoveEmptyEntries);
                                             foreach (var cVal_new in cVals_new)
                                             {
@@ -242,7 +242,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                                 }
                                                 else //存在转换但是发出的值没有值
                                                 {
-                                                    unExistHeader = unExistHeader + cVal_new + ",";
+                                                    invalidValues = invalidValues + cVal_new + ",";
                                                 }
                                             }
 
@@ -251,36 +251,36 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                     #endregion
                                     else
                                     {
-                                        unExistHeader = unExistHeader + cVal + ",";
+                                        invalidValues = invalidValues + cVal + ",";
                                     }
 
                                 }
                             }
                             // The value is replaced with keys only when every entry matched;
                             // otherwise the cell text is kept and an error is recorded.
-                            unExistHeader = unExistHeader.TrimEnd(',');
+                            invalidValues = invalidValues.TrimEnd(',');
                             existvalues = existvalues.TrimEnd(',');
-                            if (string.IsNullOrEmpty(unExistHeader)) //全部值为提供的excel列
+                            if (string.IsNullOrEmpty(invalidValues)) //全部值为提供的excel列
                             {
                                 value = existvalues;
                             }
                             else if (!string.IsNullOrEmpty(value) && vdic.Count <= 10)
                             {
-                                errStr += string.Format(C.R("工作薄{0}的{1}列值不合法,只能填写{2}。如果允许输入多个值,请使用英文逗号分隔."), worksheet.Name, setLogic, string.Join(",", vdic.Values));
+                                errStr += string.Format(C.R("工作薄{0}的{1}列值不合法,只能填写{2}。如果允许输入多个值,请使用英文逗号分隔."), worksheet.Name, columnName, string.Join(",", vdic.Values));
                             }
                             else
                             {
-                                errStr += string.Format(C.R("工作薄{0}的{1}列值不合法,{1}中没有{2}。如果允许输入多个值,请使用英文逗号分隔."), worksheet.Name, setLogic, unExistHeader);
+                                errStr += string.Format(C.R("工作薄{0}的{1}列值不合法,{1}中没有{2}。如果允许输入多个值,请使用英文逗号分隔."), worksheet.Name, columnName, invalidValues);
                             }
                         }
-                        else if ((type1.IsGenericType ? Nullable.GetUnderlyingType(type1) : type1).Name == "String")
+                        else if ((propertyType.IsGenericType ? Nullable.GetUnderlyingType(propertyType) : propertyType).Name == "String")
                         {
                             int length = AttrTool.GetStringLengthFromAttribute(null, propertyInfo, type);
                             if (length > 0)
                             {
                                 if (value.Length > length)
                                 {
-                                    errStr += string.Format(C.R("工作薄{0}的{1}列值字符长度不能超过{2}个"), worksheet.Name, setLogic, length);
+                                    errStr += string.Format(C.R("工作薄{0}的{1}列值字符长度不能超过{2}个"), worksheet.Name, columnName, length);
                                 }
                             }
                         }
@@ -288,7 +288,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                     //确认明细的导入缓存字段
                     if ((dicKeyField != null && dicKeyField.Count > 0) && dicMaster != null)
                     {
-                        if (dicMaster.ContainsKey(setLogic) && dicKeyField.ContainsKey(dicMaster[setLogic]))
+                        if (dicMaster.ContainsKey(columnName) && dicKeyField.ContainsKey(dicMaster[columnName]))
                         {
                             // Builds the detail primary key by joining master key column values
                             // with no separator, in column order.
@@ -300,20 +300,20 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
 
                     if (dicKeyField != null)
                     {
-                        if (dicMaster.ContainsKey(setLogic) && dicKeyField.ContainsKey(dicMaster[setLogic]))
+                        if (dicMaster.ContainsKey(columnName) && dicKeyField.ContainsKey(dicMaster[columnName]))
                         {
                             // Records the value of this master key field for grouping the row
                             // under its master record.
-                            orderKeyDic[dicMaster[setLogic]] = value;
+                            orderKeyDic[dicMaster[columnName]] = value;
                         }
                     }
 
 
                     // Only mapped columns are converted and assigned; master key columns read
                     // through the master type are used for keys only.
-                    if (dicValue.ContainsKey(devLogic))
+                    if (dicValue.ContainsKey(propertyName))
                     {
-                        object val = ConvertToPropValue(propertyInfo, value, TimeZone, worksheet.Name, setLogic, out string errMessage);
+                        object val = ConvertToPropValue(propertyInfo, value, showTimeZone, worksheet.Name, columnName, out string errMessage);
                         if (string.IsNullOrEmpty(errMessage))
                         {
                             // A failed conversion leaves the property at its default and adds the
@@ -333,13 +333,13 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                 {
                     // The detail type must have a property marked PrimaryKeyAttribute; First
                     // throws if none exists.
-                    PropertyInfo propertyInfo2 = type.GetProperties().First(a => a.GetCustomAttributeEx<PrimaryKeyAttribute>("PrimaryKeyAttribute") != null);
-                    var primaryKey = propertyInfo2.GetValue(model);
+                    PropertyInfo primaryKeyProperty = type.GetProperties().First(a => a.GetCustomAttributeEx<PrimaryKeyAttribute>("PrimaryKeyAttribute") != null);
+                    var primaryKey = primaryKeyProperty.GetValue(model);
                     // A primary key read from the sheet is kept; only an empty one is filled from
                     // the joined master key values.
                     if (primaryKey == null || primaryKey.ToString() == "")
                     {
-                        propertyInfo2.SetValue(model, keyVal);
+                        primaryKeyProperty.SetValue(model, keyVal);
                     }
                     // Cleared for each row so the joined key does not build up across rows.
                     keyVal = string.Empty;
@@ -371,15 +371,15 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                     #region 将DataSet转换为强类型化的类
                     // Rows with the same master key values are grouped into one typed list, joined
                     // by commas in the order of orderKeyList.
-                    string key = string.Join(',', orderKeyDic.Values.Select(x => x).ToList());
+                    string key = string.Join(',', orderKeyDic.Values);
                     //刷新主单据
                     if (!dicList.ContainsKey(key))
                     {
-                        var magerType = typeof(List<>);
+                        var listType = typeof(List<>);
                         Type[] typeList = { type };
                         // Builds a List of the runtime type so each group holds items of the
                         // imported type.
-                        IList mastervalue = Activator.CreateInstance(magerType.MakeGenericType(typeList)) as IList;
+                        IList mastervalue = Activator.CreateInstance(listType.MakeGenericType(typeList)) as IList;
                         mastervalue.Add(model);
                         dicList.Add(key, mastervalue);
                     }
