@@ -33,23 +33,21 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
         /// </summary>
         private void SetDataByWorkSheetSetting(IList list, Dictionary<string, string> errors, Type type, Worksheet worksheet, Dictionary<string, string> dicValue, string pk = "", Type mastertype = null, Dictionary<string, string> dicMasterValue = null, Dictionary<string, string> dicKeyField = null, Dictionary<string, string> dicPrimaryfield = null)
         {
-            List<string> source;
-
             // dicValue maps property name to column title, and it is inverted below. Two
             // properties with the same title would make that inversion throw, so the clashing
             // titles are reported here first.
-            source = (from a in dicValue.GroupBy(pair => pair.Value, (key, count) => new { Key = key, Count = count.Count() })
+            List<string> repeatedTitles = (from a in dicValue.GroupBy(pair => pair.Value, (key, count) => new { Key = key, Count = count.Count() })
                 where a.Count > 1
-                select a.Key).ToList<string>();
-            if (source.Count > 0)
+                select a.Key).ToList();
+            if (repeatedTitles.Count > 0)
             {
-                throw new BusinessException(string.Format(C.R("列名[{0}]重复"), string.Join(",", source)));
+                throw new BusinessException(string.Format(C.R("列名[{0}]重复"), string.Join(",", repeatedTitles)));
             }
             // Title to property name, used to resolve each header cell.
-            Dictionary<string, string> target = dicValue.ToDictionary<KeyValuePair<string, string>, string, string>(key => key.Value, key => key.Key);
+            Dictionary<string, string> titleToProperty = dicValue.ToDictionary(key => key.Value, key => key.Key);
             // dicMasterValue must not be null here, even when no master type is used, because
             // ToDictionary is called on it directly.
-            Dictionary<string, string> masterTarget = dicMasterValue.ToDictionary<KeyValuePair<string, string>, string, string>(key => key.Value, key => key.Key);
+            Dictionary<string, string> masterTarget = dicMasterValue.ToDictionary(key => key.Value, key => key.Key);
             Cells cells = worksheet.Cells;
             int maxDataColumn = cells.MaxDataColumn;
             int maxDataRow = cells.MaxDataRow;
@@ -70,7 +68,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                 }
                 columnNames.Add(columnName);
             }
-            string showTimeZone = WorkContext.GetLoginUser(null).SHOW_TIME_ZONE;
+            string showTimeZone = WorkContext.GetLoginUser().SHOW_TIME_ZONE;
             string keyFieldValue = string.Empty;
             // Data rows start at 1, just below the header. The upper bound includes MaxDataRow
             // itself.
@@ -86,14 +84,14 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                     DTOEditAttribute attrEdit;
                     string name = columnNames[k];
                     // A header with no mapping is tried as a property name as it stands.
-                    string key = target.ContainsKey(name) ? target[name] : name;
+                    string key = titleToProperty.ContainsKey(name) ? titleToProperty[name] : name;
                     PropertyInfo property = type.GetProperty(key);
                     // A column missing from type is skipped unless it is a key field of the master
                     // type. In that case its property comes from mastertype, so its value can feed
                     // the combined key.
                     if (property == null)
                     {
-                        if ((dicKeyField == null) && !target.ContainsKey(name))
+                        if ((dicKeyField == null) && !titleToProperty.ContainsKey(name))
                         {
                             continue;
                         }
@@ -170,7 +168,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                     {
                                         // Each display name is replaced by its key. If two keys
                                         // share a display name, the first one found wins.
-                                        convertedKeys = convertedKeys + keyNameDictionary.First<KeyValuePair<string, string>>(a => a.Value == cVal).Key + ",";
+                                        convertedKeys = convertedKeys + keyNameDictionary.First(a => a.Value == cVal).Key + ",";
                                     }
                                     else if ((key.ToString().ToUpper() != "SRC_CITY") && (key.ToString().ToUpper() != "DEST_CITY") && (key.ToString().ToUpper() != "CITYID"))
                                     {
@@ -205,7 +203,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                             {
                                                 if (keyNameDictionary.ContainsValue(cVal_new))
                                                 {
-                                                    convertedKeys = convertedKeys + keyNameDictionary.First<KeyValuePair<string, string>>(a => a.Value == cVal_new).Key + ",";
+                                                    convertedKeys = convertedKeys + keyNameDictionary.First(a => a.Value == cVal_new).Key + ",";
                                                 }
                                                 else
                                                 {
@@ -280,7 +278,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                 {
                     PropertyInfo primaryKeyProperty = (from a in type.GetProperties()
                                           where a.GetCustomAttributeEx<PrimaryKeyAttribute>("PrimaryKeyAttribute") != null
-                                          select a).First<PropertyInfo>();
+                                          select a).First();
                     object primaryKeyValue = primaryKeyProperty.GetValue(item);
                     if ((primaryKeyValue == null) || (primaryKeyValue.ToString() == ""))
                     {
