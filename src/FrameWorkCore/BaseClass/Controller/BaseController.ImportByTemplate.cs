@@ -24,7 +24,6 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
     {
         public ActionResult SaveImportDataByTemplate(IEnumerable<Microsoft.AspNetCore.Http.IFormFile> files, string guid, string businessAction, string typeName, TemplateSet templateSet)
         {
-            ActionResult result;
             try
             {
                 Type type = Type.GetType(typeName);
@@ -42,7 +41,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                 List<object> entityList = new List<object>();
                 Dictionary<string, string> dicError = new Dictionary<string, string>();
                 Dictionary<string, string> dicPropertyName = new Dictionary<string, string>();
-                List<TemplateSetDetail> templateSetDetailList = templateSet.TemplateSetDetailList.Where(s => s.SYS_MODULE_VALUE != templateSet.SYS_MODULE_VALUE).ToList<TemplateSetDetail>();
+                List<TemplateSetDetail> templateSetDetailList = templateSet.TemplateSetDetailList.Where(s => s.SYS_MODULE_VALUE != templateSet.SYS_MODULE_VALUE).ToList();
                 for (int i = 0; i < templateSet.TemplateSetDetailList.Count; i++)
                 {
                     if (((templateSet.TemplateSetDetailList[i].IS_KEY_FIELD == "Y") && (templateSet.SYS_MODULE_VALUE == templateSet.TemplateSetDetailList[i].SYS_MODULE_VALUE)) && !dicKeyfield.ContainsKey(templateSet.TemplateSetDetailList[i].FIELD_NAME))
@@ -50,12 +49,12 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                         dicKeyfield.Add(templateSet.TemplateSetDetailList[i].FIELD_NAME, templateSet.TemplateSetDetailList[i].FIELD_NAME);
                     }
                 }
-                var TList = (from s in templateSet.TemplateSetDetailList
+                var masterFields = (from s in templateSet.TemplateSetDetailList
                              where s.SYS_MODULE_VALUE == templateSet.SYS_MODULE_VALUE
                              select new { s.GUID, s.FIELD_NAME }).ToList();
-                for (int i = 0; i < TList.Count; i++)
+                for (int i = 0; i < masterFields.Count; i++)
                 {
-                    dicPropertyName.Add(TList[i].FIELD_NAME, CacheResources.GetResourceName(TList[i].FIELD_NAME, true));
+                    dicPropertyName.Add(masterFields[i].FIELD_NAME, CacheResources.GetResourceName(masterFields[i].FIELD_NAME, true));
                 }
                 if ((dicpk.Count <= 0) && (dicKeyfield.Count <= 0))
                 {
@@ -78,11 +77,11 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                         if (dicpk.Count > 0)
                         {
                             List<string> pkList = this.GetPrimaryKeyListBySetting(tempList[i], type, "STRING", dicpk);
-                            string key2 = pkList.Count > 0 ? pkList[0] : "";
-                            if (!keyList.Contains(key2))
+                            string primaryKey = pkList.Count > 0 ? pkList[0] : "";
+                            if (!keyList.Contains(primaryKey))
                             {
                                 entityList.Add(tempList[i]);
-                                keyList.Add(key2);
+                                keyList.Add(primaryKey);
                                 continue;
                             }
                         }
@@ -97,19 +96,19 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                             }
                         }
                     }
-                    this.CheckImportDataByTemplate(entityList, templateSet.TemplateSetDetailList.Where(s => s.SYS_MODULE_VALUE.Split(',')[0] == type.FullName).ToList<TemplateSetDetail>(), type);
+                    this.CheckImportDataByTemplate(entityList, templateSet.TemplateSetDetailList.Where(s => s.SYS_MODULE_VALUE.Split(',')[0] == type.FullName).ToList(), type);
                 }
                 if (templateSetDetailList.Count > 1)
                 {
                     foreach (PropertyInfo pi in (from s in type.GetProperties()
                                                  where s.PropertyType.IsGenericType
-                                                 select s).ToList<PropertyInfo>())
+                                                 select s).ToList())
                     {
                         string childFullName = pi.PropertyType.FullName.Split(',')[0].Split(new string[] { "[[" }, StringSplitOptions.None)[1];
                         templateSetDetailList = (from s in templateSet.TemplateSetDetailList
                                                  where s.SYS_MODULE_VALUE != templateSet.SYS_MODULE_VALUE
                                                  where s.SYS_MODULE_VALUE.Split(',')[0] == childFullName
-                                                 select s).ToList<TemplateSetDetail>();
+                                                 select s).ToList();
                         if (templateSetDetailList.Count == 0) continue;
                         Type child_type = Type.GetType(templateSetDetailList[0].SYS_MODULE_VALUE);
                         Aspose.Cells.Worksheet child_worksheet = workbook.Worksheets[templateSetDetailList[0].IMPORT_SHEET_NAME];
@@ -117,7 +116,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                         Dictionary<string, string> dicPropertyName1 = new Dictionary<string, string>();
                         templateSetDetailList = (from s in templateSetDetailList
                                                  where s.SYS_MODULE_VALUE.Split(',')[0] == child_type.FullName
-                                                 select s).ToList<TemplateSetDetail>();
+                                                 select s).ToList();
                         for (int j = 0; j < templateSetDetailList.Count; j++)
                         {
                             if (!dicPropertyName1.ContainsKey(templateSetDetailList[j].FIELD_NAME))
@@ -128,7 +127,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                         bool blKey = true;
                         foreach (KeyValuePair<string, string> dicPrimaryKeyItem in dicpk)
                         {
-                            if (!dicPropertyName1.ContainsKey(dicPrimaryKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault<PropertyInfo>(f => f.Name == dicPrimaryKeyItem.Key) == null))
+                            if (!dicPropertyName1.ContainsKey(dicPrimaryKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault(f => f.Name == dicPrimaryKeyItem.Key) == null))
                             {
                                 dicPropertyName1.Add(dicPrimaryKeyItem.Key, dicPrimaryKeyItem.Value);
                                 blKey = false;
@@ -136,7 +135,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                         }
                         foreach (KeyValuePair<string, string> dicKeyItem in dicKeyfield)
                         {
-                            if (!dicPropertyName1.ContainsKey(dicKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault<PropertyInfo>(f => f.Name == dicKeyItem.Key) == null))
+                            if (!dicPropertyName1.ContainsKey(dicKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault(f => f.Name == dicKeyItem.Key) == null))
                             {
                                 dicPropertyName1.Add(dicKeyItem.Key, dicKeyItem.Value);
                                 blKey = false;
@@ -158,66 +157,66 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                 this.CheckImportDataByTemplate(child_List, templateSetDetailList, child_type);
                                 PropertyInfo child_Name = child_type.GetProperties().First(a => ReflectionTool.GetCustomAttributeEx<PrimaryKeyAttribute>(a, "PrimaryKeyAttribute") != null);
                                 Dictionary<string, IList> dicChildPKList = new Dictionary<string, IList>();
-                                foreach (object obj2 in child_List)
+                                foreach (object childModel in child_List)
                                 {
                                     if (dicpk.Count > 0)
                                     {
-                                        string key2 = this.GetPrimaryKeyListBySetting(obj2, child_type, "STRING", dicpk)[0];
-                                        if (!dicChildPKList.ContainsKey(key2))
+                                        string primaryKey = this.GetPrimaryKeyListBySetting(childModel, child_type, "STRING", dicpk)[0];
+                                        if (!dicChildPKList.ContainsKey(primaryKey))
                                         {
-                                            IList obj = Activator.CreateInstance(child_listType) as IList;
-                                            obj.Add(obj2);
-                                            dicChildPKList.Add(key2, obj);
+                                            IList keyChildModels = Activator.CreateInstance(child_listType) as IList;
+                                            keyChildModels.Add(childModel);
+                                            dicChildPKList.Add(primaryKey, keyChildModels);
                                         }
                                         else
                                         {
-                                            dicChildPKList[key2].Add(obj2);
+                                            dicChildPKList[primaryKey].Add(childModel);
                                         }
                                     }
                                     else
                                     {
-                                        string key = this.GetKeyListBySetting(obj2, child_type, "STRING", dicKeyfield)[0];
+                                        string key = this.GetKeyListBySetting(childModel, child_type, "STRING", dicKeyfield)[0];
                                         if (!dicChildPKList.ContainsKey(key))
                                         {
-                                            IList obj = Activator.CreateInstance(child_listType) as IList;
-                                            obj.Add(obj2);
-                                            dicChildPKList.Add(key, obj);
+                                            IList keyChildModels = Activator.CreateInstance(child_listType) as IList;
+                                            keyChildModels.Add(childModel);
+                                            dicChildPKList.Add(key, keyChildModels);
                                         }
                                         else
                                         {
-                                            dicChildPKList[key].Add(obj2);
+                                            dicChildPKList[key].Add(childModel);
                                         }
                                     }
                                 }
-                                foreach (object obj3 in entityList)
+                                foreach (object entity in entityList)
                                 {
                                     if (dicpk.Count > 0)
                                     {
-                                        string key = this.GetPrimaryKeyListBySetting(obj3, type, "STRING", dicpk)[0];
+                                        string key = this.GetPrimaryKeyListBySetting(entity, type, "STRING", dicpk)[0];
                                         if (dicChildPKList.ContainsKey(key))
                                         {
-                                            pi.SetValue(obj3, dicChildPKList[key]);
+                                            pi.SetValue(entity, dicChildPKList[key]);
                                             dicChildPKList.Remove(key);
                                         }
                                     }
                                     else
                                     {
-                                        string key = this.GetKeyListBySetting(obj3, type, "STRING", dicKeyfield)[0];
+                                        string key = this.GetKeyListBySetting(entity, type, "STRING", dicKeyfield)[0];
                                         if (dicChildPKList.ContainsKey(key))
                                         {
-                                            pi.SetValue(obj3, dicChildPKList[key]);
+                                            pi.SetValue(entity, dicChildPKList[key]);
                                             dicChildPKList.Remove(key);
                                         }
                                     }
                                 }
                                 if (dicChildPKList.Count > 0)
                                 {
-                                    string lstChildPK = string.Join(",", dicChildPKList.Keys.ToList<string>());
+                                    string lstChildPK = string.Join(",", dicChildPKList.Keys.ToList());
                                     if (lstChildPK.Length > 50)
                                     {
                                         lstChildPK = lstChildPK.Substring(0, 50) + "...";
                                     }
-                                    throw new BusinessException(string.Format("{0}[{1}][{2}]{3}", new object[] { C.R("Sheet"), templateSetDetailList[0].IMPORT_SHEET_NAME, lstChildPK, C.R("无对应主数据,请删除此数据") }));
+                                    throw new BusinessException(string.Format("{0}[{1}][{2}]{3}", C.R("Sheet"), templateSetDetailList[0].IMPORT_SHEET_NAME, lstChildPK, C.R("无对应主数据,请删除此数据")));
                                 }
                             }
                         }
@@ -239,15 +238,15 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                 LogEx.LogError(exp);
                 throw new BusinessException(C.R("导入错误,读取文件信息失败:") + exp.Message);
             }
-            string controller = "";
+            string action = "";
             RouteValueDictionary routeValues = new RouteValueDictionary { { "ProgressGuid", guid } };
             if (businessAction.Contains("?"))
             {
-                controller = businessAction.Split('?')[0];
+                action = businessAction.Split('?')[0];
                 string query = businessAction.Split('?')[1];
                 if (!string.IsNullOrEmpty(query))
                 {
-                    string[] array = query.Split(new char[] { '&', '=' });
+                    string[] array = query.Split('&', '=');
                     if (array.Length % 2 == 0)
                     {
                         for (int i = 0; i < array.Length / 2; i++)
@@ -262,28 +261,27 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
             }
             else
             {
-                controller = businessAction;
+                action = businessAction;
             }
-            result = this.InternalRedirectToAction(controller, routeValues);
-            return result;
+            return this.InternalRedirectToAction(action, routeValues);
         }
         private ActionResult InternalRedirectToAction(string action, RouteValueDictionary route)
         {
-            string[] param = action.Split("/").AsEnumerable().ToArray();
+            string[] param = action.Split("/");
             if (param.Length == 2)
             {
-                string itemID = param[1];
+                string actionName = param[1];
                 string controller = param[0];
-                return base.RedirectToAction(itemID, controller, route);
+                return base.RedirectToAction(actionName, controller, route);
             }
             return base.RedirectToAction(action, route);
         }
         private void SaveImportDataToSession(object models, Dictionary<string, string> errors, string typeName)
         {
-            ImportContext moInstance = ImportContext.Instance;
-            moInstance.ImportData = models;
-            moInstance.ErrorData = errors;
-            moInstance.ImportDataTypeName = typeName;
+            ImportContext importContext = ImportContext.Instance;
+            importContext.ImportData = models;
+            importContext.ErrorData = errors;
+            importContext.ImportDataTypeName = typeName;
 
         }
         public List<QtImportSetting> GetImportSetting(string importType)
@@ -376,14 +374,14 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
         }
         public List<T> GetImportData<T>()
         {
-            object skippedValue = ImportContext.Instance.ImportData.ToString();
-            if (!String.IsNullOrWhiteSpace(skippedValue.ToString()))
+            string importJson = ImportContext.Instance.ImportData.ToString();
+            if (!String.IsNullOrWhiteSpace(importJson))
             {
-                Type observedType = Type.GetType(GetTypeName());
+                Type importType = Type.GetType(GetTypeName());
                 Type listType = typeof(List<>);
-                Type constructedListType = listType.MakeGenericType(observedType);
-                object items = JsonEx.JsonConvert.IgnoreDataContractDeserialize(skippedValue.ToString(), constructedListType);
-                if (observedType == typeof(T))
+                Type constructedListType = listType.MakeGenericType(importType);
+                object items = JsonEx.JsonConvert.IgnoreDataContractDeserialize(importJson, constructedListType);
+                if (importType == typeof(T))
                 {
                     return items as List<T>;
                 }
