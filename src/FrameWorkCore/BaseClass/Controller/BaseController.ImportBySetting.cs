@@ -73,7 +73,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                     string currentWorksheetName = workbook.Worksheets[0].Name;
 
                     // 检查是否选择了多工作簿(Sheet)来解析
-                    bool issheet = workbook.Worksheets.Count != 1 ? true : false;
+                    bool isMultiSheet = workbook.Worksheets.Count != 1;
 
                     // 遍历所有工作簿
                     for (int c = 0; c < workbook.Worksheets.Count; c++)
@@ -126,7 +126,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                     if (templateIDs.Count > 1)
                     {
 
-                        if (!issheet)
+                        if (!isMultiSheet)
                         {
                             // 只有一个工作簿时，使用sheet名字配置
                             List<string> tempList = new List<string>();
@@ -288,7 +288,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                     }
                                 }
                                 //添加明细需要的主键和关键字段
-                                bool IsMatch = !dicKey.Keys.Any(dicSubTableImportField.ContainsKey);
+                                bool noKeyMatched = !dicKey.Keys.Any(dicSubTableImportField.ContainsKey);
                                 foreach (KeyValuePair<string, string> dicPrimaryKeyItem in dicPrimaryKey)
                                 {
                                     // 检查dicPrimaryKeyItem的键是否不在子表设置中，并且在子表属性集合中找到匹配的属性名
@@ -296,7 +296,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                     {
                                         // 将dicPrimaryKeyItem添加到子表设置中，并设置一个标志变量为false
                                         dicSubTableImportField.Add(dicPrimaryKeyItem.Key, dicPrimaryKeyItem.Value);
-                                        IsMatch = false;
+                                        noKeyMatched = false;
                                     }
                                 }
 
@@ -308,11 +308,11 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                     {
                                         // 将dicKeyItem添加到子表设置中，并设置一个标志变量为false
                                         dicSubTableImportField.Add(dicKeyItem.Key, dicKeyItem.Value);
-                                        IsMatch = false;
+                                        noKeyMatched = false;
                                     }
                                 }
                                 // 如果没有找到匹配的主键或关键字项，抛出异常
-                                if (IsMatch)
+                                if (noKeyMatched)
                                 {
                                     throw new BusinessException(C.R("导入模板有误,明细无法匹配到主键或关键字段"));
                                 }
@@ -444,15 +444,15 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                         // 如果字典中还有剩余的数据，说明无法匹配到主表对应数据，返回错误
                                         if (itemSheetDic.Count > 0)
                                         {
-                                            string departs = string.Join(",", itemSheetDic.Keys);
+                                            string unmatchedKeys = string.Join(",", itemSheetDic.Keys);
 
-                                            if (departs.Length > 50)
+                                            if (unmatchedKeys.Length > 50)
                                             {
-                                                departs = departs.Substring(0, 50) + "...";
+                                                unmatchedKeys = unmatchedKeys.Substring(0, 50) + "...";
                                             }
 
                                             throw new BusinessException(
-                                                $"{C.R("Sheet")}[{listMultipartImportsetting[i].ImportSheetName}][{departs}]{C.R("无对应主数据,请删除此数据")}");
+                                                $"{C.R("Sheet")}[{listMultipartImportsetting[i].ImportSheetName}][{unmatchedKeys}]{C.R("无对应主数据,请删除此数据")}");
                                         }
                                     }
                                 }
