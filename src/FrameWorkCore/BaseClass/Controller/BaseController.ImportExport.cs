@@ -456,7 +456,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                     IList listChildModels = Activator.CreateInstance(genericListType) as IList;
 
                     if (listChildModels == null || sheetChild.Cells.MaxDataRow <= 0) continue;
-                    NewMethod(errors, childType, childDicResource, sheetChild, listChildModels);
+                    SetChildDataByWorkSheet(errors, childType, childDicResource, sheetChild, listChildModels);
                     
                     //获取子表的主键
                     var primarykeyProperty = childType.GetProperties().First(a => a.GetCustomAttributeEx<PrimaryKeyAttribute>("PrimaryKeyAttribute") != null);
@@ -472,9 +472,9 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                             Type generlistType1 = typeof(List<>);
                             Type[] arrayGenericType1 = new Type[] { childType };
                             Type genericListType1 = generlistType1.MakeGenericType(arrayGenericType1);
-                            IList list1 = Activator.CreateInstance(genericListType1) as IList;
-                            list1.Add(childModels);
-                            dicChildModels.Add(primarykey, list1);
+                            IList keyChildModels = Activator.CreateInstance(genericListType1) as IList;
+                            keyChildModels.Add(childModels);
+                            dicChildModels.Add(primarykey, keyChildModels);
                         }
                         else
                         {
@@ -563,7 +563,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
         }
 
         [NonAction]
-        private void NewMethod(Dictionary<string, string> errors, Type childType, Dictionary<string, string> childDicResource, Worksheet sheetChild, IList childModels)
+        private void SetChildDataByWorkSheet(Dictionary<string, string> errors, Type childType, Dictionary<string, string> childDicResource, Worksheet sheetChild, IList childModels)
         {
             SetDataByWorkSheet(childModels, errors, childType, sheetChild, childDicResource);
         }
