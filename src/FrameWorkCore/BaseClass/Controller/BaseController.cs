@@ -676,7 +676,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
             }
 
             var loginUser = UserContext.GetLoginUser();
-            var importCache = ImportAndExportCache.GetExportAndImportCache(InternalIOC.StandardToolFactory.ToolInstanst.GetAppSetting("SysID"), typeName, loginUser.DomainName, OperationType.导入);
+            var importCache = ImportAndExportCache.GetExportAndImportCache(InternalIOC.StandardToolFactory.ToolInstanst.GetAppSetting("SysID"), typeName, loginUser.DomainName, OperationType.IMPORT);
             if (importCache == null || importCache.IS_ACTIVE != "Y")
             {
                 return DownloadImportTemplateFromResource(typeName);
