@@ -232,20 +232,20 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
             int colCount = cells.MaxDataColumn;
             // MaxDataColumn is a zero-based index, so colCount + 1 is the column count; a sheet
             // with data in A to C gives 2, and the loop checks three header cells.
-            List<string> isNotNullCellList = new List<string>(colCount + 1);
+            List<string> blankHeaderCells = new List<string>(colCount + 1);
             for (int i = 0; i < colCount + 1; i++)
             {
                 if (string.IsNullOrWhiteSpace(cells[0, i]?.StringValue))
                 {
                     // Cells is read again for the name; a blank header still gives a cell name
                     // such as "B1" for the message.
-                    isNotNullCellList.Add(cells[0, i].Name);
+                    blankHeaderCells.Add(cells[0, i].Name);
                 }
             }
 
-            if (isNotNullCellList.Count > 0)
+            if (blankHeaderCells.Count > 0)
             {
-                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(C.R("工作表[{0}]的单元格[{1}]不能为空"), worksheet.Name, string.Join(",", isNotNullCellList)));
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(C.R("工作表[{0}]的单元格[{1}]不能为空"), worksheet.Name, string.Join(",", blankHeaderCells)));
             }
 
             //sheet数据有多少行
@@ -389,8 +389,8 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                         // against the county property when the type has one, and
                                         // pro now points at that county property for the rest of
                                         // this cell.
-                                        string nowKey = newKey;
-                                        string castCityId = "";
+                                        string cityKey = newKey;
+                                        string countyPropertyName = "";
                                         if (newKey.ToString().ToUpper() == "SRC_CITY" && type.GetProperty("SRC_COUNTY_ID") != null)
                                         {
                                             pro = type.GetProperty("SRC_COUNTY_ID");
@@ -403,7 +403,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                         {
                                             pro = type.GetProperty("CountyID");
                                         }
-                                        castCityId = pro.Name;
+                                        countyPropertyName = pro.Name;
                                         cva = pro.GetCustomAttributeEx<ConvertValueAttribute>("ConvertValueAttribute"); //转换值属性  如导入的是枚举类的值
                                         if (cva != null)
                                         {
@@ -419,9 +419,9 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                                     // When the county lookup also fails, pro goes back
                                                     // to the city property so the value is converted
                                                     // against the column's own type.
-                                                    if (nowKey != castCityId)
+                                                    if (cityKey != countyPropertyName)
                                                     {
-                                                        pro = type.GetProperty(nowKey);
+                                                        pro = type.GetProperty(cityKey);
                                                     }
                                                     errorValueNames += countyName + ",";
                                                 }
