@@ -20,10 +20,9 @@ namespace Quantum.FrameWorkCore.BaseClass
         /// readers still see the whole body.
         /// </summary>
         public ApiRequest(HttpContext context) {
-            string mResquestBody = null;
             Stream mStreamBody = context.Request.Body;
             mStreamBody.Position = 0L;
-            mResquestBody = new StreamReader(mStreamBody).ReadToEnd();
+            string mResquestBody = new StreamReader(mStreamBody).ReadToEnd();
             mStreamBody.Position = 0L;
 
             ApiRequest<T> mQuantumApiRequest = null;
@@ -40,9 +39,9 @@ namespace Quantum.FrameWorkCore.BaseClass
                 }
             }
             if ((string.IsNullOrEmpty(mResquestBody) || mQuantumApiRequest == null) && context.Request.HasFormContentType) {
-                Access_Token = (string)context.Request.Form["Access_Token"];
-                Refer_Token = (string)context.Request.Form["Refer_Token"];
-                string DataString = (string)context.Request.Form["Data"];
+                Access_Token = context.Request.Form["Access_Token"];
+                Refer_Token = context.Request.Form["Refer_Token"];
+                string DataString = context.Request.Form["Data"];
                 if (!string.IsNullOrEmpty(DataString)) {
                     try {
                         // Data in a form is a JSON string. When it fails to parse, Data keeps its
