@@ -20,8 +20,8 @@ namespace Quantum.FrameWorkCore.BaseClass {
                 return _env.WebRootPath;
             }
             path = path.Replace("~/", "");
-            string[] InnerPathArray = path.Split(new char[2] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
-             return Path.Combine(_env.WebRootPath, Path.Combine(InnerPathArray));
+            string[] pathParts = path.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+             return Path.Combine(_env.WebRootPath, Path.Combine(pathParts));
 
         }
     }
