@@ -82,8 +82,8 @@ namespace Quantum.FrameWorkCore.BaseClass.Filter
             {
                 // Appends a comma unless the message already ends in punctuation, e.g. "Saved
                 // failed" becomes "Saved failed,"; an empty message stays unchanged.
-                string result = error.Substring(error.Length - 1, 1);
-                if (!chars.Contains(result))
+                string lastChar = error.Substring(error.Length - 1, 1);
+                if (!chars.Contains(lastChar))
                     return error + ",";
             }
             return error;

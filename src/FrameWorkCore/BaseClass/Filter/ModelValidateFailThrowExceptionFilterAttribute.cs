@@ -15,10 +15,10 @@ namespace Quantum.FrameWorkCore.BaseClass.Filter
         /// </summary>
         public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
         {
-            var m= context.ModelState;
-            if (!m.IsValid)
+            var modelState = context.ModelState;
+            if (!modelState.IsValid)
             {                               
-                throw new ModelValidateException(m);
+                throw new ModelValidateException(modelState);
             }
             // Reached only when the model state is valid.
             await next();

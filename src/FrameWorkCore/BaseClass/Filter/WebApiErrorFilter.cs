@@ -59,7 +59,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Filter
             else if (filterContext.Exception is ModelValidateException)
             {
                 resultObject.resultCode = (int)ResultCodeEnum.ArgError;
-                resultObject.msg = (filterContext.Exception as ModelValidateException).Message;
+                resultObject.msg = filterContext.Exception.Message;
             }
             else
             {
