@@ -63,8 +63,6 @@ namespace Quantum.FrameWorkCore.BaseClass.ModelBindler
             {
                 await ComplexTypeModelBinder(bindingContext);
             }
-
-            await Task.CompletedTask;
         }
 
         private async Task BodyModelBinder(ModelBindingContext bindingContext)
