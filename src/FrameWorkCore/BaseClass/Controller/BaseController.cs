@@ -654,13 +654,13 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
             {
                 errorMsg = "过滤条件不满足".R();
             }
-            var obj = (Newtonsoft.Json.JsonConvert.DeserializeObject(requestObj["data"]?.ToString(), listType, new JsonSerializerSettings 
+            var allMatch = (Newtonsoft.Json.JsonConvert.DeserializeObject(requestObj["data"]?.ToString(), listType, new JsonSerializerSettings 
             {
                 ContractResolver = new Quantum.Framework.Core.StandardLib.JsonEx.IgnoreDataContractResolver() 
             }) as System.Collections.IEnumerable)
             .AsQueryable().All(sbFilterPredicate.ToString());
 
-            return Json(new {success = obj, msg = obj ? "过滤条件全部满足".R() : errorMsg });
+            return Json(new {success = allMatch, msg = allMatch ? "过滤条件全部满足".R() : errorMsg });
 
         }
 
