@@ -129,11 +129,9 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                         if (!isMultiSheet)
                         {
                             // 只有一个工作簿时，使用sheet名字配置
-                            List<string> tempList = new List<string>();
+                            List<string> sheetTemplateIDs = listImportSetting.Where(q => templateIDs.Contains(q.ImportTemplateID) && q.ImportSheetName == currentWorksheetName).Select(src => src.ImportTemplateID).ToList();
 
-                            tempList = listImportSetting.Where(q => templateIDs.Contains(q.ImportTemplateID) && q.ImportSheetName == currentWorksheetName).Select(src => src.ImportTemplateID).ToList();
-
-                            listImportSetting = listImportSetting.Where(q => q.ImportTemplateID == (tempList.Count > 0 ? tempList[0] : templateIDs[0])).ToList();
+                            listImportSetting = listImportSetting.Where(q => q.ImportTemplateID == (sheetTemplateIDs.Count > 0 ? sheetTemplateIDs[0] : templateIDs[0])).ToList();
                         }
                         else
                         {
@@ -263,12 +261,12 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                     //// "bodyinfo":{"details":[{key1:value1,key2:"value2"},{key1:value1,key2:"value2"}]}}
 
                     List<string> listKeyOrderInfo = GetKeyListByTypeOrder(type, dicKey);
-                    foreach (var t in infos)
+                    foreach (var property in infos)
                     {
                         for (int i = 1; i < listMultipartImportsetting.Count; i++)
                         {
                             //进入此分支代码，代表有明细信息需要导入
-                            if (t.PropertyType.FullName.Contains(listMultipartImportsetting[i].ImportSubType))
+                            if (property.PropertyType.FullName.Contains(listMultipartImportsetting[i].ImportSubType))
                             {
 
 
@@ -318,7 +316,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                 }
 
                                 // 判断属性类型是否为集合类
-                                if (t.PropertyType.IsGenericType)
+                                if (property.PropertyType.IsGenericType)
                                 {
                                     Type listType = typeof(List<>);
                                     Type[] listTypeArguments = { subTable };
@@ -424,7 +422,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                                 // 如果子表包含当前行的主键，则将子表数据分配给当前节点的属性，并从字典中移除
                                                 if (itemSheetDic.ContainsKey(primaryKey))
                                                 {
-                                                    t.SetValue(item, itemSheetDic[primaryKey]);
+                                                    property.SetValue(item, itemSheetDic[primaryKey]);
                                                     itemSheetDic.Remove(primaryKey);
                                                 }
                                             }
@@ -435,7 +433,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                                 // 如果子表包含当前行的关键字，则将子表数据分配给当前节点的属性，并从字典中移除
                                                 if (itemSheetDic.ContainsKey(key))
                                                 {
-                                                    t.SetValue(item, itemSheetDic[key]);
+                                                    property.SetValue(item, itemSheetDic[key]);
                                                     itemSheetDic.Remove(key);
                                                 }
                                             }
@@ -505,7 +503,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                                     string primaryKey = GetPrimaryKeyListBySetting(item, type, "STRING", dicPrimaryKey)[0];
                                                     if (itemKeyValueDic.ContainsKey(primaryKey))
                                                     {
-                                                        t.SetValue(item, itemKeyValueDic[primaryKey]);
+                                                        property.SetValue(item, itemKeyValueDic[primaryKey]);
                                                     }
                                                 }
                                                 else
@@ -513,7 +511,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                                                     string key = GetKeyListBySetting(item, type, "STRING", dicKey)[0];
                                                     if (itemKeyValueDic.ContainsKey(key))
                                                     {
-                                                        t.SetValue(item, itemKeyValueDic[key]);
+                                                        property.SetValue(item, itemKeyValueDic[key]);
                                                     }
                                                 }
                                             }
