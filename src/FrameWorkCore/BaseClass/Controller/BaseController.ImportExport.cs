@@ -469,10 +469,10 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                         if (!dicChildModels.ContainsKey(primarykey))
                         {
 
-                            Type generlistType1 = typeof(List<>);
-                            Type[] arrayGenericType1 = new Type[] { childType };
-                            Type genericListType1 = generlistType1.MakeGenericType(arrayGenericType1);
-                            IList keyChildModels = Activator.CreateInstance(genericListType1) as IList;
+                            Type keyListType = typeof(List<>);
+                            Type[] keyListTypeArguments = new Type[] { childType };
+                            Type keyListGenericType = keyListType.MakeGenericType(keyListTypeArguments);
+                            IList keyChildModels = Activator.CreateInstance(keyListGenericType) as IList;
                             keyChildModels.Add(childModels);
                             dicChildModels.Add(primarykey, keyChildModels);
                         }
