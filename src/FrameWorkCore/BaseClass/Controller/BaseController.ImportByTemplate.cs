@@ -155,7 +155,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                             {
                                 this.SetDataByWorkSheetTemplate(child_List, dicError, child_type, child_worksheet, dicPropertyName1, "", type, dicPropertyName1, dicKeyfield, dicpk, templateSet);
                                 this.CheckImportDataByTemplate(child_List, templateSetDetailList, child_type);
-                                PropertyInfo child_Name = child_type.GetProperties().First(a => ReflectionTool.GetCustomAttributeEx<PrimaryKeyAttribute>(a, "PrimaryKeyAttribute") != null);
+                                child_type.GetProperties().First(a => ReflectionTool.GetCustomAttributeEx<PrimaryKeyAttribute>(a, "PrimaryKeyAttribute") != null);
                                 Dictionary<string, IList> dicChildPKList = new Dictionary<string, IList>();
                                 foreach (object childModel in child_List)
                                 {
