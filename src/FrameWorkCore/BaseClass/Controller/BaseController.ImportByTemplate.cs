@@ -113,31 +113,31 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                         Type child_type = Type.GetType(templateSetDetailList[0].SYS_MODULE_VALUE);
                         Aspose.Cells.Worksheet child_worksheet = workbook.Worksheets[templateSetDetailList[0].IMPORT_SHEET_NAME];
                         PropertyInfo[] list_child_PropertyInfo = ReflectionTool.GetPropertyInfosFromCache(child_type);
-                        Dictionary<string, string> dicPropertyName1 = new Dictionary<string, string>();
+                        Dictionary<string, string> dicChildPropertyName = new Dictionary<string, string>();
                         templateSetDetailList = (from s in templateSetDetailList
                                                  where s.SYS_MODULE_VALUE.Split(',')[0] == child_type.FullName
                                                  select s).ToList();
                         for (int j = 0; j < templateSetDetailList.Count; j++)
                         {
-                            if (!dicPropertyName1.ContainsKey(templateSetDetailList[j].FIELD_NAME))
+                            if (!dicChildPropertyName.ContainsKey(templateSetDetailList[j].FIELD_NAME))
                             {
-                                dicPropertyName1.Add(templateSetDetailList[j].FIELD_NAME, CacheResources.GetResourceName(templateSetDetailList[j].FIELD_NAME, true));
+                                dicChildPropertyName.Add(templateSetDetailList[j].FIELD_NAME, CacheResources.GetResourceName(templateSetDetailList[j].FIELD_NAME, true));
                             }
                         }
                         bool blKey = true;
                         foreach (KeyValuePair<string, string> dicPrimaryKeyItem in dicpk)
                         {
-                            if (!dicPropertyName1.ContainsKey(dicPrimaryKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault(f => f.Name == dicPrimaryKeyItem.Key) == null))
+                            if (!dicChildPropertyName.ContainsKey(dicPrimaryKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault(f => f.Name == dicPrimaryKeyItem.Key) == null))
                             {
-                                dicPropertyName1.Add(dicPrimaryKeyItem.Key, dicPrimaryKeyItem.Value);
+                                dicChildPropertyName.Add(dicPrimaryKeyItem.Key, dicPrimaryKeyItem.Value);
                                 blKey = false;
                             }
                         }
                         foreach (KeyValuePair<string, string> dicKeyItem in dicKeyfield)
                         {
-                            if (!dicPropertyName1.ContainsKey(dicKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault(f => f.Name == dicKeyItem.Key) == null))
+                            if (!dicChildPropertyName.ContainsKey(dicKeyItem.Key) && (list_child_PropertyInfo.FirstOrDefault(f => f.Name == dicKeyItem.Key) == null))
                             {
-                                dicPropertyName1.Add(dicKeyItem.Key, dicKeyItem.Value);
+                                dicChildPropertyName.Add(dicKeyItem.Key, dicKeyItem.Value);
                                 blKey = false;
                             }
                         }
@@ -153,7 +153,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                             IList child_List = Activator.CreateInstance(child_listType) as IList;
                             if ((child_worksheet != null) && ((child_List != null) && (child_worksheet.Cells.MaxDataRow > 0)))
                             {
-                                this.SetDataByWorkSheetTemplate(child_List, dicError, child_type, child_worksheet, dicPropertyName1, "", type, dicPropertyName1, dicKeyfield, dicpk, templateSet);
+                                this.SetDataByWorkSheetTemplate(child_List, dicError, child_type, child_worksheet, dicChildPropertyName, "", type, dicChildPropertyName, dicKeyfield, dicpk, templateSet);
                                 this.CheckImportDataByTemplate(child_List, templateSetDetailList, child_type);
                                 child_type.GetProperties().First(a => ReflectionTool.GetCustomAttributeEx<PrimaryKeyAttribute>(a, "PrimaryKeyAttribute") != null);
                                 Dictionary<string, IList> dicChildPKList = new Dictionary<string, IList>();
@@ -293,10 +293,10 @@ namespace Quantum.FrameWorkCore.BaseClass.Controller
                 DTO_WMS_WAREHOUSE_INFO wh = SessionEx.NewInstanceEachCall.GetSession<DTO_WMS_WAREHOUSE_INFO>("WmsWareHouses");
                 var whid = wh != null ? wh.WH_GID : lUser.WHID;
                 string settingKey = lUser.TTID + whid + "QtImportSetting";
-                List<QtImportSetting> CacheImportData = CacheManager.GetCache().Get<List<QtImportSetting>>(settingKey);
-                if (CacheImportData != null)
+                List<QtImportSetting> cachedSettings = CacheManager.GetCache().Get<List<QtImportSetting>>(settingKey);
+                if (cachedSettings != null)
                 {
-                    retList = CacheImportData.Where(s => s.ImportType == importType).OrderBy(s => s.ImportTypeSeqNo).ThenBy(s => s.ImportSeqNo).ToList();
+                    retList = cachedSettings.Where(s => s.ImportType == importType).OrderBy(s => s.ImportTypeSeqNo).ThenBy(s => s.ImportSeqNo).ToList();
                 }
             }
             return retList;
