@@ -8,8 +8,6 @@ namespace Quantum.FrameWorkCore.CommonModels
     public static class OperationType
     {
         public const string IMPORT = "IMPORT";
-
-        public const string 导入 = IMPORT;
     }
 
     /// <summary>
